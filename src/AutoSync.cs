@@ -64,7 +64,7 @@ namespace AutoSync
             try
             {
                 //Initialisation de l'historique
-                _Log = new StreamWriter(ServiceDir + Path.DirectorySeparatorChar + "sync.log", true);
+                _Log = TextWriter.Synchronized(new StreamWriter(ServiceDir + Path.DirectorySeparatorChar + "sync.log", true) { AutoFlush = true });
 
                 //Initialisation du service de surveillance
                 if (_Config.Mode == SynchronizationMode.Remote)
@@ -99,8 +99,7 @@ namespace AutoSync
         }
 
         /// <summary>
-        /// e.OldName and e.Name are relative to the watched folder and are passed to the server as
-        /// they are, not joined to RemotePath.
+        /// e.OldName and e.Name are relative to the watched folder, so they are joined to RemotePath.
         /// </summary>
         void watcher_Renamed(object sender, RenamedEventArgs e)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using AutoSync.Factories;
 
 namespace AutoSync {
@@ -64,9 +65,13 @@ namespace AutoSync.Entities
 
     public enum ConnectionStatus
     {
+        [Description("Offline")]
         Offline,
+        [Description("Version mismatch")]
         DbVersionMismatch,
+        [Description("Invalid config")]
         InvalidConfig,
+        [Description("Online")]
         Online
     }
 
@@ -89,10 +94,19 @@ namespace AutoSync.Entities
     }
 
     public enum TableSyncStatus {
+        [Description("")]
         None,
+        [Description("Syncing")]
         Syncing,
+        [Description("Done")]
         Done,
+        [Description("Queued")]
         Queued,
-        Skipped
+        [Description("Skipped")]
+        Skipped,
+        [Description("Finished")]
+        Finished,
+        [Description("Pending")]
+        Pending
     }
 }

@@ -607,7 +607,7 @@ namespace AutoSync
         /// </summary>
         private void stopSyncingBeforeProcess(BackgroundWorker backgroundWorker, string logMessage, string progressMessage)
         {
-            if (UserSettings.Instance.SyncMode == SyncMode.Automatic)
+            if (UserSettings.Instance.SyncMode == SyncMode.Auto)
             {
                 this.stopAutoSyncBackgroundWorker = new StopAutoSyncBackgroundWorker();
                 var progressForm = new ProgressForm("Stopping Autosync Process..", this.stopAutoSyncBackgroundWorker, false);

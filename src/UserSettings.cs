@@ -96,6 +96,9 @@ namespace AutoSync
 
         public bool LogPatcherQueries { get; private set; }
         public bool SkipOutletProducts { get; private set; }
+        public bool SyncOutletProducts { get; private set; }
+        public bool TerminalSyncOnly { get; private set; }
+        public String ProdPicFolder { get; private set; }
         public int NotifyLastBackupDays { get; private set; }
 
         public String UpdaterUrl { get; private set; }

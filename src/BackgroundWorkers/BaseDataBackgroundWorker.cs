@@ -7,6 +7,7 @@ using AutoSync.Entities;
 using System.IO;
 using System.Collections.Generic;
 using AutoSync.Services;
+using AutoSync.Views;
 using System.Threading;
 
 namespace AutoSync.BackgroundWorkers

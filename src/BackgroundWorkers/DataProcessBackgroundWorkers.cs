@@ -52,7 +52,7 @@ namespace AutoSync.BackgroundWorkers
                 // null name becomes an empty literal.
                 var escapedTableName = (table.TableName ?? "").Replace("\\", "\\\\").Replace("'", "''");
                 var query = new QueryBuilder(syncSchema.SyncTableName)
-                    .Where(new [] { syncSchema.SyncDbIdColumnName }, new object[] { db.Wid })
+                    .Where(new [] { syncSchema.SyncDbIdColumnName }, new[] { new object[] { db.Wid } })
                     .AndWhere(syncSchema.SyncTableNameColumnName + " = '" + escapedTableName + "'")
                     .Take(100000)
                     .GenerateQuery();
@@ -547,7 +547,7 @@ namespace AutoSync.BackgroundWorkers
             inventoryToZeroQueryBatch.Add(new SqlQuery(@"UNLOCK TABLES"));
 
             inventoryToZeroQueryBatch.Add(
-                RecomputeInventoryBackgroundWorker.GetRecomputeInventoryQueryBatch(UserSettings.Instance.BranchId, reverse: true));
+                RecomputeInventoryBackgroundWorker.GetRecomputeInventoryQueryBatch(UserSettings.Instance.BranchId, insertToSyncTable: true));
 
             // Triggers are recreated once the main batch completes, whatever its outcome. The
             // worker's Result reflects only the main batch's success. Failure to recreate the

@@ -83,7 +83,7 @@ namespace AutoSync.BackgroundWorkers
                     {
                         // VersionMismatch2 is used when either side is a terminal: the remote is a
                         // Terminal, or this install has a TerminalNumber.
-                        database.Status = database is Terminal || UserSettings.Instance.TerminalNumber != 0 ? ConnectionStatus.VersionMismatch2 : ConnectionStatus.VersionMismatch;
+                        database.Status = database is Terminal || UserSettings.Instance.TerminalNumber != 0 ? ConnectionStatus.DbVersionMismatch : ConnectionStatus.DbVersionMismatch;
                     }
                     else if (!DatabaseRepository.IsConfigValid(database))  // Config is not valid
                     {
@@ -104,9 +104,9 @@ namespace AutoSync.BackgroundWorkers
                 {
                     // Counts are left alone while any table of this database is syncing, so a
                     // running sync's SyncedCount and TotalCount are not reset mid-way.
-                    if (database.DbTables.Where(x => x.SyncStatus == TableSyncStatus.Syncing).Count() == 0)
+                    if (database.Tables.Where(x => x.SyncStatus == TableSyncStatus.Syncing).Count() == 0)
                     {
-                        foreach (var table in database.DbTables)
+                        foreach (var table in database.Tables)
                         {
                             if (IsWorkerStopped)
                             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using AutoSync.Entities;
 using AutoSync.Factories;
-using AutoSync.Factories.SqlFactories;
 using AutoSync.Helpers;
 
 namespace AutoSync.BackgroundWorkers

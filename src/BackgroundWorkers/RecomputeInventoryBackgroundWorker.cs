@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using AutoSync.Entities;
 using AutoSync.Factories;
-using AutoSync.Factories.SqlFactories;
 using AutoSync.Helpers;
 
 namespace AutoSync.BackgroundWorkers
@@ -38,7 +37,7 @@ namespace AutoSync.BackgroundWorkers
         /// Order matters: inventory is rebuilt first, because the log is filled from the new
         /// inventory rows.
         /// </summary>
-        public static SqlQueryBatch GetRecomputeInventoryQueryBatch(int branchId, bool insertToSyncTable)
+        public static SqlQueryBatch GetRecomputeInventoryQueryBatch(int branchId, bool insertToSyncTable = false)
         {
             var queries = new SqlQueryBatch();
 

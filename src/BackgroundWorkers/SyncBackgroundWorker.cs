@@ -91,7 +91,7 @@ namespace AutoSync.BackgroundWorkers
                     {
                         // If the target is a terminal, or this machine has a nonzero terminal
                         // number, a version mismatch is reported as TerminalVersionNotMatch.
-                        database.Status = (database is Terminal || UserSettings.Instance.TerminalNumber != 0) ? ConnectionStatus.TerminalVersionNotMatch : ConnectionStatus.VersionNotMatch;
+                        database.Status = (database is Terminal || UserSettings.Instance.TerminalNumber != 0) ? ConnectionStatus.DbVersionMismatch : ConnectionStatus.DbVersionMismatch;
                     }
 
                     else if (!DatabaseRepository.IsConfigValid(database))
@@ -114,7 +114,7 @@ namespace AutoSync.BackgroundWorkers
                 // Only Online databases are synced. For any other status, only Status changes.
                 if (database.Status == ConnectionStatus.Online)
                 {
-                    foreach (Table table in database.DbTables)
+                    foreach (Table table in database.Tables)
                     {
                         if (IsWorkerStopped)
                             break;

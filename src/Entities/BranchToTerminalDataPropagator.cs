@@ -118,7 +118,7 @@ namespace AutoSync.Entities
                             }
                             (from DataRow row in new QueryBuilder(tableNode.TableName)
                              .Select(tableNode.ReferenceKey)
-                             .Where(tableNode.ReferenceKey, referenceIds.Select(x => new object[] { x }).ToArray())
+                             .Where(new[] { tableNode.ReferenceKey }, referenceIds.Select(x => new object[] { x }).ToArray())
                              .AndWhere(whereConditions.ToArray())
                              .Execute().AsEnumerable()
                              select long.Parse(row[tableNode.ReferenceKey].ToString())).ToList().ForEach(wid => referenceIds.Remove(wid));

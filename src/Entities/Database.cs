@@ -23,6 +23,7 @@ namespace AutoSync.Entities
         public string Name { get; set; }
         public int Wid { get; private set; }
         public bool FullBranchPrice { get; set; }
+        public bool IsChecked { get; set; }
         public TableValidator TableValidator { get; private set; }
         public SyncSchema SyncSchema { get; private set; }
         public BindingList<Table> Tables

@@ -34,6 +34,11 @@ namespace AutoSync.Entities
         public SyncType SyncType { get; set; }
         public string TableName { get; set; }
         public TableValidator Validator { get; set; }
+        public bool HasPosd { get; set; }
+        public bool IsChecked { get; set; }
+        public long TotalCount { get; set; }
+        public long SyncedCount { get; set; }
+        public TableSyncStatus SyncStatus { get; set; }
 
         public Table(
             string displayName,
@@ -47,6 +52,13 @@ namespace AutoSync.Entities
             ManualSyncDateSource = manualSyncDateSource;
             SyncType = syncType;
             TableName = tableName;
+        }
+
+        public Table(string displayName, DatabaseIdSource manualSyncBranchIdSource, string manualSyncDateSource,
+            SyncType syncType, string tableName, bool hasPosd)
+            : this(displayName, manualSyncBranchIdSource, manualSyncDateSource, syncType, tableName)
+        {
+            HasPosd = hasPosd;
         }
 
         /// <summary>

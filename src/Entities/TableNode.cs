@@ -22,7 +22,7 @@ namespace AutoSync.Entities
 
         private List<TableNode> _children = new List<TableNode>();
 
-        public TableNode(string tableName, string referenceKey, string foreignKey, string[] whereArgs, TableNodeOptions tableNodeOption = TableNodeOptions.None)
+        public TableNode(string tableName, string referenceKey, string foreignKey = "", string[] whereArgs = null, TableNodeOptions tableNodeOption = TableNodeOptions.None)
             : this(tableName, referenceKey, new[] { referenceKey }, foreignKey, whereArgs, tableNodeOption) { }
 
         public TableNode(
@@ -30,7 +30,7 @@ namespace AutoSync.Entities
             string referenceKey,
             IEnumerable<string> compositeUniqueKey,
             string foreignKey,
-            string[] whereArgs,
+            string[] whereArgs = null,
             TableNodeOptions tableNodeOption = TableNodeOptions.None)
         {
             Children = new ReadOnlyCollection<TableNode>(_children);
@@ -39,7 +39,7 @@ namespace AutoSync.Entities
             ReferenceKey = referenceKey;
             CompositeUniqueKey = compositeUniqueKey;
             TableName = tableName;
-            WhereArgs = whereArgs;
+            WhereArgs = whereArgs ?? new string[0];
             NodeOptions = tableNodeOption;
         }
 

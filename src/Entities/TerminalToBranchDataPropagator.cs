@@ -1,3 +1,4 @@
+using AutoSync.Helpers;
 using AutoSync.Factories;
 using AutoSync.Repositories;
 using System.Collections.Generic;

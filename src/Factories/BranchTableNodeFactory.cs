@@ -107,8 +107,8 @@ namespace AutoSync.Factories
                         {
                             return new TableNode("product", "wid")
                                 .AddChild(new TableNode("branchprice", Common.EmptyString, new string[] { "branchid", "productid" }, "productid",
-                                    new string[0], (UserSettings.Instance.SkipOutletProducts ? TableNodeOptions.SkipIfOutlet : TableNodeOptions.None) |
-                                          (UserSettings.Instance.BranchPricesToSync.Count() == 0 ? TableNodeOptions.None : TableNodeOptions.UpdateOnly) | TableNodeOptions.SkipNode));
+                                    new string[0], (UserSettings.Instance.SkipOutletProducts ? TableNodeOptions.SkipOutletData : TableNodeOptions.None) |
+                                          (UserSettings.Instance.BranchPricesToSync.Count() == 0 ? TableNodeOptions.None : TableNodeOptions.BranchPriceFilter) | TableNodeOptions.SkipNode));
                         }
                         else if (UserSettings.Instance.ProductSyncMode == ProductSyncMode.Branch) // Sync each product to different branch.
                         {
@@ -116,7 +116,7 @@ namespace AutoSync.Factories
                             // SkipNode, and the price rows are marked ForUpdate.
                             return new TableNode("product", "wid", Common.EmptyString, new string[0], TableNodeOptions.SkipNode)
                                 .AddChild(new TableNode("branchprice", Common.EmptyString, new string[] { "branchid", "productid" }, "productid",
-                                    new string[0], TableNodeOptions.SkipNode | TableNodeOptions.ForUpdate | (UserSettings.Instance.SkipOutletProducts ? TableNodeOptions.SkipIfOutlet : TableNodeOptions.None)));
+                                    new string[0], TableNodeOptions.SkipNode | TableNodeOptions.ForUpdate | (UserSettings.Instance.SkipOutletProducts ? TableNodeOptions.SkipOutletData : TableNodeOptions.None)));
                         }
 
                         // For any other sync mode no node is returned, so callers must handle null

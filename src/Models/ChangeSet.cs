@@ -1,13 +1,10 @@
+using System.Linq;
+using System.IO;
+using System.Collections.Generic;
+using System;
 using System.Text.Json.Serialization;
 
 namespace AutoSync.Models;
-
-public enum ChangeType
-{
-    Create,
-    Modify,
-    Delete,
-}
 
 /// <summary>One file change inside a change set.</summary>
 public sealed class ChangeEntry

@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Collections.Generic;
 namespace AutoSync.Models;
 
 public sealed class HistoryView

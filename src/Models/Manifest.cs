@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System;
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System;
 using System.Text.Json.Serialization;
 
 namespace AutoSync.Models;

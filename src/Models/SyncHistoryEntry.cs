@@ -1,3 +1,4 @@
+using System;
 namespace AutoSync.Models;
 
 public sealed class HistoryEntry

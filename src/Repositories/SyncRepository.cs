@@ -45,14 +45,14 @@ namespace AutoSync.Repositories
                 _database = value;
                 if (Database is Terminal)
                 {
-                    DbVersion = DatabaseRepository.GetPosDatabaseVersion(Database);
+                    DbVersion = DatabaseRepository.GetDatabaseVersion(Database);
 					BranchId = ((Terminal)_database).BranchId;
                 }
                 else if (Database is Branch)
                 {
                     // From a branch, another branch is read with the branch schema version. From a
                     // terminal, the branch is read with the POS version.
-                    DbVersion = UserSettings.Instance.TerminalNumber == 0 ? DatabaseRepository.GetDatabaseVersion(Database) : DatabaseRepository.GetPosDatabaseVersion(Database);
+                    DbVersion = UserSettings.Instance.TerminalNumber == 0 ? DatabaseRepository.GetDatabaseVersion(Database) : DatabaseRepository.GetDatabaseVersion(Database);
                     BranchId = ((Branch)_database).Wid;
                 }
             }

@@ -147,7 +147,7 @@ namespace AutoSync.Services
     {
       // -1 as source branch asks for the hierarchy of every source branch sending to this branch.
       string sourceDirectory = Path.Combine("uploaded", DirectoryHierarchyCreator.Make(_clientNetworkId, _toBranchId, -1));
-      Dictionary<string, JToken> jsonResponse = _webClient.GetTotalFileSizeRecursively(
+      JObject jsonResponse = _webClient.GetTotalFileSizeRecursively(
           new string[] { _fileServerRoot, sourceDirectory }
       );
       foreach (KeyValuePair<string, JToken> kvp in jsonResponse)
@@ -174,7 +174,7 @@ namespace AutoSync.Services
     {
       Dictionary<string, long> pendingTables = new Dictionary<string, long>();
       string sourceDirectory = Path.Combine("uploaded", DirectoryHierarchyCreator.Make(_clientNetworkId, _toBranchId, fromBranchId));
-      Dictionary<string, JToken> jsonResponse = _webClient.GetTotalFileSizeRecursively(
+      JObject jsonResponse = _webClient.GetTotalFileSizeRecursively(
           new string[] { _fileServerRoot, sourceDirectory }
       );
 
@@ -217,7 +217,7 @@ namespace AutoSync.Services
     {
       Dictionary<int, Dictionary<string, long>> pendingTables = new Dictionary<int, Dictionary<string, long>>();
       string sourceDirectory = Path.Combine("uploaded", DirectoryHierarchyCreator.Make(_clientNetworkId, _toBranchId, -1));
-      Dictionary<string, JToken> responses = _webClient.GetTotalFileSizeRecursively(
+      JObject responses = _webClient.GetTotalFileSizeRecursively(
           new string[] { _fileServerRoot, sourceDirectory }
       );
 

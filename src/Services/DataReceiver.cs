@@ -198,7 +198,7 @@ namespace AutoSync.Services
       // Hierarchy down to the source branch only, so the server answer has one entry per table.
       string directoryStructure = DirectoryHierarchyCreator.Make(_clientNetworkId, _toBranchId, fromBranchId);
       string sourceDirectory = Path.Combine("uploaded", directoryStructure);
-      Dictionary<string, JToken> jsonResponse = _webClient.GetTotalFileSizeRecursively(
+      JObject jsonResponse = _webClient.GetTotalFileSizeRecursively(
           new string[] { _fileServerRoot, sourceDirectory }
       );
 

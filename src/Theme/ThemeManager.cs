@@ -5,8 +5,6 @@ using System.Windows.Forms;
 
 namespace AutoSync.Theme
 {
-    public enum ThemeMode { Light, Dark }
-
     /// <summary>Read-only palette for painting.</summary>
     public sealed record ThemePalette(
         Color Back,

@@ -1,8 +1,8 @@
+using System;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
-using NSec.Cryptography;
 
 namespace AutoSync.Updater;
 

@@ -51,10 +51,10 @@ namespace AutoSync.Views
                 {
                     // The branch's own tables are swapped for the terminal list; outside
                     // superadmin mode, SubToMain and None tables are left out.
-                    _dbList[0].DbTables.Clear();
+                    _dbList[0].Tables.Clear();
                     foreach (var table in TerminalSyncTableList.Instance.Where(x => UserSettings.Instance.SuperadminMode || (x.SyncType != SyncType.SubToMain && x.SyncType != SyncType.None)))
                     {
-                        _dbList[0].DbTables.Add(table);
+                        _dbList[0].Tables.Add(table);
                     }
                 }
             }
@@ -75,7 +75,7 @@ namespace AutoSync.Views
             // common type with the string branch.
             countColumn.AspectGetter = x =>
                 x == null ? "" :
-                x is Branch ? ((x as Branch).DbTables.Sum(y => y.TotalCount) == 0 ? "" : (x as Branch).DbTables.Sum(y => y.TotalCount).ToString()) :
+                x is Branch ? ((x as Branch).Tables.Sum(y => y.TotalCount) == 0 ? "" : (x as Branch).Tables.Sum(y => y.TotalCount).ToString()) :
                 x is Table ? ((x as Table).TotalCount == 0 ? "" : (object)(x as Table).TotalCount) :
                 "";
 
@@ -99,7 +99,7 @@ namespace AutoSync.Views
                     var table = x as Table;
 
                     // NotSet shows blank instead of a description.
-                    if (table.SyncStatus != SyncStatus.NotSet)
+                    if (table.SyncStatus != TableSyncStatus.None)
                         return (table.SyncStatus.GetType()
                             .GetMember(table.SyncStatus.ToString())
                             .Where(type => type.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false).Count() > 0).First()
@@ -117,12 +117,12 @@ namespace AutoSync.Views
                     var dr = x as Branch;
                     try
                     {
-                        long totalCount = dr.DbTables.Sum(y => y.TotalCount);
+                        long totalCount = dr.Tables.Sum(y => y.TotalCount);
                         if (totalCount != 0)
                         {
                             // The decimal cast avoids integer division, e.g. 250 synced of 1000
                             // gives "25.00". A zero total or any exception shows blank.
-                            var result = (decimal)dr.DbTables.Sum(y => y.SyncedCount) / totalCount * 100;
+                            var result = (decimal)dr.Tables.Sum(y => y.SyncedCount) / totalCount * 100;
                             return result.ToString("N2");
                         }
                     }
@@ -188,7 +188,7 @@ namespace AutoSync.Views
         /// </summary>
         private System.Collections.IEnumerable _childrenGetter(Object x)
         {
-            if (x is Branch) return (x as Branch).DbTables;
+            if (x is Branch) return (x as Branch).Tables;
             return null;
         }
 
@@ -214,7 +214,7 @@ namespace AutoSync.Views
                 dr.IsChecked = value;
                 // Ticking a branch ticks all its tables; ticking a table leaves the branch as it
                 // is.
-                foreach (Table table in dr.DbTables)
+                foreach (Table table in dr.Tables)
                 {
                     table.IsChecked = dr.IsChecked;
                 }
@@ -236,7 +236,7 @@ namespace AutoSync.Views
                 var tableList = new List<Table>();
                 // Each checked table is passed through DeepCopy; branches with no checked table
                 // are left out, so an empty dictionary means nothing is ticked.
-                db.DbTables.Where(x => x.IsChecked).ToList().ForEach(x => tableList.Add(x.DeepCopy()));
+                db.Tables.Where(x => x.IsChecked).ToList().ForEach(x => tableList.Add(x.DeepCopy()));
 
                 if (tableList.Count > 0)
                 {

@@ -255,7 +255,7 @@ namespace AutoSync.Views
         {
             this._fetchTimer.Stop();
 
-            if (UserSettings.Instance.ManualSyncMode == ManualSyncMode.Fetch)
+            if (UserSettings.Instance.ManualSyncMode == ManualSyncMode.Separate)
             {
                 dataFetcherThread.RunWorkerAsync();
             }
@@ -784,7 +784,7 @@ namespace AutoSync.Views
             // repeatAfter is 0 in Manual mode and 10 otherwise. It is passed to each worker
             // together with the auto flag.
             var repeatAfter = this.SyncMode == SyncMode.Manual ? 0 : 10;
-            if (UserSettings.Instance.ManualSyncMode == ManualSyncMode.Fetch)
+            if (UserSettings.Instance.ManualSyncMode == ManualSyncMode.Separate)
             {
                 this.dataFetcher = new DataFetcher(this.DataDirectory);
                 this.dataUploader = new DataUploader(this.dataFetcher, this.WebClient, this.FileServerRoot, this.ClientNetworkId, this.CurrentDatabase.Wid);

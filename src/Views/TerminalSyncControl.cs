@@ -69,7 +69,7 @@ namespace AutoSync.Views
 
                 if (x is Terminal)
                 {
-                    long terminalTableCount = (x as Terminal).DbTables.Sum(y => y.TotalCount);
+                    long terminalTableCount = (x as Terminal).Tables.Sum(y => y.TotalCount);
 
                     if (terminalTableCount != 0)
                         return terminalTableCount.ToString();
@@ -109,7 +109,7 @@ namespace AutoSync.Views
                     Table table = x as Table;
 
                     // Idle tables show a blank status cell rather than the Idle description.
-                    if (table.SyncStatus != SyncStatusEnum.Idle)
+                    if (table.SyncStatus != TableSyncStatus.None)
                     {
                         return (((DescriptionAttribute)(table.SyncStatus.GetType()).GetMember(table.SyncStatus.ToString()).Where
                             (type => type.GetCustomAttributes(typeof(DescriptionAttribute), false).Count() != 0)
@@ -133,13 +133,13 @@ namespace AutoSync.Views
                     // example when DbTables is null.
                     try
                     {
-                        long terminalTotalCount = terminal.DbTables.Sum(y => y.TotalCount);
+                        long terminalTotalCount = terminal.Tables.Sum(y => y.TotalCount);
 
                         // A zero total skips the division and leaves the cell blank. Example: 250
                         // synced out of 1000 shows "25.00".
                         if (terminalTotalCount != 0)
                         {
-                            decimal percent = (decimal)terminal.DbTables.Sum(y => y.SyncedCount)
+                            decimal percent = (decimal)terminal.Tables.Sum(y => y.SyncedCount)
                                             / (decimal)terminalTotalCount * 100;
 
                             return percent.ToString("N2");
@@ -208,7 +208,7 @@ namespace AutoSync.Views
         private IEnumerable _childrenGetter(object x)
         {
             if (x is Terminal)
-                return (x as Terminal).DbTables;
+                return (x as Terminal).Tables;
 
             // Only terminals have children, so tables are the leaves of the tree.
             return null;
@@ -234,7 +234,7 @@ namespace AutoSync.Views
 
                 // Ticking or unticking a terminal copies its state onto every one of its tables,
                 // so any table ticked on its own is overwritten.
-                foreach (var table in terminal.DbTables)
+                foreach (var table in terminal.Tables)
                 {
                     table.IsChecked = terminal.IsChecked;
                 }
@@ -260,7 +260,7 @@ namespace AutoSync.Views
 
                 // Deep copies are handed out, so the caller's tables are separate objects from the
                 // rows still bound to the list.
-                database.DbTables.Where(x => x.IsChecked)
+                database.Tables.Where(x => x.IsChecked)
                                  .ToList()
                                  .ForEach(x => tableList.Add(x.DeepCopy()));
 

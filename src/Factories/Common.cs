@@ -1,0 +1,7 @@
+namespace AutoSync.Factories
+{
+    public static class Common
+    {
+        public const string EmptyString = "";
+    }
+}
