@@ -17,7 +17,8 @@ namespace AutoSync.Tests
     /// </summary>
     public static class TestEnvironment
     {
-        public const string Database = "autosync_test";
+        /// <summary>AUTOSYNC_TEST_DB names another database, so that two checkouts can test at once.</summary>
+        public static readonly string Database = Environment.GetEnvironmentVariable("AUTOSYNC_TEST_DB") ?? "autosync_test";
         public static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
         static TestEnvironment()
