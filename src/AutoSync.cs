@@ -110,7 +110,7 @@ namespace AutoSync
                     // Connect
                     session.Open(_CreateSessionOptions(_Config));
 
-                    session.MoveFile(e.OldName, e.Name);
+                    session.MoveFile(_Config.RemotePath + "/" + e.OldName, _Config.RemotePath + "/" + e.Name);
                 }
             }
             catch (Exception E)

@@ -1,0 +1,12 @@
+using System.ServiceProcess;
+
+namespace AutoSync
+{
+    static class Program
+    {
+        static void Main()
+        {
+            ServiceBase.Run(new AutoSync());
+        }
+    }
+}

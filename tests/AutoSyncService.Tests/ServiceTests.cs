@@ -1,0 +1,124 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace AutoSyncService.Tests
+{
+    public class ServiceTests : IClassFixture<SshServer>
+    {
+        private readonly SshServer _server;
+        private readonly string _local;
+        private readonly string _remote;
+
+        public ServiceTests(SshServer server)
+        {
+            _server = server;
+            string dir = Path.Combine(server.Dir, Guid.NewGuid().ToString("N"));
+            _local = Directory.CreateDirectory(Path.Combine(dir, "local")).FullName;
+            _remote = Directory.CreateDirectory(Path.Combine(dir, "remote")).FullName;
+        }
+
+        [Fact]
+        public void UploadModePushesNewChangedAndRenamedFiles()
+        {
+            File.WriteAllText(Path.Combine(_local, "before.txt"), "made while stopped");
+            using (var run = new ServiceRun(_server.Conf("w", _local, _remote)))
+            {
+                Wait(() => Read(_remote, "before.txt") == "made while stopped", "startup upload");
+                Shell("echo new > new.txt");
+                Wait(() => Read(_remote, "new.txt") == "new\n", "new file");
+                Shell("echo changed, longer > new.txt");
+                Wait(() => Read(_remote, "new.txt") == "changed, longer\n", "changed file");
+                // Only the rename event may carry the rename: no upload pass is left to do it.
+                run.WaitForUploads();
+                Shell("mv new.txt renamed.txt");
+                Wait(() => !File.Exists(Path.Combine(_remote, "new.txt")) && Read(_remote, "renamed.txt") == "changed, longer\n", "renamed file");
+                Assert.Contains("Propagation terminée avec succès", run.Log);
+            }
+        }
+
+        [Fact]
+        public void DownloadModePullsServerFilesAndRemovesWhatServerLacks()
+        {
+            File.WriteAllText(Path.Combine(_remote, "a.txt"), "from server");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_remote, "sub")).FullName, "b.txt"), "nested");
+            File.WriteAllText(Path.Combine(_local, "stale.txt"), "not on server");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_local, "gone")).FullName, "old.txt"), "old");
+            using (var run = new ServiceRun(_server.Conf("r", _local, _remote)))
+            {
+                // OnStart starts one pull on a thread and one from the timer.
+                Wait(() => Count(run.Log, "Synchronisation terminée avec succès") == 2, "startup pulls");
+                Assert.Equal("from server", Read(_local, "a.txt"));
+                Assert.Equal("nested", Read(_local, "sub/b.txt"));
+                Assert.False(File.Exists(Path.Combine(_local, "stale.txt")));
+                Assert.False(Directory.Exists(Path.Combine(_local, "gone")));
+            }
+        }
+
+        [Fact]
+        public void CustomCommand128SyncsAtOnce()
+        {
+            using (var run = new ServiceRun(_server.Conf("r", _local, _remote)))
+            {
+                Wait(() => Count(run.Log, "Synchronisation terminée avec succès") == 2, "startup pulls");
+                File.WriteAllText(Path.Combine(_remote, "late.txt"), "late");
+                run.CustomCommand(128);
+                Assert.Equal("late", Read(_local, "late.txt"));
+            }
+        }
+
+        [Fact]
+        public void RefusesAnotherHostKey()
+        {
+            File.WriteAllText(Path.Combine(_remote, "a.txt"), "from server");
+            using (var run = new ServiceRun(_server.Conf("r", _local, _remote, _server.OtherFingerprint)))
+            {
+                Wait(() => Count(run.Log, "Erreur à la récupération des fichiers") == 2, "refused pulls");
+                Assert.Contains("does not match", run.Log);
+                Assert.False(File.Exists(Path.Combine(_local, "a.txt")));
+            }
+        }
+
+        private static void Wait(Func<bool> condition, string what)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+            {
+                Thread.Sleep(200);
+            }
+            Assert.True(condition(), what);
+        }
+
+        /// <summary>
+        /// Changes the local folder from another process, as a user would: the service holds the
+        /// files open while it uploads, and Mono refuses this process's own writes meanwhile.
+        /// </summary>
+        private void Shell(string command)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + command + "\"") { WorkingDirectory = _local, UseShellExecute = false }))
+            {
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+            }
+        }
+
+        private static string Read(string dir, string name)
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(dir, name));
+            }
+            catch (IOException)
+            {
+                return null;
+            }
+        }
+
+        private static int Count(string text, string pattern)
+        {
+            return Regex.Matches(text, Regex.Escape(pattern)).Count;
+        }
+    }
+}
