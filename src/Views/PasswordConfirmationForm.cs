@@ -21,7 +21,7 @@ namespace AutoSync.Views
         public string UserId { get; private set; }
 
         /// <param name="checkKey">true: one password checked against key, or against MasterKey
-        /// when key is null or empty. false: a POS user name and password checked against the
+        /// when no key is passed. false: a POS user name and password checked against the
         /// local `user` table.</param>
         public PasswordConfirmationForm(string title, string okText, bool checkKey, string key = null)
         {
@@ -49,7 +49,7 @@ namespace AutoSync.Views
             bool isValid;
             if (checkKey)
             {
-                var expected = string.IsNullOrEmpty(key) ? UserSettings.Instance.MasterKey : key;
+                var expected = key ?? UserSettings.Instance.MasterKey;
                 isValid = passwordTextBox.Text == expected;
             }
             else
