@@ -482,7 +482,7 @@ namespace AutoSync.BackgroundWorkers
                new SqlQuery("SET @userId := '" + (UserId ?? "").Replace("\\", "\\\\").Replace("'", "''") + "'"));
 
             // Inventory is recomputed for the branch before the adjustments are inserted. The
-            // reverse recompute runs after the table locks are released.
+            // recompute that queues the results runs after the table locks are released.
             inventoryToZeroQueryBatch.Add(
                 RecomputeInventoryBackgroundWorker.GetRecomputeInventoryQueryBatch(UserSettings.Instance.BranchId));
 
