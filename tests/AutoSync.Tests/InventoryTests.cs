@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using AutoSync.BackgroundWorkers;
-using AutoSync.Helpers;
 using AutoSync.Views;
 using Xunit;
 
