@@ -70,7 +70,9 @@ namespace AutoSync.BackgroundWorkers
                 // its work folder share one timestamp.
                 string backupFolderName = bfn.Substring(0, bfn.Length - 1);
                 string backupFile = backupFolderName + ".zip";
-                string backupFolderPath = baseFolder + (baseFolder.EndsWith("/") || baseFolder.EndsWith("\\") ? "" : "/") + bfn;
+                // mysqldump gets this path as it stands, so the backslashes of the settings are
+                // turned into this system's separator (a no-op on Windows).
+                string backupFolderPath = (baseFolder + (baseFolder.EndsWith("/") || baseFolder.EndsWith("\\") ? "" : "/") + bfn).Replace('\\', Path.DirectorySeparatorChar);
                 string backupFilePath = baseFolder + (baseFolder.EndsWith("/") || baseFolder.EndsWith("\\") ? "" : "/") + backupFile;
 
                 // Work folders and *.tmp files left in the base folder by an earlier run are
