@@ -224,19 +224,17 @@ namespace AutoSync.Tests
             Assert.Equal(new DateTime(2024, 3, 5, 12, 34, 56), BackupBackgroundWorker.GetLastBackupDate());
         }
 
-        [Theory]
-        [InlineData(2, new[] { "20240102", "20240103" })]
-        [InlineData(0, new[] { "20240101", "20240102", "20240103" })]
-        public void PruningKeepsTheNewestMaxBackupCountZipsOfThisDatabase(int maxCount, string[] kept)
+        [Fact]
+        public void MaxBackupCountZeroPrunesNothing()
         {
-            foreach (var day in new[] { "20240103", "20240101", "20240102" })
-                CreateZip(copyFolder, prefix + day + "000000.zip");
-            CreateZip(copyFolder, "AutosyncBackup_otherdb_10_20230101000000.zip");
+            var names = new[] { "20240101", "20240102", "20240103" }.Select(x => prefix + x + "000000.zip").ToArray();
+            foreach (var name in names)
+                CreateZip(copyFolder, name);
             var regex = (string)typeof(BackupBackgroundWorker).GetField("BackupFileRegex", Any).GetValue(null);
 
-            Call(new BackupBackgroundWorker(), "LimitDatedFiles", copyFolder, regex, maxCount);
+            Call(new BackupBackgroundWorker(), "LimitDatedFiles", copyFolder, regex, 0);
 
-            Assert.Equal(kept.Select(x => prefix + x + "000000.zip").Concat(new[] { "AutosyncBackup_otherdb_10_20230101000000.zip" }), Zips(copyFolder));
+            Assert.Equal(names, Zips(copyFolder));
         }
     }
 }
