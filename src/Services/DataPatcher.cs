@@ -85,7 +85,8 @@ namespace AutoSync.Services
                 return new string[] { };
             }
 
-            return Directory.GetFiles(directoryPath, "*.bin");
+            // Names carry the time they were made, so ordinal order is the order to patch them in.
+            return Directory.GetFiles(directoryPath, "*.bin").OrderBy(x => x, StringComparer.Ordinal).ToArray();
         }
 
         public long GetTableStatus(int fromBranchId, string tableName)

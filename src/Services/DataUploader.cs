@@ -107,7 +107,8 @@ namespace AutoSync.Services
         return new string[0];
       }
 
-      return Directory.GetFiles(sourceDirectory, "*.bin");
+      // Names carry the time they were made, so ordinal order is the order to send them in.
+      return Directory.GetFiles(sourceDirectory, "*.bin").OrderBy(x => x, System.StringComparer.Ordinal).ToArray();
     }
 
     /**
