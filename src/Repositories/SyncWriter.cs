@@ -165,10 +165,12 @@ namespace AutoSync.Repositories
                     {
                         // Removing from referenceKeys changes the parent's childrenReferenceKeys
                         // list. That key then leaves the delete's where args, so existing rows
-                        // under it are kept.
+                        // under it are kept, all but the source's own, deleted below.
                         dataTable.Rows.Cast<DataRow>().Where(r => skipBranchid.Contains(r.Field<long>("branchid")) &&  r.Field<long>(tableNode.ForeignKey) == reference).ToList().ForEach(r => r.Delete());
                         referenceKeys.Remove(reference);
                     }
+                    // The source's own rows under these parents are replaced by the ones it sends.
+                    TableRepository.DeleteTableEntries(tableNode.TableName, new[] { "branchid", tableNode.ForeignKey }, skipNodeKeys.Select(x => new object[] { this.FromDatabase.Wid, x }).ToArray());
                 }
 
 
