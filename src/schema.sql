@@ -14,8 +14,8 @@ CREATE TABLE `terminal` (`id` INT AUTO_INCREMENT PRIMARY KEY, `wid` BIGINT, `ter
     `sqlusername` VARCHAR(255), `sqlpassword` VARCHAR(255), KEY (`wid`));
 
 -- Master data
-CREATE TABLE `product` (`id` INT AUTO_INCREMENT PRIMARY KEY, `wid` BIGINT, `show` INT, `lastmodifieddate` DATETIME, KEY (`wid`));
-CREATE TABLE `branchprice` (`id` INT AUTO_INCREMENT PRIMARY KEY, `wid` BIGINT, `branchid` INT, `productid` BIGINT, KEY (`wid`));
+CREATE TABLE `product` (`id` INT AUTO_INCREMENT PRIMARY KEY, `wid` BIGINT, `name` VARCHAR(255), `show` INT, `lastmodifieddate` DATETIME, KEY (`wid`));
+CREATE TABLE `branchprice` (`id` INT AUTO_INCREMENT PRIMARY KEY, `wid` BIGINT, `branchid` INT, `productid` BIGINT, `price` DECIMAL(18,4), KEY (`wid`));
 CREATE TABLE `brand` (`id` INT AUTO_INCREMENT PRIMARY KEY, `wid` BIGINT, KEY (`wid`));
 CREATE TABLE `department` (`id` INT AUTO_INCREMENT PRIMARY KEY, `wid` BIGINT, KEY (`wid`));
 CREATE TABLE `category` (`id` INT AUTO_INCREMENT PRIMARY KEY, `wid` BIGINT, KEY (`wid`));
