@@ -1,0 +1,318 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using AutoSync.Entities;
+using AutoSync.Factories;
+using AutoSync.Repositories;
+using AutoSync.Services;
+using AutoSync.Views;
+using Xunit;
+
+namespace AutoSync.Tests
+{
+    /// <summary>
+    /// Automatic branch-to-branch sync (J1) and its status columns (J3). The first two tests run
+    /// two AutoSync.exe processes in Auto mode against one file server; the rest run the program's
+    /// own classes in-process, as branch 10 on the test database.
+    /// </summary>
+    public class BranchSyncTests
+    {
+        const string Product = "100000001", Sale = "110000001";
+
+        public BranchSyncTests()
+        {
+            TestEnvironment.Init();
+        }
+
+        [Fact]
+        public void TwoBranchesInAutoModeShipAProductOutAndASaleBack()
+        {
+            using (var run = new TwoBranches())
+            {
+                Queue(run.Db10, Product, "Rice 5kg", 250);
+                TestEnvironment.Sql(run.Db11, "INSERT INTO saleshead (wid, branchid, terminalno, date, `show`, status) VALUES (" + Sale + ", 11, 1, NOW(), 1, 1);" +
+                    "INSERT INTO salesdetail (wid, headid, productid, quantity) VALUES (110000001, " + Sale + ", " + Product + ", 2), (110000002, " + Sale + ", " + Product + ", 3);" +
+                    "INSERT INTO salesdetaildiscounts (wid, salesdetailwid) VALUES (110000001, 110000001);" +
+                    "INSERT INTO sync (tablename, wid, branchid) VALUES ('saleshead', " + Sale + ", 10);");
+
+                run.Start(10, 0);
+                run.Start(11, 0);
+
+                Wait(() => TestEnvironment.Count(run.Db11, "branchprice") == 2 && TestEnvironment.Count(run.Db10, "salesdetaildiscounts") == 1
+                    && run.ServerFiles("uploaded").Length == 0);
+                Assert.Equal("Rice 5kg", TestEnvironment.Sql(run.Db11, "SELECT name FROM product WHERE wid = " + Product));
+                Assert.Equal(2, TestEnvironment.Count(run.Db10, "salesdetail", "headid = " + Sale));
+                Assert.Equal(0, TestEnvironment.Count(run.Db10, "sync") + TestEnvironment.Count(run.Db11, "sync"));
+                Assert.Equal(2, run.ServerFiles("downloaded").Length);
+            }
+        }
+
+        /// <summary>
+        /// In the Combined layout the receiver looks at the server when the program starts and
+        /// then every 300 s, so branch 11 starts once branch 10 has sent.
+        /// </summary>
+        [Fact]
+        public void CombinedLayoutSendsAndReceives()
+        {
+            using (var run = new TwoBranches())
+            {
+                Queue(run.Db10, Product, "Rice 5kg", 250);
+
+                run.Start(10, 1);
+                Wait(() => run.ServerFiles("uploaded").Length == 1);
+                Assert.Equal(0, TestEnvironment.Count(run.Db10, "sync"));
+
+                run.Start(11, 1);
+                Wait(() => TestEnvironment.Count(run.Db11, "branchprice") == 2 && run.ServerFiles("uploaded").Length == 0);
+                Assert.Equal("Rice 5kg", TestEnvironment.Sql(run.Db11, "SELECT name FROM product WHERE wid = " + Product));
+                Assert.Single(run.ServerFiles("downloaded"));
+            }
+        }
+
+        [Fact]
+        public void StatusColumnsCountWhatIsPending()
+        {
+            using (var server = new Server())
+            {
+                var branch11 = BranchRepository.GetByWid(11);
+                foreach (var table in new BranchDbTablesFactory(4.01m, ProductSyncMode.MainOnly).CreateDbTables())
+                    branch11.Tables.Add(table.DeepCopy());
+                var control = new FileBasedSyncControl(new Database[] { branch11 }, server.Client, new BranchTableNodeFactory(4.01m), null,
+                    SyncMode.Manual, server.Folder, "files", BranchRepository.GetByWid(10), 1);
+                control.Start();
+                TestEnvironment.Sql(TestEnvironment.Database, "INSERT INTO sync (tablename, wid, branchid) VALUES ('product', 100000901, 11)");
+                server.Client.CreateFile(new MemoryStream(new byte[2048]), "files", "uploaded/CN-1/To-10/Fr-11/saleshead", "sync_1.bin");
+                try
+                {
+                    Dialogs.Answer(() => typeof(FileBasedSyncControl).GetMethod("refreshButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(control, new object[] { null, EventArgs.Empty }), form => null);
+                }
+                finally
+                {
+                    TestEnvironment.Sql(TestEnvironment.Database, "DELETE FROM sync WHERE wid = 100000901");
+                }
+
+                var view = ((List<DatabaseView>)typeof(FileBasedSyncControl).GetProperty("DatabaseViewList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(control)).Single();
+                Assert.Equal("1", view.Single(x => x.Table.TableName == "product").FetcherStatus);
+                Assert.Equal("2 kB ", view.Single(x => x.Table.TableName == "saleshead").DownloaderStatus);
+                Assert.Equal("1", view.FetcherStatus);
+            }
+        }
+
+        [Fact]
+        public void APackCarriesItsChildRows()
+        {
+            Queue(TestEnvironment.Database, "100000101", "Rice", 250);
+            var pack = Fetch(Path.Combine(Path.GetTempPath(), "autosync-test", "branchsync"));
+
+            Assert.Equal(new[] { 100000101L }, pack.WidList);
+            Assert.Equal("Rice", pack.DataSet.Tables["product"].Rows[0]["name"]);
+            Assert.Equal(2, pack.DataSet.Tables["branchprice"].Select("productid = 100000101").Length);
+            Assert.Equal(0, TestEnvironment.Count(TestEnvironment.Database, "sync", "wid = 100000101"));
+        }
+
+        /// <summary>
+        /// Branch 11 applies a pack from branch 10 for a product it has already: its own price row
+        /// stays, branch 10's is replaced.
+        /// </summary>
+        [Fact]
+        public void AnExistingRowIsReplacedNotDoubled()
+        {
+            Queue(TestEnvironment.Database, "100000201", "Sugar", 50);
+            var pack = Fetch(Path.Combine(Path.GetTempPath(), "autosync-test", "branchsync"));
+            Rename("100000201", "old");
+            TestEnvironment.Sql(TestEnvironment.Database, "UPDATE branchprice SET price = 0 WHERE productid = 100000201");
+
+            new SyncWriter(new Branch(10), new BranchTableNodeFactory(4.01m).CreateTableNode("product", 10)).PutData(pack);
+
+            Assert.Equal("Sugar", TestEnvironment.Sql(TestEnvironment.Database, "SELECT name FROM product WHERE wid = 100000201"));
+            Assert.Equal("10\t50.0000\n11\t0.0000", TestEnvironment.Sql(TestEnvironment.Database,
+                "SELECT branchid, price FROM branchprice WHERE productid = 100000201 ORDER BY branchid"));
+        }
+
+        /// <summary>
+        /// Packs of one product made one after the other must be applied in that order, both when
+        /// each goes round alone (uploader, downloader, patcher) and when several wait to be patched.
+        /// </summary>
+        [Fact]
+        public void FilesAreTakenInTheOrderTheyWereMade()
+        {
+            using (var server = new Server())
+            {
+                var fetcher = new DataFetcher(Path.Combine(server.Folder, "b10"));
+                var uploader = new DataUploader(fetcher, server.Client, "files", 1, 10);
+                var downloader = new DataDownloader(Path.Combine(server.Folder, "b11"), server.Client, "files", 1, 11);
+                var patcher = new DataPatcher(downloader);
+                var writer = new SyncWriter(new Branch(10), new BranchTableNodeFactory(4.01m).CreateTableNode("product", 10));
+                Queue(TestEnvironment.Database, "100000301", "v0", 1);
+                for (var i = 1; i <= 14; i++)
+                {
+                    TestEnvironment.Sql(TestEnvironment.Database, "UPDATE product SET name = 'v" + i + "' WHERE wid = 100000301;" +
+                        "INSERT INTO sync (tablename, wid, branchid) VALUES ('product', 100000301, 11)");
+                    Fetch(fetcher);
+                    Thread.Sleep(5);
+                    if (i == 7)
+                    {
+                        Rename("100000301", "old");
+                        while (uploader.PublishTo(11, "product") > 0)
+                        {
+                            downloader.DownloadFrom(10, "product");
+                            patcher.PatchOnce(writer);
+                        }
+                        Assert.Equal("v7", TestEnvironment.Sql(TestEnvironment.Database, "SELECT name FROM product WHERE wid = 100000301"));
+                    }
+                }
+                Rename("100000301", "old");
+                while (uploader.PublishTo(11, "product") > 0) { }
+                while (downloader.DownloadFrom(10, "product") != null) { }
+                while (patcher.PatchOnce(writer) > 0) { }
+
+                Assert.Equal("v14", TestEnvironment.Sql(TestEnvironment.Database, "SELECT name FROM product WHERE wid = 100000301"));
+            }
+        }
+
+        /// <summary>A product with a price for branches 10 and 11, queued for branch 11 as the POS
+        /// program queues it.</summary>
+        static void Queue(string database, string wid, string name, int price)
+        {
+            TestEnvironment.Sql(database, "INSERT INTO product (wid, name, `show`, lastmodifieddate) VALUES (" + wid + ", '" + name + "', 1, NOW());" +
+                "INSERT INTO branchprice (wid, branchid, productid, price) VALUES (" + wid + ", 10, " + wid + ", " + price + "), (" + wid + "1, 11, " + wid + ", " + price + ");" +
+                "INSERT INTO sync (tablename, wid, branchid) VALUES ('product', " + wid + ", 11)");
+        }
+
+        /// <summary>The source and the target are one database here, so the target's copy is
+        /// changed first to see what a patch writes.</summary>
+        static void Rename(string wid, string name)
+        {
+            TestEnvironment.Sql(TestEnvironment.Database, "UPDATE product SET name = '" + name + "' WHERE wid = " + wid);
+        }
+
+        static DataPack Fetch(string folder)
+        {
+            return Fetch(new DataFetcher(folder));
+        }
+
+        /// <summary>Packs what is queued for branch 11 as the fetcher does and reads the file back.</summary>
+        static DataPack Fetch(DataFetcher fetcher)
+        {
+            var reader = new SyncReader(new Branch(11, new BranchDbTablesFactory(4.01m, ProductSyncMode.MainOnly)),
+                new BranchTableNodeFactory(4.01m).CreateTableNode("product", 10));
+            using (var file = File.OpenRead(fetcher.CreatePackage(reader).OutputPath))
+                return Transport.Deserialize(file);
+        }
+
+        static string Temp()
+        {
+            return Path.Combine(Path.GetTempPath(), "autosync-test", "branchsync-" + Guid.NewGuid().ToString("N"));
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        static void Wait(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(90), "Nothing arrived within 90 s");
+                Thread.Sleep(1000);
+            }
+        }
+
+        /// <summary>The file server, in-process, over a new folder.</summary>
+        class Server : IDisposable
+        {
+            public readonly string Folder = Temp();
+            public readonly int Port = FreePort();
+            public readonly Stubs.FileServer FileServer;
+            public readonly HttpClient Client;
+
+            public Server()
+            {
+                FileServer = new Stubs.FileServer(Port, Path.Combine(Folder, "server"), "autosync", "autosync");
+                FileServer.Start();
+                Client = new HttpClient("127.0.0.1:" + Port, new NetworkCredential("autosync", "autosync"));
+            }
+
+            /// <summary>The files under files/uploaded or files/downloaded.</summary>
+            public string[] ServerFiles(string state)
+            {
+                var folder = Path.Combine(Folder, "server", "files", state);
+                return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.bin", SearchOption.AllDirectories) : new string[0];
+            }
+
+            public virtual void Dispose()
+            {
+                FileServer.Stop();
+                Directory.Delete(Folder, true);
+            }
+        }
+
+        /// <summary>
+        /// Branches 10 and 11 as users run them: a database each, a program folder each, and the
+        /// file server they share.
+        /// </summary>
+        class TwoBranches : Server
+        {
+            public readonly string Db10 = TestEnvironment.Database + "_b10", Db11 = TestEnvironment.Database + "_b11";
+            readonly List<Process> _processes = new List<Process>();
+
+            public TwoBranches()
+            {
+                TestEnvironment.CreateDatabase(Db10, 10);
+                TestEnvironment.CreateDatabase(Db11, 11);
+            }
+
+            public void Start(int branchId, int manualSyncMode)
+            {
+                var folder = Path.Combine(Folder, "b" + branchId);
+                Directory.CreateDirectory(folder);
+                foreach (var file in Directory.GetFiles(TestEnvironment.BaseDirectory).Where(x => x.EndsWith(".dll") || x.Contains("AutoSync.exe")))
+                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                var database = branchId == 10 ? Db10 : Db11;
+                TestEnvironment.WriteSettings(folder, database, branchId, new Dictionary<string, string>
+                {
+                    { "SyncMode", "0" },
+                    { "ManualSyncMode", manualSyncMode.ToString() },
+                    { "FileServerHostname", "127.0.0.1:" + Port },
+                    { "DataDirectory", Path.Combine(folder, "data") },
+                    { "BackupDirectory", Path.Combine(folder, "backup") }
+                });
+                // A backup of today, so the start asks nothing.
+                Directory.CreateDirectory(Path.Combine(folder, "backup"));
+                File.WriteAllText(Path.Combine(folder, "backup", "AutosyncBackup_" + database + "_" + branchId + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".zip"), "");
+
+                var info = new ProcessStartInfo("mono", "AutoSync.exe") { WorkingDirectory = folder, UseShellExecute = false };
+                info.EnvironmentVariables["MONO_IOMAP"] = "all";
+                // Mono's thread pool starts with one thread per CPU and doesn't add enough while the
+                // workers wait on sockets, so the Separate layout would stall (see the README).
+                info.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "20";
+                _processes.Add(Process.Start(info));
+            }
+
+            public override void Dispose()
+            {
+                foreach (var process in _processes)
+                {
+                    if (!process.HasExited)
+                        process.Kill();
+                    process.WaitForExit();
+                }
+                base.Dispose();
+            }
+        }
+    }
+}
