@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -16,7 +18,9 @@ namespace AutoSync.Tests
     /// </summary>
     public class ManualSyncTests
     {
-        private static readonly string Db = TestEnvironment.Database;
+        // A property, not a field: BranchProgram runs in other AppDomains, where this class must
+        // not set up the test database.
+        private static string Db => TestEnvironment.Database;
 
         public ManualSyncTests()
         {
@@ -38,9 +42,14 @@ namespace AutoSync.Tests
         /// <summary>Ticks the named tables of every peer in a sync control, as a click on their boxes does.</summary>
         private static void tick(FileBasedSyncControl control, params string[] tables)
         {
-            var views = (List<DatabaseView>)typeof(FileBasedSyncControl).GetProperty("DatabaseViewList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(control);
-            foreach (var tableView in views.SelectMany(x => x).Where(x => tables.Contains(x.Table.TableName)))
+            foreach (var tableView in views(control).SelectMany(x => x).Where(x => tables.Contains(x.Table.TableName)))
                 tableView.IsChecked = true;
+        }
+
+        /// <summary>The rows of a sync control: one per peer, with its tables under it.</summary>
+        private static List<DatabaseView> views(FileBasedSyncControl control)
+        {
+            return (List<DatabaseView>)typeof(FileBasedSyncControl).GetProperty("DatabaseViewList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(control);
         }
 
         /// <summary>Clicks a menu item of a started form; password forms get the password, a date
@@ -165,6 +174,126 @@ namespace AutoSync.Tests
                 UserSettings.Instance.BranchPricesToSync = new int[0];
                 UserSettings.Instance.Save("SyncMode", "BranchesToSync", "BranchPricesToSync");
             }
+        }
+
+        /// <summary>
+        /// A branch install started in an AppDomain of its own, whose folder holds the program
+        /// and its Settings.xml: the settings and the local database are statics of the program.
+        /// </summary>
+        public class BranchProgram : MarshalByRefObject
+        {
+            private MainForm form;
+
+            public BranchProgram()
+            {
+                form = new MainForm();
+                if (!form.RunCheckers())
+                    throw new InvalidOperationException("RunCheckers failed");
+                form.Start();
+            }
+
+            /// <summary>Shows the form, ticks a table of the peer in its Branch tab and presses the
+            /// buttons in turn, answering message boxes with No. Returns the table's Generate, Upload,
+            /// Download and Patch status cells after each press.</summary>
+            public List<string> Press(string table, params string[] buttons)
+            {
+                var control = branchControl(form);
+                tick(control, table);
+                var row = views(control).SelectMany(x => x).Single(x => x.Table.TableName == table);
+                var statuses = new List<string>();
+                Dialogs.Answer(() =>
+                {
+                    form.Show();
+                    foreach (var button in buttons)
+                    {
+                        field<Button>(control, button).PerformClick();
+                        statuses.Add(string.Join("|", row.FetcherStatus, row.UploaderStatus, row.DownloaderStatus, row.PatcherStatus));
+                    }
+                }, dialog => dialog is MainForm || dialog is ProgressForm ? (DialogResult?)null : DialogResult.No);
+                return statuses;
+            }
+        }
+
+        /// <summary>
+        /// Branches 10 and 11, each started in an AppDomain of its own on its own database, with
+        /// a file server between them; two purchase receipts of branch 10 are queued for 11.
+        /// Presses the buttons at 10, then at 11, with purchasereceivehead ticked; returns each
+        /// press's status cells of that row.
+        /// </summary>
+        private static List<string> pressAt10And11(string manualSyncMode, string[] at10, string[] at11)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var root = Path.Combine(Path.GetTempPath(), "autosync-manual-sync");
+            if (Directory.Exists(root))
+                Directory.Delete(root, true);
+            var server = new AutoSync.Stubs.FileServer(port, Path.Combine(root, "fileserver"), "autosync", "autosync");
+            server.Start();
+            var domains = new List<AppDomain>();
+            try
+            {
+                BranchProgram start(int id)
+                {
+                    var folder = Path.Combine(root, "b" + id);
+                    Directory.CreateDirectory(folder);
+                    foreach (var file in Directory.GetFiles(TestEnvironment.BaseDirectory).Where(x => x.EndsWith(".dll") || x.EndsWith(".exe") || x.EndsWith(".config")))
+                        File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                    TestEnvironment.CreateDatabase(Db + "_b" + id, id);
+                    TestEnvironment.WriteSettings(folder, Db + "_b" + id, id, new Dictionary<string, string>
+                    {
+                        { "SyncMode", "1" },
+                        { "ManualSyncMode", manualSyncMode },
+                        { "DataDirectory", Path.Combine(folder, "data") },
+                        { "FileServerHostname", "127.0.0.1:" + port }
+                    });
+                    var domain = AppDomain.CreateDomain("branch " + id, null, new AppDomainSetup
+                        { ApplicationBase = folder, ConfigurationFile = Path.Combine(folder, "AutoSync.Tests.dll.config") });
+                    domains.Add(domain);
+                    return (BranchProgram)domain.CreateInstanceAndUnwrap(typeof(BranchProgram).Assembly.FullName, typeof(BranchProgram).FullName);
+                }
+
+                var branch10 = start(10);
+                var branch11 = start(11);
+                TestEnvironment.Sql(Db + "_b10", @"
+                    INSERT INTO `purchasereceivehead` (`wid`, `branchid`, `receivedate`) VALUES (1, 10, '2024-03-01'), (2, 10, '2024-03-02');
+                    INSERT INTO `purchasereceivedetail` (`wid`, `headid`, `productid`, `quantity`) VALUES (1, 1, 101, 5), (2, 2, 102, 7);
+                    INSERT INTO `sync` (`tablename`, `wid`, `branchid`) VALUES ('purchasereceivehead', 1, 11), ('purchasereceivehead', 2, 11);");
+
+                var statuses = branch10.Press("purchasereceivehead", at10);
+                Assert.Equal(0, TestEnvironment.Count(Db + "_b10", "sync"));
+                statuses.AddRange(branch11.Press("purchasereceivehead", at11));
+                Assert.Equal("1\t10\t2024-03-01 00:00:00\n2\t10\t2024-03-02 00:00:00",
+                    TestEnvironment.Sql(Db + "_b11", "SELECT `wid`, `branchid`, `receivedate` FROM `purchasereceivehead` ORDER BY `wid`"));
+                Assert.Equal("1\t101\t5.0000\n2\t102\t7.0000",
+                    TestEnvironment.Sql(Db + "_b11", "SELECT `headid`, `productid`, `quantity` FROM `purchasereceivedetail` ORDER BY `headid`"));
+                return statuses;
+            }
+            finally
+            {
+                domains.ForEach(AppDomain.Unload);
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void GenerateAndUploadAtOneBranchThenDownloadAndPatchAtTheOtherMoveTheTickedTablesQueuedRows()
+        {
+            var statuses = pressAt10And11("0", new[] { "fetchButton", "uploadButton" }, new[] { "downloadButton", "patchButton" });
+
+            // Generate | Upload | Download | Patch, as Refresh fills them after each step: the
+            // generated package waits for upload, the downloaded one for patching.
+            Assert.Matches(@"^\|\d+ B \|\|$", statuses[0]);
+            Assert.Equal("|||", statuses[1]);
+            Assert.Matches(@"^\|\|\|\d+ B $", statuses[2]);
+            Assert.Equal("|||", statuses[3]);
+        }
+
+        [Fact]
+        public void SendAtOneBranchThenReceiveAtTheOtherMoveTheTickedTablesQueuedRows()
+        {
+            pressAt10And11("1", new[] { "sendButton" }, new[] { "receiveButton" });
         }
     }
 }
