@@ -75,6 +75,8 @@ namespace AutoSync.Tests
                 }
                 if (dialog is SyncSettingsForm)
                 {
+                    // The designer keeps the Sync Mode box disabled, so a user can't change it;
+                    // what it holds is what Save writes.
                     field<ComboBox>(dialog, "syncModeComboBox").SelectedItem = SyncMode.Auto;
                     field<CheckBox>(dialog, "branchesToSyncCheckBox").Checked = true;
                     field<List<DatabaseView>>(dialog, "BranchToSyncDbView").Single(x => x.Database.Wid == 11).IsChecked = true;
@@ -226,7 +228,7 @@ namespace AutoSync.Tests
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var root = Path.Combine(Path.GetTempPath(), "autosync-manual-sync");
+            var root = Path.Combine(Path.GetTempPath(), Db + "-manual-sync");
             if (Directory.Exists(root))
                 Directory.Delete(root, true);
             var server = new AutoSync.Stubs.FileServer(port, Path.Combine(root, "fileserver"), "autosync", "autosync");
