@@ -27,7 +27,7 @@ namespace AutoSync.Views
             this.taskLabel.AutoEllipsis = true;
             this.taskLabel.Location = new System.Drawing.Point(12, 9);
             this.taskLabel.Name = "taskLabel";
-            this.taskLabel.Size = new System.Drawing.Size(360, 13);
+            this.taskLabel.Size = new System.Drawing.Size(360, 16);
             this.taskLabel.TabIndex = 0;
             // 
             // progressBar
@@ -63,7 +63,7 @@ namespace AutoSync.Views
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(384, 91);
+            this.ClientSize = new System.Drawing.Size(384, 96);
             this.ControlBox = false;
             this.Controls.Add(this.cancelButton);
             this.Controls.Add(this.percentageLabel);
