@@ -86,9 +86,11 @@ namespace AutoSync.Tests
                     branch11.Tables.Add(table.DeepCopy());
                 var control = new FileBasedSyncControl(new Database[] { branch11 }, server.Client, new BranchTableNodeFactory(4.01m), null,
                     SyncMode.Manual, server.Folder, "files", BranchRepository.GetByWid(10), 1);
-                control.Start();
                 TestEnvironment.Sql(TestEnvironment.Database, "INSERT INTO sync (tablename, wid, branchid) VALUES ('product', 100000901, 11)");
-                server.Client.CreateFile(new MemoryStream(new byte[2048]), "files", "uploaded/CN-1/To-10/Fr-11/saleshead", "sync_1.bin");
+                var pending = Path.Combine(server.Folder, "server", "files", "uploaded", "CN-1", "To-10", "Fr-11", "saleshead");
+                Directory.CreateDirectory(pending);
+                File.WriteAllBytes(Path.Combine(pending, "sync_1.bin"), new byte[2048]);
+                control.Start();
                 try
                 {
                     Dialogs.Answer(() => typeof(FileBasedSyncControl).GetMethod("refreshButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)
