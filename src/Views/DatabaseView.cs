@@ -31,9 +31,10 @@ namespace AutoSync.Views
 
         public Database Database { get; private set; }
 
+        /// <summary>Terminals read from the terminal table have no name: they show as "Terminal 1".</summary>
         public string Name
         {
-            get { return Database.Name; }
+            get { return Database.Name ?? Database.GetType().Name + " " + Database.Wid; }
         }
 
         bool _isChecked;
