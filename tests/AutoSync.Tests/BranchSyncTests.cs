@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -45,7 +42,7 @@ namespace AutoSync.Tests
                 run.Start(10, 0);
                 run.Start(11, 0);
 
-                Wait(() => TestEnvironment.Count(run.Db11, "branchprice") == 2 && TestEnvironment.Count(run.Db10, "salesdetaildiscounts") == 1
+                SyncServer.Wait(() => TestEnvironment.Count(run.Db11, "branchprice") == 2 && TestEnvironment.Count(run.Db10, "salesdetaildiscounts") == 1
                     && run.ServerFiles("uploaded").Length == 0);
                 Assert.Equal("Rice 5kg", TestEnvironment.Sql(run.Db11, "SELECT name FROM product WHERE wid = " + Product));
                 Assert.Equal(2, TestEnvironment.Count(run.Db10, "salesdetail", "headid = " + Sale));
@@ -66,11 +63,11 @@ namespace AutoSync.Tests
                 Queue(run.Db10, Product, "Rice 5kg", 250);
 
                 run.Start(10, 1);
-                Wait(() => run.ServerFiles("uploaded").Length == 1);
+                SyncServer.Wait(() => run.ServerFiles("uploaded").Length == 1);
                 Assert.Equal(0, TestEnvironment.Count(run.Db10, "sync"));
 
                 run.Start(11, 1);
-                Wait(() => TestEnvironment.Count(run.Db11, "branchprice") == 2 && run.ServerFiles("uploaded").Length == 0);
+                SyncServer.Wait(() => TestEnvironment.Count(run.Db11, "branchprice") == 2 && run.ServerFiles("uploaded").Length == 0);
                 Assert.Equal("Rice 5kg", TestEnvironment.Sql(run.Db11, "SELECT name FROM product WHERE wid = " + Product));
                 Assert.Single(run.ServerFiles("downloaded"));
             }
@@ -79,7 +76,7 @@ namespace AutoSync.Tests
         [Fact]
         public void StatusColumnsCountWhatIsPending()
         {
-            using (var server = new Server())
+            using (var server = new SyncServer())
             {
                 var branch11 = BranchRepository.GetByWid(11);
                 foreach (var table in new BranchDbTablesFactory(4.01m, ProductSyncMode.MainOnly).CreateDbTables())
@@ -144,7 +141,7 @@ namespace AutoSync.Tests
         [Fact]
         public void FilesAreTakenInTheOrderTheyWereMade()
         {
-            using (var server = new Server())
+            using (var server = new SyncServer())
             {
                 var fetcher = new DataFetcher(Path.Combine(server.Folder, "b10"));
                 var uploader = new DataUploader(fetcher, server.Client, "files", 1, 10);
@@ -208,67 +205,13 @@ namespace AutoSync.Tests
                 return Transport.Deserialize(file);
         }
 
-        static string Temp()
-        {
-            return Path.Combine(Path.GetTempPath(), "autosync-test", "branchsync-" + Guid.NewGuid().ToString("N"));
-        }
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        static void Wait(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(90), "Nothing arrived within 90 s");
-                Thread.Sleep(1000);
-            }
-        }
-
-        /// <summary>The file server, in-process, over a new folder.</summary>
-        class Server : IDisposable
-        {
-            public readonly string Folder = Temp();
-            public readonly int Port = FreePort();
-            public readonly Stubs.FileServer FileServer;
-            public readonly HttpClient Client;
-
-            public Server()
-            {
-                FileServer = new Stubs.FileServer(Port, Path.Combine(Folder, "server"), "autosync", "autosync");
-                FileServer.Start();
-                Client = new HttpClient("127.0.0.1:" + Port, new NetworkCredential("autosync", "autosync"));
-            }
-
-            /// <summary>The files under files/uploaded or files/downloaded.</summary>
-            public string[] ServerFiles(string state)
-            {
-                var folder = Path.Combine(Folder, "server", "files", state);
-                return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.bin", SearchOption.AllDirectories) : new string[0];
-            }
-
-            public virtual void Dispose()
-            {
-                FileServer.Stop();
-                Directory.Delete(Folder, true);
-            }
-        }
-
         /// <summary>
         /// Branches 10 and 11 as users run them: a database each, a program folder each, and the
         /// file server they share.
         /// </summary>
-        class TwoBranches : Server
+        class TwoBranches : SyncServer
         {
             public readonly string Db10 = TestEnvironment.Database + "_b10", Db11 = TestEnvironment.Database + "_b11";
-            readonly List<Process> _processes = new List<Process>();
 
             public TwoBranches()
             {
@@ -278,40 +221,7 @@ namespace AutoSync.Tests
 
             public void Start(int branchId, int manualSyncMode)
             {
-                var folder = Path.Combine(Folder, "b" + branchId);
-                Directory.CreateDirectory(folder);
-                foreach (var file in Directory.GetFiles(TestEnvironment.BaseDirectory).Where(x => x.EndsWith(".dll") || x.Contains("AutoSync.exe")))
-                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-                var database = branchId == 10 ? Db10 : Db11;
-                TestEnvironment.WriteSettings(folder, database, branchId, new Dictionary<string, string>
-                {
-                    { "SyncMode", "0" },
-                    { "ManualSyncMode", manualSyncMode.ToString() },
-                    { "FileServerHostname", "127.0.0.1:" + Port },
-                    { "DataDirectory", Path.Combine(folder, "data") },
-                    { "BackupDirectory", Path.Combine(folder, "backup") }
-                });
-                // A backup of today, so the start asks nothing.
-                Directory.CreateDirectory(Path.Combine(folder, "backup"));
-                File.WriteAllText(Path.Combine(folder, "backup", "AutosyncBackup_" + database + "_" + branchId + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".zip"), "");
-
-                var info = new ProcessStartInfo("mono", "AutoSync.exe") { WorkingDirectory = folder, UseShellExecute = false };
-                info.EnvironmentVariables["MONO_IOMAP"] = "all";
-                // Mono's thread pool starts with one thread per CPU and doesn't add enough while the
-                // workers wait on sockets, so the Separate layout would stall (see the README).
-                info.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "20";
-                _processes.Add(Process.Start(info));
-            }
-
-            public override void Dispose()
-            {
-                foreach (var process in _processes)
-                {
-                    if (!process.HasExited)
-                        process.Kill();
-                    process.WaitForExit();
-                }
-                base.Dispose();
+                Start("b" + branchId, branchId == 10 ? Db10 : Db11, branchId, new Dictionary<string, string> { { "ManualSyncMode", manualSyncMode.ToString() } });
             }
         }
     }
