@@ -78,6 +78,9 @@ namespace AutoSync.Tests
         {
             using (var server = new SyncServer())
             {
+                // Before any control exists: a control puts a WinForms SynchronizationContext on
+                // this thread, and Mono's synchronous web requests then wait for it forever.
+                server.Client.CreateFile(new MemoryStream(new byte[2048]), "files", "uploaded/CN-1/To-10/Fr-11/saleshead", "sync_1.bin");
                 var branch11 = BranchRepository.GetByWid(11);
                 foreach (var table in new BranchDbTablesFactory(4.01m, ProductSyncMode.MainOnly).CreateDbTables())
                     branch11.Tables.Add(table.DeepCopy());
@@ -85,7 +88,6 @@ namespace AutoSync.Tests
                     SyncMode.Manual, server.Folder, "files", BranchRepository.GetByWid(10), 1);
                 control.Start();
                 TestEnvironment.Sql(TestEnvironment.Database, "INSERT INTO sync (tablename, wid, branchid) VALUES ('product', 100000901, 11)");
-                server.Client.CreateFile(new MemoryStream(new byte[2048]), "files", "uploaded/CN-1/To-10/Fr-11/saleshead", "sync_1.bin");
                 try
                 {
                     Dialogs.Answer(() => typeof(FileBasedSyncControl).GetMethod("refreshButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)

@@ -80,7 +80,7 @@ namespace AutoSync.Tests
         public void RowsABranchReceivesAreQueuedForItsTerminals()
         {
             WelrinexDbHelper.LocalDatabaseVersion = 4.01m;
-            TestEnvironment.Sql(TestEnvironment.Database, "INSERT INTO terminal (wid, terminalno, branchid) VALUES (2, 2, 11);" +
+            TestEnvironment.Sql(TestEnvironment.Database, "DELETE FROM terminalsync; INSERT INTO terminal (wid, terminalno, branchid) VALUES (2, 2, 11);" +
                 "INSERT INTO promoqty (wid, branchid, forbranchid) VALUES (100000601, 10, 11), (100000602, 10, 12)");
             try
             {
@@ -111,6 +111,7 @@ namespace AutoSync.Tests
             var atOutlet = new TerminalToBranchDataPropagator(new Terminal(0, 11, terminalTables), branchTables);
             var atHeadOffice = new TerminalToBranchDataPropagator(new Terminal(0, 10, terminalTables), branchTables);
             var nodes = new TerminalTableNodeFactory(11, 4.01m);
+            TestEnvironment.Sql(TestEnvironment.Database, "DELETE FROM sync");
             try
             {
                 atOutlet.PropagateData(Pack("saleshead", 110100000000701), nodes.CreateTableNode("saleshead", 1));
