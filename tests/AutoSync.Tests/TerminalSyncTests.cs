@@ -36,8 +36,8 @@ namespace AutoSync.Tests
                 run.StartBranch(11);
                 run.StartTerminal();
 
-                // Should the branch pack its queue for branch 10 after the sale came in, the sale
-                // waits on the branches' file server instead.
+                // The sale waits in branch 11's sync for branch 10 or, if the branch has packed
+                // that queue since the sale came in, on the branches' file server.
                 SyncServer.Wait(() => TestEnvironment.Count(run.Db11, "salesdetail", "headid = " + Sale) == 1
                     && TestEnvironment.Count(run.Db11, "sync", "tablename = 'saleshead' AND wid = " + Sale + " AND branchid = 10") + run.ServerFiles("uploaded").Length == 1);
                 Assert.Equal(0, TestEnvironment.Count(run.DbT1, "terminalsync"));
