@@ -87,7 +87,7 @@ namespace AutoSync.Tests
                 var control = new FileBasedSyncControl(new Database[] { branch11 }, server.Client, new BranchTableNodeFactory(4.01m), null,
                     SyncMode.Manual, server.Folder, "files", BranchRepository.GetByWid(10), 1);
                 control.Start();
-                TestEnvironment.Sql(TestEnvironment.Database, "INSERT INTO sync (tablename, wid, branchid) VALUES ('product', 100000901, 11)");
+                TestEnvironment.Sql(TestEnvironment.Database, "DELETE FROM sync; INSERT INTO sync (tablename, wid, branchid) VALUES ('product', 100000901, 11)");
                 try
                 {
                     Dialogs.Answer(() => typeof(FileBasedSyncControl).GetMethod("refreshButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)
