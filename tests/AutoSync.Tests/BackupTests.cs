@@ -56,21 +56,11 @@ namespace AutoSync.Tests
             return target.GetType().GetMethod(method, Any).Invoke(target, args);
         }
 
-        private static T Field<T>(object target, string name)
-        {
-            return (T)target.GetType().GetField(name, Any).GetValue(target);
-        }
-
-        private static void Click(MainForm form, string handler)
-        {
-            Call(form, handler, null, EventArgs.Empty);
-        }
-
         /// <summary>Types the BackupKey into a password form and presses its OK button.</summary>
         private static DialogResult? EnterBackupKey(Form form)
         {
-            Field<TextBox>(form, "passwordTextBox").Text = UserSettings.Instance.BackupKey;
-            Field<Button>(form, "okButton").PerformClick();
+            Reflect.Field<TextBox>(form, "passwordTextBox").Text = UserSettings.Instance.BackupKey;
+            Reflect.Field<Button>(form, "okButton").PerformClick();
             return null;
         }
 
@@ -106,11 +96,11 @@ namespace AutoSync.Tests
             {
                 Assert.True(form.RunCheckers());
                 form.Start();
-                var controls = Field<List<FileBasedSyncControl>>(form, "fileBasedSyncControlList");
+                var controls = Reflect.Field<List<FileBasedSyncControl>>(form, "fileBasedSyncControlList");
                 bool? stoppedDuringBackup = null;
                 try
                 {
-                    var dialogs = Dialogs.Answer(() => Click(form, "backupDatabaseToolStripMenuItem_Click"), dialog =>
+                    var dialogs = Dialogs.Answer(() => Reflect.Click(form, "backupDatabaseToolStripMenuItem_Click"), dialog =>
                     {
                         if (dialog is ProgressForm && dialog.Text == "Backing Up Database")
                             stoppedDuringBackup = controls.All(x => x.TotalStoppedWorker == x.BackgroundWorkers.Count);
@@ -119,7 +109,7 @@ namespace AutoSync.Tests
 
                     Assert.Contains(dialogs, x => x.Contains("Backup database successful!"));
                     Assert.True(stoppedDuringBackup);
-                    Assert.All(controls, x => Assert.True(Field<bool>(x, "reRunBackgroundWorker")));
+                    Assert.All(controls, x => Assert.True(Reflect.Field<bool>(x, "reRunBackgroundWorker")));
                 }
                 finally
                 {
@@ -150,7 +140,7 @@ namespace AutoSync.Tests
             Set("BackupTime", "3:15," + now.ToString("H:mm") + "," + now.AddMinutes(1).ToString("H:mm"));
             using (var form = new MainForm())
             {
-                var dialogs = Dialogs.Answer(() => Click(form, "_runningTimer_Tick"), RunBackup);
+                var dialogs = Dialogs.Answer(() => Reflect.Click(form, "_runningTimer_Tick"), RunBackup);
 
                 Assert.Equal(autoBackup, dialogs.Any(x => x.Contains("Backup database successful!")));
                 Assert.Equal(autoBackup ? 1 : 0, Zips(copyFolder).Length);
@@ -163,15 +153,15 @@ namespace AutoSync.Tests
             var folder2 = Path.Combine(root, "second");
             using (var form = new MainForm())
             {
-                Dialogs.Answer(() => Click(form, "backupSettingsToolStripMenuItem_Click"), dialog =>
+                Dialogs.Answer(() => Reflect.Click(form, "backupSettingsToolStripMenuItem_Click"), dialog =>
                 {
                     if (dialog is PasswordConfirmationForm)
                         return EnterBackupKey(dialog);
-                    Field<TextBox>(dialog, "backupDirectoryTextBox").Text = Path.Combine(root, "first");
-                    Field<TextBox>(dialog, "backupDirectory2TextBox").Text = folder2;
-                    Field<NumericUpDown>(dialog, "maxBackupCountTextBox").Value = 7;
-                    Field<TextBox>(dialog, "autoBackupTimeTextBox").Text = "06:00,18:30";
-                    Field<Button>(dialog, "saveButton").PerformClick();
+                    Reflect.Field<TextBox>(dialog, "backupDirectoryTextBox").Text = Path.Combine(root, "first");
+                    Reflect.Field<TextBox>(dialog, "backupDirectory2TextBox").Text = folder2;
+                    Reflect.Field<NumericUpDown>(dialog, "maxBackupCountTextBox").Value = 7;
+                    Reflect.Field<TextBox>(dialog, "autoBackupTimeTextBox").Text = "06:00,18:30";
+                    Reflect.Field<Button>(dialog, "saveButton").PerformClick();
                     return null;
                 });
             }

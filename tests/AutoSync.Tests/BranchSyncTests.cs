@@ -90,8 +90,7 @@ namespace AutoSync.Tests
                 TestEnvironment.Sql(TestEnvironment.Database, "DELETE FROM sync; INSERT INTO sync (tablename, wid, branchid) VALUES ('product', 100000901, 11)");
                 try
                 {
-                    Dialogs.Answer(() => typeof(FileBasedSyncControl).GetMethod("refreshButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)
-                        .Invoke(control, new object[] { null, EventArgs.Empty }), form => null);
+                    Dialogs.Answer(() => Reflect.Click(control, "refreshButton_Click"), form => null);
                 }
                 finally
                 {

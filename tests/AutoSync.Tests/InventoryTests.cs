@@ -44,26 +44,20 @@ namespace AutoSync.Tests
             using (var form = new MainForm())
             {
                 Assert.True(form.RunCheckers());
-                return Dialogs.Answer(() => typeof(MainForm).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(form, new object[] { null, EventArgs.Empty }), dialog =>
+                return Dialogs.Answer(() => Reflect.Click(form, handler), dialog =>
                 {
                     if (dialog is ProgressForm)
                         return null;
                     if (dialog is PasswordConfirmationForm)
                     {
-                        field<TextBox>(dialog, "userNameTextBox").Text = userName;
-                        field<TextBox>(dialog, "passwordTextBox").Text = password;
-                        field<Button>(dialog, "okButton").PerformClick();
+                        Reflect.Field<TextBox>(dialog, "userNameTextBox").Text = userName;
+                        Reflect.Field<TextBox>(dialog, "passwordTextBox").Text = password;
+                        Reflect.Field<Button>(dialog, "okButton").PerformClick();
                         return null;
                     }
                     return DialogResult.Yes;
                 });
             }
-        }
-
-        private static T field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
         private static string stock()

@@ -28,15 +28,10 @@ namespace AutoSync.Tests
             TestEnvironment.Sql(Db, "DELETE FROM `sync`; DELETE FROM `product`; DELETE FROM `purchasereceivehead`;");
         }
 
-        private static T field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
-
         /// <summary>The sync control of a started form's Branch tab.</summary>
         private static FileBasedSyncControl branchControl(MainForm form)
         {
-            return field<TabPage>(form, "_branchToBranchSyncTablePage").Controls.OfType<FileBasedSyncControl>().Single();
+            return Reflect.Field<TabPage>(form, "_branchToBranchSyncTablePage").Controls.OfType<FileBasedSyncControl>().Single();
         }
 
         /// <summary>Ticks the named tables of every peer in a sync control, as a click on their boxes does.</summary>
@@ -56,35 +51,34 @@ namespace AutoSync.Tests
         /// range form the given days, message boxes the answer. Returns the dialogs' texts.</summary>
         private static List<string> clickMenu(MainForm form, string handler, string password, DateTime from = default(DateTime), DateTime to = default(DateTime))
         {
-            return Dialogs.Answer(() => typeof(MainForm).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(form, new object[] { null, EventArgs.Empty }), dialog =>
+            return Dialogs.Answer(() => Reflect.Click(form, handler), dialog =>
             {
                 if (dialog is ProgressForm)
                     return null;
                 if (dialog is PasswordConfirmationForm)
                 {
-                    field<TextBox>(dialog, "passwordTextBox").Text = password;
-                    field<Button>(dialog, "okButton").PerformClick();
+                    Reflect.Field<TextBox>(dialog, "passwordTextBox").Text = password;
+                    Reflect.Field<Button>(dialog, "okButton").PerformClick();
                     return null;
                 }
                 if (dialog is DateRangeForm)
                 {
-                    field<DateTimePicker>(dialog, "fromDateTimePicker").Value = from;
-                    field<DateTimePicker>(dialog, "toDateTimePicker").Value = to;
+                    Reflect.Field<DateTimePicker>(dialog, "fromDateTimePicker").Value = from;
+                    Reflect.Field<DateTimePicker>(dialog, "toDateTimePicker").Value = to;
                     return DialogResult.OK;
                 }
                 if (dialog is SyncSettingsForm)
                 {
                     // The designer keeps the Sync Mode box disabled, so a user can't change it;
                     // what it holds is what Save writes.
-                    field<ComboBox>(dialog, "syncModeComboBox").SelectedItem = SyncMode.Auto;
-                    field<CheckBox>(dialog, "branchesToSyncCheckBox").Checked = true;
-                    field<List<DatabaseView>>(dialog, "BranchToSyncDbView").Single(x => x.Database.Wid == 11).IsChecked = true;
-                    field<CheckBox>(dialog, "BranchPricesToSyncCheckBox").Checked = true;
-                    field<List<DatabaseView>>(dialog, "BranchPriceToSyncDbView").Single(x => x.Database.Wid == 11).IsChecked = true;
+                    Reflect.Field<ComboBox>(dialog, "syncModeComboBox").SelectedItem = SyncMode.Auto;
+                    Reflect.Field<CheckBox>(dialog, "branchesToSyncCheckBox").Checked = true;
+                    Reflect.Field<List<DatabaseView>>(dialog, "BranchToSyncDbView").Single(x => x.Database.Wid == 11).IsChecked = true;
+                    Reflect.Field<CheckBox>(dialog, "BranchPricesToSyncCheckBox").Checked = true;
+                    Reflect.Field<List<DatabaseView>>(dialog, "BranchPriceToSyncDbView").Single(x => x.Database.Wid == 11).IsChecked = true;
                     // Save asks about re-syncing in a message box, which would stop the answering
                     // here, so the click runs after this answer.
-                    dialog.BeginInvoke((Action)(() => field<Button>(dialog, "saveButton").PerformClick()));
+                    dialog.BeginInvoke((Action)(() => Reflect.Field<Button>(dialog, "saveButton").PerformClick()));
                     return null;
                 }
                 return DialogResult.Yes;
@@ -125,17 +119,16 @@ namespace AutoSync.Tests
                 form.Start();
                 tick(branchControl(form), "product");
 
-                var dialogs = Dialogs.Answer(() => typeof(MainForm).GetMethod("manualReSyncToolStripMenuItem_Click", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(form, new object[] { null, EventArgs.Empty }), dialog =>
+                var dialogs = Dialogs.Answer(() => Reflect.Click(form, "manualReSyncToolStripMenuItem_Click"), dialog =>
                 {
                     if (!(dialog is PasswordConfirmationForm))
                         return DialogResult.OK;
                     // The master key is not the re-sync key; the click runs after this answer, as
                     // its message box would stop the answering here.
-                    field<TextBox>(dialog, "passwordTextBox").Text = "admin";
+                    Reflect.Field<TextBox>(dialog, "passwordTextBox").Text = "admin";
                     dialog.BeginInvoke((Action)(() =>
                     {
-                        field<Button>(dialog, "okButton").PerformClick();
+                        Reflect.Field<Button>(dialog, "okButton").PerformClick();
                         dialog.DialogResult = DialogResult.Cancel;
                     }));
                     return null;
@@ -208,7 +201,7 @@ namespace AutoSync.Tests
                     form.Show();
                     foreach (var button in buttons)
                     {
-                        field<Button>(control, button).PerformClick();
+                        Reflect.Field<Button>(control, button).PerformClick();
                         statuses.Add(string.Join("|", row.FetcherStatus, row.UploaderStatus, row.DownloaderStatus, row.PatcherStatus));
                     }
                 }, dialog => dialog is MainForm || dialog is ProgressForm ? (DialogResult?)null : DialogResult.No);

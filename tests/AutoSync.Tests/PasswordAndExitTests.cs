@@ -31,8 +31,8 @@ namespace AutoSync.Tests
             {
                 using (var form = new MainForm())
                 {
-                    Dialogs.Answer(() => Invoke(form, "passwordSettingsToolStripMenuItem_Click"), x =>
-                        Fill(x, "admin", settings => Field<TextBox>(settings, "masterKeyTextBox").Text = "newkey"));
+                    Dialogs.Answer(() => Reflect.Click(form, "passwordSettingsToolStripMenuItem_Click"), x =>
+                        Fill(x, "admin", settings => Reflect.Field<TextBox>(settings, "masterKeyTextBox").Text = "newkey"));
 
                     var stored = XDocument.Load(Path.Combine(TestEnvironment.BaseDirectory, "Settings.xml"))
                         .Root.Element("Application").Element("MasterKey").Value;
@@ -41,10 +41,10 @@ namespace AutoSync.Tests
 
                     // The old key is refused; the new one opens the settings.
                     settingsShown = false;
-                    var refused = Dialogs.Answer(() => Invoke(form, "passwordSettingsToolStripMenuItem_Click"), x => Fill(x, "admin"));
+                    var refused = Dialogs.Answer(() => Reflect.Click(form, "passwordSettingsToolStripMenuItem_Click"), x => Fill(x, "admin"));
                     Assert.Contains(refused, x => x.Contains("Invalid password!"));
                     Assert.False(settingsShown);
-                    Dialogs.Answer(() => Invoke(form, "passwordSettingsToolStripMenuItem_Click"), x => Fill(x, "newkey"));
+                    Dialogs.Answer(() => Reflect.Click(form, "passwordSettingsToolStripMenuItem_Click"), x => Fill(x, "newkey"));
                     Assert.True(settingsShown);
                 }
             }
@@ -69,7 +69,7 @@ namespace AutoSync.Tests
                     Assert.False(form.IsDisposed);
 
                     // Exit, then Cancel on the password.
-                    Invoke(form, "_exitToolStripMenuItem_Click");
+                    Reflect.Click(form, "_exitToolStripMenuItem_Click");
                     Assert.False(form.Visible);
                     Assert.False(form.IsDisposed);
 
@@ -121,16 +121,6 @@ namespace AutoSync.Tests
             }
         }
 
-        private static void Invoke(MainForm form, string handler)
-        {
-            typeof(MainForm).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
-        }
-
-        private static T Field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
-
         private static PasswordConfirmationForm confirmation;
         private static bool settingsShown;
 
@@ -144,8 +134,8 @@ namespace AutoSync.Tests
             if (form is PasswordConfirmationForm)
             {
                 confirmation = (PasswordConfirmationForm)form;
-                Field<TextBox>(form, "passwordTextBox").Text = password;
-                form.BeginInvoke((Action)Field<Button>(form, "okButton").PerformClick);
+                Reflect.Field<TextBox>(form, "passwordTextBox").Text = password;
+                form.BeginInvoke((Action)Reflect.Field<Button>(form, "okButton").PerformClick);
                 return null;
             }
             if (form is PasswordSettingsForm)
@@ -154,7 +144,7 @@ namespace AutoSync.Tests
                 if (edit == null)
                     return DialogResult.Cancel;
                 edit((PasswordSettingsForm)form);
-                form.BeginInvoke((Action)Field<Button>(form, "saveButton").PerformClick);
+                form.BeginInvoke((Action)Reflect.Field<Button>(form, "saveButton").PerformClick);
                 return null;
             }
             var open = confirmation;
