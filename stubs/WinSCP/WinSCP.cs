@@ -189,8 +189,10 @@ namespace WinSCP
                         }
                         else
                         {
-                            using (var stream = File.Create(l))
+                            // Emptied once held: Mono truncates a file before refusing it to a second opener.
+                            using (var stream = new FileStream(l, FileMode.OpenOrCreate, FileAccess.Write))
                             {
+                                stream.SetLength(0);
                                 _client.DownloadFile(r, stream);
                             }
                             File.SetLastWriteTimeUtc(l, s.Time);
