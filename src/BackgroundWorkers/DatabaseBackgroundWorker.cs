@@ -81,9 +81,7 @@ namespace AutoSync.BackgroundWorkers
                     }
                     else if (!DatabaseRepository.IsDatabaseVersionMatch(database, Helpers.WelrinexDbHelper.LocalDatabase))  // DB version is not matched
                     {
-                        // VersionMismatch2 is used when either side is a terminal: the remote is a
-                        // Terminal, or this install has a TerminalNumber.
-                        database.Status = database is Terminal || UserSettings.Instance.TerminalNumber != 0 ? ConnectionStatus.DbVersionMismatch : ConnectionStatus.DbVersionMismatch;
+                        database.Status = ConnectionStatus.DbVersionMismatch;
                     }
                     else if (!DatabaseRepository.IsConfigValid(database))  // Config is not valid
                     {

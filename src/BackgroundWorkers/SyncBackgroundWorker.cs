@@ -89,9 +89,7 @@ namespace AutoSync.BackgroundWorkers
 
                     else if (!DatabaseRepository.IsDatabaseVersionMatch(database, WelrinexDbHelper.LocalDatabase))
                     {
-                        // If the target is a terminal, or this machine has a nonzero terminal
-                        // number, a version mismatch is reported as TerminalVersionNotMatch.
-                        database.Status = (database is Terminal || UserSettings.Instance.TerminalNumber != 0) ? ConnectionStatus.DbVersionMismatch : ConnectionStatus.DbVersionMismatch;
+                        database.Status = ConnectionStatus.DbVersionMismatch;
                     }
 
                     else if (!DatabaseRepository.IsConfigValid(database))

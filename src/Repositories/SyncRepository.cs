@@ -50,9 +50,7 @@ namespace AutoSync.Repositories
                 }
                 else if (Database is Branch)
                 {
-                    // From a branch, another branch is read with the branch schema version. From a
-                    // terminal, the branch is read with the POS version.
-                    DbVersion = UserSettings.Instance.TerminalNumber == 0 ? DatabaseRepository.GetDatabaseVersion(Database) : DatabaseRepository.GetDatabaseVersion(Database);
+                    DbVersion = DatabaseRepository.GetDatabaseVersion(Database);
                     BranchId = ((Branch)_database).Wid;
                 }
             }
