@@ -110,7 +110,7 @@ namespace AutoSync.Stubs
                         response.OutputStream.Write(bytes, 0, bytes.Length);
                         break;
                     case "POST move-file-to-downloaded-directory":
-                        response.StatusCode = MoveToDownloaded(pathSegments);
+                        response.StatusCode = MoveToDownloaded(path, pathSegments);
                         break;
                     case "GET get-total-file-size-recursively":
                         JObject sizes = Directory.Exists(path) ? GetSizes(new DirectoryInfo(path)) : new JObject { ["size"] = -1 };
@@ -184,14 +184,13 @@ namespace AutoSync.Stubs
         }
 
         // Moves <...>/uploaded/<...> to <...>/downloaded/<...>; a repeat finds the file already moved.
-        private int MoveToDownloaded(string[] pathSegments)
+        private int MoveToDownloaded(string source, string[] pathSegments)
         {
             int index = Array.IndexOf(pathSegments, "uploaded");
             if (index < 0)
             {
                 return 400;
             }
-            string source = Path.Combine(RootFolder, Path.Combine(pathSegments));
             var targetSegments = (string[])pathSegments.Clone();
             targetSegments[index] = "downloaded";
             string target = Path.Combine(RootFolder, Path.Combine(targetSegments));
