@@ -103,10 +103,6 @@ namespace AutoSync.Entities
         [Description("Queued")]
         Queued,
         [Description("Skipped")]
-        Skipped,
-        [Description("Finished")]
-        Finished,
-        [Description("Pending")]
-        Pending
+        Skipped
     }
 }

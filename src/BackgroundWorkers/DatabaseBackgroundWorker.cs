@@ -119,7 +119,7 @@ namespace AutoSync.BackgroundWorkers
                             table.TotalCount = syncRepository.GetWidCountToSync(table);
 
                             // If I Have Something To Sync, Show As Pending
-                            table.SyncStatus = table.TotalCount == 0 ? TableSyncStatus.Finished : TableSyncStatus.Pending;
+                            table.SyncStatus = table.TotalCount == 0 ? TableSyncStatus.Done : TableSyncStatus.Queued;
                         }
                     }
                 }

@@ -11,7 +11,7 @@ namespace AutoSync.Helpers
         /// </summary>
         public static string Name(this Expression<Func<object>> property)
         {
-            var body = property.Body is UnaryExpression unary ? unary.Operand : property.Body;
+            var body = property.Body is UnaryExpression ? ((UnaryExpression)property.Body).Operand : property.Body;
             return ((MemberExpression)body).Member.Name;
         }
     }

@@ -58,21 +58,21 @@ namespace AutoSync.Helpers
                     {
                         current = queryList[i];
                         new MySqlCommand(current.CommandText, connection, transaction).ExecuteNonQuery();
-                        ProgressReported?.Invoke(this, new SqlQueryProgressReportEventArgs((i + 1) * 100 / queryList.Count, current.CommandText));
+                        if (ProgressReported != null) ProgressReported(this, new SqlQueryProgressReportEventArgs((i + 1) * 100 / queryList.Count, current.CommandText));
                     }
                     transaction.Commit();
                 }
                 catch (Exception ex)
                 {
                     error = ex;
-                    try { transaction?.Rollback(); } catch { }
+                    try { if (transaction != null) transaction.Rollback(); } catch { }
                     if (current == null || current.LogError)
                     {
-                        SqlErrorLogger.Instance.Write(ex.Message + Environment.NewLine + current?.CommandText);
+                        SqlErrorLogger.Instance.Write(ex.Message + Environment.NewLine + (current != null ? current.CommandText : ""));
                     }
                 }
             }
-            ExecuteComplete?.Invoke(this, new SqlQueryBatchEventArgs(error == null, error));
+            if (ExecuteComplete != null) ExecuteComplete(this, new SqlQueryBatchEventArgs(error == null, error));
         }
     }
 }

@@ -98,7 +98,7 @@ namespace AutoSync.Views
                 {
                     var table = x as Table;
 
-                    // NotSet shows blank instead of a description.
+                    // None shows blank instead of a description.
                     if (table.SyncStatus != TableSyncStatus.None)
                         return (table.SyncStatus.GetType()
                             .GetMember(table.SyncStatus.ToString())

@@ -87,6 +87,7 @@ namespace AutoSync.Views
 
             this.SyncMode = syncMode;
             this.ParentChanged += this.FileBasedSyncControl_ParentChanged;
+            this.VisibleChanged += this.ParentForm_VisibleChanged;
 
             this.ClientNetworkId = clientNetworkId;
             this.DataDirectory = dataDirectory;
@@ -232,8 +233,9 @@ namespace AutoSync.Views
         }
 
         /// <summary>
-        /// The status worker keeps polling only while this control is visible. Once it is hidden,
-        /// the loop ends until ParentForm_VisibleChanged starts it again.
+        /// The status worker keeps polling only while this control is visible. Once it is hidden
+        /// (its tab not selected, or its form hidden), the loop ends until ParentForm_VisibleChanged
+        /// starts it again when the control or its form changes visibility.
         /// </summary>
         private void auto_DataStatusThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {

@@ -45,6 +45,15 @@ namespace AutoSync.Views
             return ShowDialog();
         }
 
+        /// <summary>
+        /// Kept beside ShowDialog(object) so that a window passed as owner is taken as the owner,
+        /// not as the worker's argument.
+        /// </summary>
+        public new DialogResult ShowDialog(IWin32Window owner)
+        {
+            return base.ShowDialog(owner);
+        }
+
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
@@ -65,10 +74,10 @@ namespace AutoSync.Views
             this.percentageLabel.Text = this.progressBar.Value + "%";
 
             // A report without a task keeps the last task shown.
-            var task = (e.UserState as IProgress)?.Task;
-            if (task != null)
+            var progress = e.UserState as IProgress;
+            if (progress != null && progress.Task != null)
             {
-                this.taskLabel.Text = task;
+                this.taskLabel.Text = progress.Task;
             }
         }
 

@@ -108,7 +108,7 @@ namespace AutoSync.Views
                 {
                     Table table = x as Table;
 
-                    // Idle tables show a blank status cell rather than the Idle description.
+                    // Tables with status None show a blank status cell rather than its description.
                     if (table.SyncStatus != TableSyncStatus.None)
                     {
                         return (((DescriptionAttribute)(table.SyncStatus.GetType()).GetMember(table.SyncStatus.ToString()).Where
@@ -130,7 +130,7 @@ namespace AutoSync.Views
                     Terminal terminal = x as Terminal;
 
                     // The try block leaves the cell blank if the sum or division throws, for
-                    // example when DbTables is null.
+                    // example when Tables is null.
                     try
                     {
                         long terminalTotalCount = terminal.Tables.Sum(y => y.TotalCount);

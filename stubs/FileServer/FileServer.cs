@@ -1,5 +1,5 @@
 // Stand-in for the chain's HTTP file server, used by AutoSync's sync jobs here (the client is
-// src/Services/HttpClient.cs, the protocol NOTES.md section 7). Serves a folder on
+// src/Services/HttpClient.cs, whose calls give the protocol). Serves a folder on
 // http://127.0.0.1:<port>/ behind HTTP Basic auth, with only the endpoints a job calls:
 // upload-file, list-directory, download-file, move-file-to-downloaded-directory and
 // get-total-file-size-recursively.

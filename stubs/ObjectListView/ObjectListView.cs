@@ -321,25 +321,6 @@ namespace BrightIdeasSoftware
             settingChecks = false;
         }
 
-        // The legacy screens set OwnerDraw; rows are still drawn the ListView's own way.
-        protected override void OnDrawColumnHeader(DrawListViewColumnHeaderEventArgs e)
-        {
-            e.DrawDefault = true;
-            base.OnDrawColumnHeader(e);
-        }
-
-        protected override void OnDrawItem(DrawListViewItemEventArgs e)
-        {
-            e.DrawDefault = true;
-            base.OnDrawItem(e);
-        }
-
-        protected override void OnDrawSubItem(DrawListViewSubItemEventArgs e)
-        {
-            e.DrawDefault = true;
-            base.OnDrawSubItem(e);
-        }
-
         // The designers bracket their settings with these; nothing waits for EndInit.
         void ISupportInitialize.BeginInit()
         {

@@ -15,9 +15,9 @@ using Xunit;
 namespace AutoSync.Tests
 {
     /// <summary>
-    /// Automatic branch-to-branch sync (J1) and its status columns (J3). The first two tests run
-    /// two AutoSync.exe processes in Auto mode against one file server; the rest run the program's
-    /// own classes in-process, as branch 10 on the test database.
+    /// Automatic branch-to-branch sync (the Branch tab) and its status columns. The first two
+    /// tests run two AutoSync.exe processes in Auto mode against one file server; the rest run the
+    /// program's own classes in-process, as branch 10 on the test database.
     /// </summary>
     public class BranchSyncTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace AutoSync.Tests
 {
     /// <summary>
-    /// Tools > Reset Inventory to Zero (J11) and Tools > Recompute Inventory (J12).
+    /// Tools > Reset Inventory to Zero and Tools > Recompute Inventory.
     /// </summary>
     public class InventoryTests
     {

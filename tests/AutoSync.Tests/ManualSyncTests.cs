@@ -13,8 +13,8 @@ using Xunit;
 namespace AutoSync.Tests
 {
     /// <summary>
-    /// Tools > Manual Re-Sync (J5), Settings > Sync Settings (J6) and the Manual mode step
-    /// buttons (J4).
+    /// Tools > Manual Re-Sync, Settings > Sync Settings and the Manual mode step buttons
+    /// (FileBasedSyncControl).
     /// </summary>
     public class ManualSyncTests
     {

@@ -14,8 +14,8 @@ using Xunit;
 namespace AutoSync.Tests
 {
     /// <summary>
-    /// J8 password settings and J14 exit, hide to tray and force restart: in-process through
-    /// MainForm's handlers, and as separate program processes driven with xdotool.
+    /// Settings > Password Settings and File > Exit, hide to tray and Force Restart: in-process
+    /// through MainForm's handlers, and as separate program processes driven with xdotool.
     /// </summary>
     public class PasswordAndExitTests
     {

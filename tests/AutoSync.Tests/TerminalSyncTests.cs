@@ -10,7 +10,7 @@ using Xunit;
 namespace AutoSync.Tests
 {
     /// <summary>
-    /// Automatic branch-to-terminal sync (J2). The first two tests run branches and terminal 1 of
+    /// Automatic branch-to-terminal sync (the Terminal tab). The first two tests run branches and terminal 1 of
     /// branch 11 as AutoSync.exe processes in Auto mode, each side with its file server; the rest
     /// run the two propagators in-process on the test database.
     /// </summary>

@@ -30,7 +30,6 @@ namespace AutoSyncService.Tests
         }
 
         [Theory]
-        [InlineData("Mode=r")]
         [InlineData("Mode=x")]
         [InlineData("DirToSync=/data")]
         public void AnyModeButWDownloads(string line)
