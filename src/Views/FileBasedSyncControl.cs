@@ -234,8 +234,7 @@ namespace AutoSync.Views
 
         /// <summary>
         /// The status worker keeps polling only while this control is visible. Once it is hidden
-        /// (its tab not selected, or its form hidden), the loop ends until ParentForm_VisibleChanged
-        /// starts it again when the control or its form changes visibility.
+        /// (its tab or form), the loop ends until ParentForm_VisibleChanged starts it again.
         /// </summary>
         private void auto_DataStatusThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {

@@ -45,10 +45,7 @@ namespace AutoSync.Views
             return ShowDialog();
         }
 
-        /// <summary>
-        /// Kept beside ShowDialog(object) so that a window passed as owner is taken as the owner,
-        /// not as the worker's argument.
-        /// </summary>
+        /// <summary>An owner window is the owner, not the worker's argument.</summary>
         public new DialogResult ShowDialog(IWin32Window owner)
         {
             return base.ShowDialog(owner);

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -26,41 +25,36 @@ namespace AutoSync.Tests
         [InlineData(false)]
         public void ANewerFeedVersionLeavesThePackageInUpdatesAndTheRunningOneIsNoUpdate(bool newer)
         {
-            // The running version is the entry assembly's, as the updater reads it.
             var entry = Assembly.GetEntryAssembly();
             var running = entry == null ? new Version(0, 0) : entry.GetName().Version;
             var package = "AutoSync-" + Guid.NewGuid().ToString("N") + ".zip";
-            var feed = (newer ? new Version(running.Major + 1, 0) : running) + "\n" + package + "\n";
-            var saved = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updates", package);
-
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            // Every request, the package's too, gets the feed.
+            var feed = Encoding.UTF8.GetBytes((newer ? new Version(running.Major + 1, 0) : running) + "\n" + package + "\n");
+            var url = "http://127.0.0.1:" + SyncServer.FreePort() + "/";
 
             using (var listener = new HttpListener())
             using (var form = new MainForm())
             {
                 Assert.True(form.RunCheckers());
-                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Prefixes.Add(url);
                 listener.Start();
                 new Thread(() =>
                 {
-                    while (listener.IsListening)
+                    try
                     {
-                        try
+                        while (true)
                         {
                             var context = listener.GetContext();
-                            var body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath.EndsWith("feed.txt") ? feed : "package");
-                            context.Response.OutputStream.Write(body, 0, body.Length);
+                            context.Response.OutputStream.Write(feed, 0, feed.Length);
                             context.Response.Close();
                         }
-                        catch (HttpListenerException)
-                        {
-                        }
+                    }
+                    catch (Exception)
+                    {
+                        // The listener was closed.
                     }
                 }) { IsBackground = true }.Start();
-                typeof(UserSettings).GetProperty("UpdaterUrl").SetValue(UserSettings.Instance, "http://127.0.0.1:" + port + "/feed.txt");
+                typeof(UserSettings).GetProperty("UpdaterUrl").SetValue(UserSettings.Instance, url + "feed.txt");
 
                 var texts = Dialogs.Answer(() => Reflect.Click(form, "CheckUpdatesToolStripMenuItem_Click"), x =>
                 {
@@ -68,21 +62,17 @@ namespace AutoSync.Tests
                     {
                         Reflect.Field<TextBox>(x, "passwordTextBox").Text = "admin";
                         x.BeginInvoke((Action)Reflect.Field<Button>(x, "okButton").PerformClick);
-                        return null;
                     }
-                    if (x is ProgressForm)
-                        return null;
-                    // The message boxes come from the worker thread.
-                    x.BeginInvoke((Action)(() =>
+                    else if (!(x is ProgressForm))
                     {
-                        x.DialogResult = newer ? DialogResult.Yes : DialogResult.OK;
-                        x.Close();
-                    }));
+                        // A message box, raised from the worker thread.
+                        x.BeginInvoke((Action)(() => x.DialogResult = newer ? DialogResult.Yes : DialogResult.OK));
+                    }
                     return null;
                 });
 
                 Assert.Contains(texts, x => x.Contains(newer ? "Updates available. Continue?" : "No Updates available."));
-                Assert.Equal(newer, File.Exists(saved));
+                Assert.Equal(newer, File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updates", package)));
             }
         }
     }

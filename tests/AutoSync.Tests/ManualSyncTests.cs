@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -217,10 +216,7 @@ namespace AutoSync.Tests
         /// </summary>
         private static List<string> pressAt10And11(string manualSyncMode, string[] at10, string[] at11)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = SyncServer.FreePort();
             var root = Path.Combine(Path.GetTempPath(), Db + "-manual-sync");
             if (Directory.Exists(root))
                 Directory.Delete(root, true);

@@ -91,7 +91,7 @@ namespace AutoSync.Tests
             return Path.Combine(Path.GetTempPath(), "autosync-test", "branchsync-" + Guid.NewGuid().ToString("N"));
         }
 
-        static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
