@@ -13,8 +13,8 @@ namespace AutoSync
     public partial class AutoSync : ServiceBase
     {
         /// <summary>
-        /// Loaded in OnStart; when loading fails OnStart returns early, so this stays null and
-        /// OnStop and OnCustomCommand would dereference null.
+        /// Loaded in OnStart; when loading fails OnStart returns early and leaves this and _Log
+        /// null, so OnStop and OnCustomCommand then do nothing.
         /// </summary>
         private SyncConfig _Config;
         private FileSystemWatcher _CommitWatcher;
@@ -86,7 +86,8 @@ namespace AutoSync
                 }
                 else
                 {
-                    new Thread(_UpdateDir).Start();
+                    _UpdateThread = new Thread(_UpdateDir);
+                    _UpdateThread.Start();
                     // Due time 0 fires a pull at once, so together with the thread above two pulls
                     // can overlap at startup.
                     _Timer = new System.Threading.Timer(this.UpdateTimerTick, null, 0, 600000); //Tick tous les 10 minutes
@@ -110,7 +111,7 @@ namespace AutoSync
                     // Connect
                     session.Open(_CreateSessionOptions(_Config));
 
-                    session.MoveFile(_Config.RemotePath + "/" + e.OldName, _Config.RemotePath + "/" + e.Name);
+                    session.MoveFile(_Config.RemotePath + "/" + e.OldName.Replace('\\', '/'), _Config.RemotePath + "/" + e.Name.Replace('\\', '/'));
                 }
             }
             catch (Exception E)
@@ -151,9 +152,9 @@ namespace AutoSync
         /// </summary>
         private void _Commit()
         {
-            // Every file in the tree is opened for write with FileShare.Read, so other writers
-            // fail while the upload reads the files; a file that is already open elsewhere makes
-            // the whole pass fail.
+            // Every file in the tree is opened with FileShare.Read, so other writers fail while the
+            // upload reads the files; a file that is already open elsewhere for writing makes the
+            // whole pass fail.
             List<FileStream> LockedFiles = new List<FileStream>();
             string[] Files;
             FileStream LockedFile;
@@ -165,7 +166,7 @@ namespace AutoSync
                 Files = Directory.GetFiles(_Config.DirToSync, "*.*", SearchOption.AllDirectories); 
                 foreach (String file in Files)
                 {
-                    LockedFile = File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+                    LockedFile = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.Read);
                     LockedFiles.Add(LockedFile);
                 }
 
@@ -187,10 +188,10 @@ namespace AutoSync
             }
 
             // The rerun check happens after unlocking, so changes noticed during the pass start a
-            // fresh thread; the current thread then ends.
+            // fresh thread, unless OnStop has removed the watcher; the current thread then ends.
             lock (_ReCommitObject)
             {
-                if (_ReCommit)
+                if (_ReCommit && _CommitWatcher != null)
                 {
                     _ReCommit = false;
                     _UpdateThread = new Thread(_Commit);
@@ -263,7 +264,7 @@ namespace AutoSync
         {
             // Custom commands must lie in 128 to 255; 128 runs one sync at once on the service
             // control thread, outside the rerun lock logic.
-            if (command == 128)
+            if (command == 128 && _Log != null)
             {
                 if (_Config.Mode == SynchronizationMode.Remote)
                 {
@@ -333,10 +334,14 @@ namespace AutoSync
 
         protected override void OnStop()
         {
+            if (_Log == null)
+            {
+                return;
+            }
             if (_Config.Mode == SynchronizationMode.Remote)
             {
-                // Set without the lock; a commit already running may still start a new thread if
-                // its pass ends after this.
+                // Set without the lock; a commit already running starts no new thread once the
+                // watcher below is gone.
                 _ReCommit = false;
                 //Suppression du Watcher
                 _CommitWatcher.EnableRaisingEvents = false;
@@ -345,18 +350,23 @@ namespace AutoSync
                 _CommitWatcher.Deleted -= watcherChanged;
                 _CommitWatcher.Renamed -= watcher_Renamed;
                 _CommitWatcher.Dispose();
-                _CommitWatcher = null;
+                lock (_ReCommitObject)
+                {
+                    _CommitWatcher = null;
+                }
 
                 //Sommeil et attente de la fin du thread d'écriture
                 Thread.Sleep(1000);
+                _UpdateThread.Join();
             }
             else
             {
-                // Dispose(WaitHandle) signals once any running callback has finished, so the log
-                // is not closed under an active pull.
+                // Dispose(WaitHandle) signals once any running callback has finished, and the
+                // startup pull is joined, so the log is not closed under an active pull.
                 AutoResetEvent waitHandle = new AutoResetEvent(false);
                 _Timer.Dispose(waitHandle);
                 waitHandle.WaitOne();
+                _UpdateThread.Join();
             }
 
             _Log.Flush();

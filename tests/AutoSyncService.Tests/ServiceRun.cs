@@ -7,8 +7,8 @@ namespace AutoSyncService.Tests
 {
     /// <summary>
     /// Runs the service as mono-service does: in an AppDomain of its own whose entry assembly is a
-    /// copy of AutoSyncService.exe, so sync.conf and sync.log lie in Dir. Started on creation,
-    /// stopped on Dispose.
+    /// copy of AutoSyncService.exe, so sync.conf (none when conf is null) and sync.log lie in Dir.
+    /// Started on creation, stopped on Dispose, which fails if a sync thread outlives OnStop.
     /// </summary>
     public sealed class ServiceRun : IDisposable
     {
@@ -24,7 +24,10 @@ namespace AutoSyncService.Tests
             {
                 File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
             }
-            File.WriteAllText(Path.Combine(Dir, "sync.conf"), conf);
+            if (conf != null)
+            {
+                File.WriteAllText(Path.Combine(Dir, "sync.conf"), conf);
+            }
             _domain = AppDomain.CreateDomain("AutoSyncService", null, new AppDomainSetup { ApplicationBase = Dir });
             // Main finds no mono-service and returns; the exe stays the domain's entry assembly.
             _domain.ExecuteAssembly(Path.Combine(Dir, "AutoSyncService.exe"));
@@ -87,13 +90,14 @@ namespace AutoSyncService.Tests
                 }
             }
 
-            /// <summary>
-            /// Lets the uploads end before OnStop closes the log.
-            /// </summary>
             public void Stop()
             {
-                WaitForUploads();
                 Call("OnStop");
+                Thread thread = (Thread)typeof(global::AutoSync.AutoSync).GetField("_UpdateThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service);
+                if (thread != null && thread.IsAlive)
+                {
+                    throw new InvalidOperationException("A sync thread still runs after OnStop closed the log.");
+                }
             }
         }
     }

@@ -25,9 +25,12 @@ namespace AutoSyncService.Tests
         public void UploadModePushesNewChangedAndRenamedFiles()
         {
             File.WriteAllText(Path.Combine(_local, "before.txt"), "made while stopped");
+            File.WriteAllText(Path.Combine(_local, "viewed.txt"), "open in a viewer");
+            using (new FileStream(Path.Combine(_local, "viewed.txt"), FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var run = new ServiceRun(_server.Conf("w", _local, _remote)))
             {
                 Wait(() => Read(_remote, "before.txt") == "made while stopped", "startup upload");
+                Assert.Equal("open in a viewer", Read(_remote, "viewed.txt"));
                 Shell("echo new > new.txt");
                 Wait(() => Read(_remote, "new.txt") == "new\n", "new file");
                 Shell("echo changed, longer > new.txt");
@@ -55,6 +58,25 @@ namespace AutoSyncService.Tests
                 Assert.Equal("nested", Read(_local, "sub/b.txt"));
                 Assert.False(File.Exists(Path.Combine(_local, "stale.txt")));
                 Assert.False(Directory.Exists(Path.Combine(_local, "gone")));
+            }
+        }
+
+        [Fact]
+        public void StopWaitsForTheUploadRetryPause()
+        {
+            using (var run = new ServiceRun(_server.Conf("w", _local, _remote, _server.OtherFingerprint)))
+            {
+                Wait(() => run.Log.Contains("Erreur lors de l'envoi des fichiers"), "refused upload");
+            }
+        }
+
+        [Fact]
+        public void WithoutConfigStopAndCommandDoNothing()
+        {
+            using (var run = new ServiceRun(null))
+            {
+                run.CustomCommand(128);
+                Assert.Equal("", run.Log);
             }
         }
 
