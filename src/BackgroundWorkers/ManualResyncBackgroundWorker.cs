@@ -189,10 +189,9 @@ namespace AutoSync.BackgroundWorkers
                                     `branchid` = {0} AND `terminalno` = {1}
                             )", forBranchId, terminalNo);
 
-                            // The date filter is appended unconditionally here, so an empty
-                            // ManualSyncDateSource leaves a trailing AND.
-                            query = query + " WHERE " + filterSalesHead + " AND " + filter;
-                            queryPosd = queryPosd + " WHERE " + filterSalesHeadPosd + " AND " + filter;
+                            // The date filter is appended only when the table has a date source.
+                            query = query + " WHERE " + filterSalesHead + (filter.Equals("") ? "" : " AND " + filter);
+                            queryPosd = queryPosd + " WHERE " + filterSalesHeadPosd + (filter.Equals("") ? "" : " AND " + filter);
                         }
                         else
                         {

@@ -89,6 +89,7 @@ namespace AutoSync.BackgroundWorkers
                     else if (item.Key is Branch)
                     {
                         bigDbBranchId = ((Branch)item.Key).Wid;
+                        bigDbTerminalNo = 0;
                     }
                     else if (item.Key is Terminal)
                     {

@@ -108,18 +108,17 @@ namespace AutoSync.Views
         private void backupDirectoryBrowseButton_Click(object sender, EventArgs e)
         {
             this.folderBrowserDialog1.SelectedPath = UserSettings.Instance.InitialBackupDirectory;
-            this.folderBrowserDialog1.ShowDialog();
-            // The backslash is appended even when the dialog is cancelled, so cancelling still
-            // rewrites the box with the previous path.
-            this.backupDirectoryTextBox.Text = this.folderBrowserDialog1.SelectedPath + "\\";
+            // A cancelled dialog leaves the box as it is.
+            if (this.folderBrowserDialog1.ShowDialog() == DialogResult.OK)
+                this.backupDirectoryTextBox.Text = this.folderBrowserDialog1.SelectedPath + "\\";
 
         }
 
         private void backupDirectory2BrowseButton_Click(object sender, EventArgs e)
         {
             this.folderBrowserDialog1.SelectedPath = UserSettings.Instance.BackupDirectory;
-            this.folderBrowserDialog1.ShowDialog();
-            this.backupDirectory2TextBox.Text = this.folderBrowserDialog1.SelectedPath + "\\";
+            if (this.folderBrowserDialog1.ShowDialog() == DialogResult.OK)
+                this.backupDirectory2TextBox.Text = this.folderBrowserDialog1.SelectedPath + "\\";
 
         }
 

@@ -174,6 +174,32 @@ namespace AutoSync.Tests
             Assert.True(Directory.Exists(folder2));
         }
 
+        [Fact]
+        public void BackupSettingsKeepTheEmptySecondDirectoryWhenItsBrowserIsCancelled()
+        {
+            Set("BackupDirectory", "");
+            using (var form = new MainForm())
+            {
+                Dialogs.Answer(() => Reflect.Click(form, "backupSettingsToolStripMenuItem_Click"), dialog =>
+                {
+                    if (dialog is PasswordConfirmationForm)
+                        return EnterBackupKey(dialog);
+                    if (!(dialog is BackupSettingsForm))
+                        return DialogResult.Cancel;
+                    // Clicked from the form's own loop, so the folder browser is answered too.
+                    dialog.BeginInvoke((Action)(() =>
+                    {
+                        Reflect.Field<Button>(dialog, "backupDirectory2BrowseButton").PerformClick();
+                        Reflect.Field<Button>(dialog, "saveButton").PerformClick();
+                    }));
+                    return null;
+                });
+            }
+
+            var settings = XDocument.Load(Path.Combine(TestEnvironment.BaseDirectory, "Settings.xml")).Root.Element("Application");
+            Assert.Equal("", settings.Element("BackupDirectory").Value);
+        }
+
         [Theory]
         [InlineData(null, "You currently have no existing backup.")]
         [InlineData(3, "You haven't backed up in 3 days.")]
