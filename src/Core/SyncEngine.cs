@@ -594,9 +594,10 @@ public sealed class SyncEngine
             if (e.Type != ChangeType.Added)
             {
                 var oldLive = RepoLayout.Live(e.Path);
-                // The existence check lets a resumed commit skip files whose pre-image was already
-                // moved before the interruption, so running the pass twice does not fail.
-                if (_store.FileExists(oldLive))
+                // The existence checks let a resumed commit skip files whose pre-image was already
+                // moved before the interruption, or whose staged file is already live, so running
+                // the pass twice neither fails nor puts the new version over the pre-image.
+                if (_store.FileExists(oldLive) && (e.Type == ChangeType.Delete || _store.FileExists(RepoLayout.Incoming(e.Path))))
                 {
                     var preimg = RepoLayout.ChangeSetFilePath(journal.ChangeSetId, e.Path);
                     // Moving the old live file into the change set before the staged file is moved
@@ -678,6 +679,12 @@ public sealed class SyncEngine
         {
             result.Success = true;
             result.Message = "No interrupted commit.";
+            return result;
+        }
+        // A journal with a lock may be another machine's push still committing.
+        if (IsLocked())
+        {
+            result.Message = LockedMessage();
             return result;
         }
 

@@ -103,13 +103,14 @@ public sealed class FileSystemRemoteStore : IRemoteStore
         foreach (var file in Directory.EnumerateFiles(full, "*", option))
         {
             FileInfo info;
+            long size;
             // A file that vanishes or is locked between listing and stat is skipped instead of
-            // failing the whole scan.
-            try { info = new FileInfo(file); } catch { continue; } // locked/vanished mid-scan
+            // failing the whole scan; reading Length is the stat.
+            try { info = new FileInfo(file); size = info.Length; } catch { continue; } // locked/vanished mid-scan
             yield return new RemoteFileInfo
             {
                 Path = PathRules.ToRelative(_root, LongPath.Strip(file)),
-                Size = info.Length,
+                Size = size,
                 MtimeUtc = info.LastWriteTimeUtc,
             };
         }
