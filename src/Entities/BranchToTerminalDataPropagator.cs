@@ -137,9 +137,12 @@ namespace AutoSync.Entities
                              select row).ToList().ForEach(delegate (DataRow row)
                              {
                                  // A terminal number of 0 marks a row with no owning terminal, so
-                                 // that row is not queued for any terminal.
+                                 // that row goes to every terminal, as an unmapped row id does.
                                  if (row["terminalno"].ToString() != "0")
                                      syncTable.Rows.Add(tableNode.TableName, row[tableNode.ReferenceKey], row["terminalno"].ToString());
+                                 else
+                                     foreach (var destinationdbId in destinationdbIds)
+                                         syncTable.Rows.Add(tableNode.TableName, row[tableNode.ReferenceKey], destinationdbId);
                              });
                             break;
                         case DatabaseIdSource.Wid:

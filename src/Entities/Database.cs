@@ -127,6 +127,9 @@ namespace AutoSync.Entities
             {
                 var item = base[index];
                 base.RemoveItem(index);
+                // A table that already moved to another database keeps it.
+                if (item.Database != _database)
+                    return;
                 // Clearing Database after the removal makes Table.Database try to remove the table
                 // from this list again. That second removal finds nothing and returns false.
                 item.Database = null;

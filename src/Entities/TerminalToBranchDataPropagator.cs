@@ -36,10 +36,10 @@ namespace AutoSync.Entities
             if (sourceTable == null || destinationTable == null)
                 return;
 
-            // Every branch except the one whose id equals the source terminal's Wid.
+            // Every branch except the destination branch itself.
             var destinationdbIds = (from DataRow row in new QueryBuilder(destinationDb.SyncSchema.DbTableName)
                                     .Select(destinationDb.SyncSchema.DbIdColumnName)
-                                    .AndWhere(destinationDb.SyncSchema.DbIdColumnName + " <> " + SourceDatabase.Wid)
+                                    .AndWhere(destinationDb.SyncSchema.DbIdColumnName + " <> " + destinationDb.Wid)
                                     .Execute().AsEnumerable()
                                     select long.Parse(row[destinationDb.SyncSchema.DbIdColumnName].ToString())).ToArray();
 

@@ -309,9 +309,11 @@ namespace AutoSync.Repositories
                     var remoteBranchId = branchId.Wid;
 
                     // Only deliveries that the remote branch sends or receives are kept.
-                    var newHeadData = headData.AsEnumerable().Where(
+                    // Loaded into an empty copy, since CopyToDataTable() throws when none match.
+                    var newHeadData = headData.Clone();
+                    headData.AsEnumerable().Where(
                             r => r.Field<int>("frombranchid") == remoteBranchId || r.Field<int>("tobranchid") == remoteBranchId)
-                        .CopyToDataTable();
+                        .CopyToDataTable(newHeadData, LoadOption.OverwriteChanges);
                     wids = newHeadData.AsEnumerable().Select(x => x.Field<long>("wid").ToString()).ToList();
                         
                     var localHeadData = getLocalDataByColumns(headTableName, new KeyValuePair<string, List<string>>("wid", wids));
@@ -869,8 +871,11 @@ namespace AutoSync.Repositories
                 LIMIT " + MaxRowLimit;
             _checkPointQueryLog = _localSqlCommand.CommandText;
             // LIMIT caps each DELETE at MaxRowLimit rows, so the statement is repeated until a
-            // pass removes nothing.
-            while (_localSqlCommand.ExecuteNonQuery() != 0) { }
+            // pass removes nothing; every pass is counted.
+            while ((rowsAffected = _localSqlCommand.ExecuteNonQuery()) != 0)
+            {
+                totalRowsAffected += rowsAffected;
+            }
 
             do
             {
@@ -1106,16 +1111,16 @@ namespace AutoSync.Repositories
             {
                 if (e.Message.Equals("Unknown column 'wid' in 'group statement'"))
                 {
-                    _remoteSqlCommand.CommandText = @"
+                    _localSqlCommand.CommandText = @"
                         SELECT
                             *
                         FROM
                             `" + tableName + @"`
                         WHERE " + sql.Substring(4);
-                    _remoteSqlDataReader = _remoteSqlCommand.ExecuteReader();
+                    _localSqlDataReader = _localSqlCommand.ExecuteReader();
                     table.Reset();
-                    table.Load(_remoteSqlDataReader);
-                    _remoteSqlDataReader.Close();
+                    table.Load(_localSqlDataReader);
+                    _localSqlDataReader.Close();
                 }
                 else
                 {

@@ -210,9 +210,9 @@ namespace AutoSync.Repositories
                 //Call recursion of children/childnren tables
                 foreach (TableNode child in tableNode.Children)
                 {
-                    // Every child gets the same childrenReferenceKeys list, so removals made by
-                    // one child at line 150 also change what later siblings and this table see.
-                    PutDataRecursive(dataSet, child, childrenReferenceKeys);
+                    // Each child gets its own copy of childrenReferenceKeys, so keys one child
+                    // removes for its skipped parents stay in the list its later siblings see.
+                    PutDataRecursive(dataSet, child, new List<long>(childrenReferenceKeys));
                 }
 
                 //Do delete/insert query
@@ -248,8 +248,12 @@ namespace AutoSync.Repositories
             // Only the first element of each where-arg is used, so a composite key is filtered by
             // its first column alone.
             List<object> whereArgsCopy = whereArgs.ToList().Select(x => x[0]).ToList();
+            // The rows are loaded into an empty copy, since CopyToDataTable() throws when none match.
             if (whereArgsCopy.Count > 0)
-                table = dataTable.Rows.Cast<DataRow>().Where(r => (whereArgsCopy).Contains(r.Field<long>(foreignKeyField))).CopyToDataTable();
+            {
+                table = dataTable.Clone();
+                dataTable.Rows.Cast<DataRow>().Where(r => (whereArgsCopy).Contains(r.Field<long>(foreignKeyField))).CopyToDataTable(table, LoadOption.OverwriteChanges);
+            }
             else
                 table.Rows.Clear();
             table.TableName = tableNode.TableName;
@@ -260,7 +264,8 @@ namespace AutoSync.Repositories
 
             if (WidsForUpdate.Count > 0)
             {
-                DataTable dt1 = table.Rows.Cast<DataRow>().Where(r => WidsForUpdate.Contains(r.Field<long>(foreignKeyField))).CopyToDataTable();
+                DataTable dt1 = table.Clone();
+                table.Rows.Cast<DataRow>().Where(r => WidsForUpdate.Contains(r.Field<long>(foreignKeyField))).CopyToDataTable(dt1, LoadOption.OverwriteChanges);
                 DataTable dt2 = new QueryBuilder(tableNode.TableName).Where(new string[] { foreignKeyField }, WidsForUpdate.Select(x => new object[] { x }).ToArray()).Execute();
 
 
@@ -325,7 +330,8 @@ namespace AutoSync.Repositories
             if (WidsForUpdate.Count > 0)
             {
 
-                DataTable dt1 = dataTable.Rows.Cast<DataRow>().Where(r => WidsForUpdate.Contains(r.Field<long>(foreignKeyField))).CopyToDataTable();
+                DataTable dt1 = dataTable.Clone();
+                dataTable.Rows.Cast<DataRow>().Where(r => WidsForUpdate.Contains(r.Field<long>(foreignKeyField))).CopyToDataTable(dt1, LoadOption.OverwriteChanges);
 
 
                 // From here on, table holds the database rows, so matched rows carry database

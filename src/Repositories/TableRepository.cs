@@ -56,7 +56,7 @@ namespace AutoSync.Repositories
                             // throws IndexOutOfRangeException.
                             var index = 0;
                             return string.Join(" AND ",
-                                row.Select(value => "`" + andWhereColumns[index++] + "`" + (value == null ? " IS " : "=") +
+                                row.Select(value => "`" + andWhereColumns[index++] + "`" + (value == null || value == DBNull.Value ? " IS " : "=") +
                                                     _sanitizeValue(value)).ToArray());
                         })
                         .ToArray();
@@ -373,8 +373,7 @@ namespace AutoSync.Repositories
                 );
             }
 
-            // The table name is not backquoted here, unlike the other generated queries.
-            var query = string.Format("DELETE FROM {0} WHERE ({1}) AND ({2})", //Set query
+            var query = string.Format("DELETE FROM `{0}` WHERE ({1}) AND ({2})", //Set query
                 tableName,
                 string.Join(" OR ", whereArgsArray.Select(whereStatement => "(" + whereStatement + ")" ).ToArray()),
                 constantAndWhereArgs.Length == 0 ? "true" : string.Join(" AND ", constantAndWhereArgs));

@@ -38,10 +38,12 @@ namespace AutoSync.Services
       DataPack dataPack = syncReader.GetData();
       if(dataPack.RowCount != 0)
       {
-        // Milliseconds since 1970 in UTC; packages made in the same millisecond for one table
-        // share a name and the later replaces the earlier.
+        // Milliseconds since 1970 in UTC; a package made in the same millisecond as an earlier one
+        // for this table takes the next free millisecond, so it still sorts after the earlier.
         string stamp = (DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds.ToString("F0");
         string outputDirectory = Path.Combine(FetchedDirectory, syncReader.ToDatabase.Wid + "\\" + syncReader.TableNode.TableName);
+        while (File.Exists(Path.Combine(outputDirectory, "sync_" + stamp + ".bin")))
+          stamp = (long.Parse(stamp) + 1).ToString();
         string outputFileName = "sync_" + stamp + ".bin";
         string outputPath = Path.Combine(outputDirectory, outputFileName);
         

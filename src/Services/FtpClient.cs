@@ -125,7 +125,8 @@ namespace AutoSync.Services
         {
             string[] directoryHierarchy = new string[filePath.Length - 1];
             Array.Copy(filePath, directoryHierarchy, filePath.Length - 1);
-            MakeDirectory(directoryHierarchy);
+            if (directoryHierarchy.Length > 0)
+                MakeDirectory(directoryHierarchy);
 
             string path = String.Join("/", filePath);
             FtpWebRequest request = CreateFtpWebRequest(path, WebRequestMethods.Ftp.UploadFile);

@@ -285,6 +285,11 @@ namespace AutoSync.Services
             {
                 throw;
             }
+            catch (WebException e) when (e.Response != null)
+            {
+                // An error status such as 401 or 404 arrives as a WebException with the response.
+                throw CreateHttpException((HttpWebResponse)e.Response, "POST", httpWebRequest.RequestUri.ToString());
+            }
             catch (Exception e)
             {
                 throw CreateHttpException((HttpStatusCode)0, e.Message, "POST", httpWebRequest.RequestUri.ToString());

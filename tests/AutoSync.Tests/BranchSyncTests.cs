@@ -136,6 +136,77 @@ namespace AutoSync.Tests
         }
 
         /// <summary>
+        /// Branch 11 applies deliveries 901 and 902 from branch 10 when the pack holds detail rows
+        /// for one of them only: for 902, new here, beside 901 that it has already; or for 901,
+        /// whose copy here is newer and so keeps its own (no) details.
+        /// </summary>
+        [Theory]
+        [InlineData(902, false)]
+        [InlineData(901, true)]
+        public void ADeliveryPackWithDetailsForOneHeadOnlyIsApplied(int detailHead, bool newerHere)
+        {
+            TestEnvironment.Sql(TestEnvironment.Database, "DELETE FROM stockdeliveryhead WHERE wid IN (901, 902); DELETE FROM stockdeliverydetail WHERE headid IN (901, 902);" +
+                "INSERT INTO stockdeliveryhead (wid, frombranchid, tobranchid, lastmodifieddate, `show`) VALUES (901, 10, 11, '2024-01-02', 1), (902, 10, 11, '2024-01-02', 1);" +
+                "INSERT INTO stockdeliverydetail (wid, headid, productid, quantity) VALUES (911, " + detailHead + ", " + Product + ", 3);" +
+                "INSERT INTO sync (tablename, wid, branchid) VALUES ('stockdeliveryhead', 901, 11), ('stockdeliveryhead', 902, 11)");
+            var node = new BranchTableNodeFactory(4.01m).CreateTableNode("stockdeliveryhead", 10);
+            var pack = new SyncReader(new Branch(11, new BranchDbTablesFactory(4.01m, ProductSyncMode.MainOnly)), node).GetData();
+            TestEnvironment.Sql(TestEnvironment.Database, "DELETE FROM sync WHERE tablename = 'stockdeliveryhead'; DELETE FROM stockdeliverydetail WHERE headid IN (901, 902);" +
+                "DELETE FROM stockdeliveryhead WHERE wid = 902; UPDATE stockdeliveryhead SET lastmodifieddate = '" + (newerHere ? "2024-01-03" : "2024-01-02") + "' WHERE wid = 901");
+
+            new SyncWriter(new Branch(10), node).PutData(pack);
+
+            Assert.Equal("901\n902", TestEnvironment.Sql(TestEnvironment.Database, "SELECT wid FROM stockdeliveryhead WHERE wid IN (901, 902) ORDER BY wid"));
+            Assert.Equal(newerHere ? "" : "902", TestEnvironment.Sql(TestEnvironment.Database, "SELECT headid FROM stockdeliverydetail WHERE headid IN (901, 902)"));
+        }
+
+        /// <summary>
+        /// Packs made for one table within one millisecond keep apart: the new one takes the next
+        /// free millisecond after the earlier ones, here files laid down for the coming seconds.
+        /// </summary>
+        [Fact]
+        public void APackMadeInTheSameMillisecondAsAnEarlierOneKeepsBoth()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "autosync-test", "samems");
+            var fetched = Path.Combine(folder, "fetched", "11", "product");
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Directory.CreateDirectory(fetched);
+            var now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            for (var ms = now; ms < now + 3000; ms++)
+                File.WriteAllText(Path.Combine(fetched, "sync_" + ms + ".bin"), "earlier");
+
+            Queue(TestEnvironment.Database, "100000401", "Salt", 20);
+            var pack = Fetch(folder);
+
+            Assert.Equal(3001, Directory.GetFiles(fetched).Length);
+            Assert.Equal("Salt", pack.DataSet.Tables["product"].Rows[0]["name"]);
+        }
+
+        /// <summary>An upload the file server refuses says why, not that the server is gone.</summary>
+        [Fact]
+        public void AnUploadWithAWrongPasswordSaysSo()
+        {
+            using (var server = new SyncServer())
+            {
+                var client = new HttpClient("127.0.0.1:" + server.Port, new System.Net.NetworkCredential("autosync", "wrong"));
+                var e = Assert.ThrowsAny<Exception>(() => client.CreateFile(new MemoryStream(new byte[] { 1 }), "files", "a.bin"));
+                Assert.Contains("Authentication failed", e.Message);
+            }
+        }
+
+        /// <summary>A key column read as NULL from a pack's row still finds the row to replace.</summary>
+        [Fact]
+        public void DeletingByANullKeyFindsTheRow()
+        {
+            TestEnvironment.Sql(TestEnvironment.Database, "INSERT INTO branchprice (wid, branchid, productid, price) VALUES (100000501, NULL, 100000501, 1)");
+            var deleted = TableRepository.DeleteTableEntries("branchprice", new[] { "branchid", "productid" }, new[] { new object[] { DBNull.Value, 100000501L } }, new string[0], 500);
+
+            Assert.Equal(1, deleted);
+            Assert.Equal(0, TestEnvironment.Count(TestEnvironment.Database, "branchprice", "productid = 100000501"));
+        }
+
+        /// <summary>
         /// Packs of one product made one after the other must be applied in that order, both when
         /// each goes round alone (uploader, downloader, patcher) and when several wait to be patched.
         /// </summary>

@@ -123,6 +123,7 @@ namespace AutoSync.Tests
                 atHeadOffice.PropagateData(Pack("collectionhead", 100100000000704), nodes.CreateTableNode("collectionhead", 1));
                 Assert.Equal(0, TestEnvironment.Count(TestEnvironment.Database, "sync", "wid = 100100000000703"));
                 Assert.Equal(1, TestEnvironment.Count(TestEnvironment.Database, "sync", "wid = 100100000000704 AND branchid = 11"));
+                Assert.Equal(0, TestEnvironment.Count(TestEnvironment.Database, "sync", "wid = 100100000000704 AND branchid = 10"));
             }
             finally
             {
