@@ -357,17 +357,17 @@ namespace AutoSync
 
                 //Sommeil et attente de la fin du thread d'écriture
                 Thread.Sleep(1000);
-                _UpdateThread.Join();
             }
             else
             {
-                // Dispose(WaitHandle) signals once any running callback has finished, and the
-                // startup pull is joined, so the log is not closed under an active pull.
+                // Dispose(WaitHandle) signals once any running callback has finished, so the log
+                // is not closed under an active pull.
                 AutoResetEvent waitHandle = new AutoResetEvent(false);
                 _Timer.Dispose(waitHandle);
                 waitHandle.WaitOne();
-                _UpdateThread.Join();
             }
+            // The upload thread, or the startup pull in download mode, ends before the log closes.
+            _UpdateThread.Join();
 
             _Log.Flush();
             _Log.Close();

@@ -190,8 +190,13 @@ namespace AutoSync.BackgroundWorkers
                             )", forBranchId, terminalNo);
 
                             // The date filter is appended only when the table has a date source.
-                            query = query + " WHERE " + filterSalesHead + (filter.Equals("") ? "" : " AND " + filter);
-                            queryPosd = queryPosd + " WHERE " + filterSalesHeadPosd + (filter.Equals("") ? "" : " AND " + filter);
+                            if (!filter.Equals(""))
+                            {
+                                filterSalesHead = filterSalesHead + " AND " + filter;
+                                filterSalesHeadPosd = filterSalesHeadPosd + " AND " + filter;
+                            }
+                            query = query + " WHERE " + filterSalesHead;
+                            queryPosd = queryPosd + " WHERE " + filterSalesHeadPosd;
                         }
                         else
                         {

@@ -70,6 +70,7 @@ namespace AutoSyncService.Tests
 
         public class Driver : MarshalByRefObject
         {
+            private static readonly FieldInfo UpdateThread = typeof(global::AutoSync.AutoSync).GetField("_UpdateThread", BindingFlags.NonPublic | BindingFlags.Instance);
             private readonly global::AutoSync.AutoSync _service = new global::AutoSync.AutoSync();
 
             public void Call(string method, params object[] args)
@@ -82,9 +83,8 @@ namespace AutoSyncService.Tests
             /// </summary>
             public void WaitForUploads()
             {
-                FieldInfo field = typeof(global::AutoSync.AutoSync).GetField("_UpdateThread", BindingFlags.NonPublic | BindingFlags.Instance);
                 Thread thread;
-                while ((thread = (Thread)field.GetValue(_service)) != null && thread.IsAlive)
+                while ((thread = (Thread)UpdateThread.GetValue(_service)) != null && thread.IsAlive)
                 {
                     thread.Join();
                 }
@@ -93,7 +93,7 @@ namespace AutoSyncService.Tests
             public void Stop()
             {
                 Call("OnStop");
-                Thread thread = (Thread)typeof(global::AutoSync.AutoSync).GetField("_UpdateThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service);
+                Thread thread = (Thread)UpdateThread.GetValue(_service);
                 if (thread != null && thread.IsAlive)
                 {
                     throw new InvalidOperationException("A sync thread still runs after OnStop closed the log.");
