@@ -27,6 +27,10 @@ namespace AutoSync
         /// thread.
         /// </summary>
         private object _ReCommitObject = new object();
+        /// <summary>
+        /// Held by each pull, so the startup thread, the timer and command 128 never pull at once.
+        /// </summary>
+        private object _UpdateDirObject = new object();
 
         public AutoSync()
         {
@@ -88,8 +92,7 @@ namespace AutoSync
                 {
                     _UpdateThread = new Thread(_UpdateDir);
                     _UpdateThread.Start();
-                    // Due time 0 fires a pull at once, so together with the thread above two pulls
-                    // can overlap at startup.
+                    // Due time 0 fires a pull at once; it waits for the thread above's pull to end.
                     _Timer = new System.Threading.Timer(this.UpdateTimerTick, null, 0, 600000); //Tick tous les 10 minutes
                 }
             }
@@ -129,8 +132,9 @@ namespace AutoSync
                 lock (_ReCommitObject)
                 {
                     // A thread that is created but not yet started is not Stopped either, so it
-                    // only sets the flag.
-                    if (_UpdateThread.ThreadState == System.Threading.ThreadState.Stopped)
+                    // only sets the flag. A commit thread past its rerun check has set
+                    // _UpdateThread to null.
+                    if (_UpdateThread == null || _UpdateThread.ThreadState == System.Threading.ThreadState.Stopped)
                     {
                         _UpdateThread = new Thread(_Commit);
                         _UpdateThread.Start();
@@ -188,7 +192,8 @@ namespace AutoSync
             }
 
             // The rerun check happens after unlocking, so changes noticed during the pass start a
-            // fresh thread, unless OnStop has removed the watcher; the current thread then ends.
+            // fresh thread, unless OnStop has removed the watcher; the current thread then ends,
+            // and a later change starts a new one.
             lock (_ReCommitObject)
             {
                 if (_ReCommit && _CommitWatcher != null)
@@ -196,6 +201,10 @@ namespace AutoSync
                     _ReCommit = false;
                     _UpdateThread = new Thread(_Commit);
                     _UpdateThread.Start();
+                }
+                else
+                {
+                    _UpdateThread = null;
                 }
             }
         }
@@ -262,13 +271,13 @@ namespace AutoSync
 
         protected override void OnCustomCommand(int command)
         {
-            // Custom commands must lie in 128 to 255; 128 runs one sync at once on the service
-            // control thread, outside the rerun lock logic.
+            // Custom commands must lie in 128 to 255; 128 starts an upload as a change does, or
+            // pulls at once on the service control thread.
             if (command == 128 && _Log != null)
             {
                 if (_Config.Mode == SynchronizationMode.Remote)
                 {
-                    _Commit();
+                    watcherChanged(this, null);
                 }
                 else
                 {
@@ -292,28 +301,41 @@ namespace AutoSync
         /// </summary>
         private void _UpdateDir()
         {
-            try
+            lock (_UpdateDirObject)
             {
-                using (Session session = new Session())
+                try
                 {
-                    //Connect
-                    session.Open(_CreateSessionOptions(_Config));
+                    using (Session session = new Session())
+                    {
+                        //Connect
+                        session.Open(_CreateSessionOptions(_Config));
 
-                    TransferOptions options = new TransferOptions();
-                    options.FileMask = _Config.FileMask;
-                    // Local mode downloads remote to local and deletes local files missing on the
-                    // server; per-file failures in the result are not checked here, so success is
-                    // logged even when some files failed.
-                    session.SynchronizeDirectories(
-                            SynchronizationMode.Local, _Config.DirToSync, _Config.RemotePath, true, true,
-                            SynchronizationCriteria.Time | SynchronizationCriteria.Size, options);
+                        TransferOptions options = new TransferOptions();
+                        options.FileMask = _Config.FileMask;
+                        // Local mode downloads remote to local and deletes local files missing on the
+                        // server; success is only logged when no file failed.
+                        SynchronizationResult res =
+                            session.SynchronizeDirectories(
+                                SynchronizationMode.Local, _Config.DirToSync, _Config.RemotePath, true, true,
+                                SynchronizationCriteria.Time | SynchronizationCriteria.Size, options);
 
-                    AddLog("Synchronisation terminée avec succès.");
+                        if (res.Failures.Count > 0)
+                        {
+                            foreach (SessionRemoteException failure in res.Failures)
+                            {
+                                AddLog("Erreur à la récupération des fichiers. " + failure.Message);
+                            }
+                        }
+                        else
+                        {
+                            AddLog("Synchronisation terminée avec succès.");
+                        }
+                    }
                 }
-            }
-            catch (Exception e)
-            {
-                AddLog("Erreur à la récupération des fichiers. " + e.Message);
+                catch (Exception e)
+                {
+                    AddLog("Erreur à la récupération des fichiers. " + e.Message);
+                }
             }
         }
 
@@ -366,8 +388,9 @@ namespace AutoSync
                 _Timer.Dispose(waitHandle);
                 waitHandle.WaitOne();
             }
-            // The upload thread, or the startup pull in download mode, ends before the log closes.
-            _UpdateThread.Join();
+            // The upload thread, or the startup pull in download mode, ends before the log closes;
+            // an upload thread past its rerun check has already set this to null.
+            _UpdateThread?.Join();
 
             _Log.Flush();
             _Log.Close();

@@ -52,8 +52,9 @@ namespace AutoSyncService.Tests
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_local, "gone")).FullName, "old.txt"), "old");
             using (var run = new ServiceRun(_server.Conf("r", _local, _remote)))
             {
-                // OnStart starts one pull on a thread and one from the timer.
+                // OnStart starts one pull on a thread and one from the timer, one after the other.
                 Wait(() => Count(run.Log, "Synchronisation terminée avec succès") == 2, "startup pulls");
+                Assert.DoesNotContain("Erreur", run.Log);
                 Assert.Equal("from server", Read(_local, "a.txt"));
                 Assert.Equal("nested", Read(_local, "sub/b.txt"));
                 Assert.False(File.Exists(Path.Combine(_local, "stale.txt")));
@@ -67,6 +68,9 @@ namespace AutoSyncService.Tests
             using (var run = new ServiceRun(_server.Conf("w", _local, _remote, _server.OtherFingerprint)))
             {
                 Wait(() => run.Log.Contains("Erreur lors de l'envoi des fichiers"), "refused upload");
+                // Command 128 during the pause only asks for a rerun, which the stop then drops.
+                run.CustomCommand(128);
+                Assert.Equal(1, Count(run.Log, "Erreur lors de l'envoi des fichiers"));
             }
         }
 
@@ -89,6 +93,18 @@ namespace AutoSyncService.Tests
                 File.WriteAllText(Path.Combine(_remote, "late.txt"), "late");
                 run.CustomCommand(128);
                 Assert.Equal("late", Read(_local, "late.txt"));
+            }
+        }
+
+        [Fact]
+        public void DownloadModeLogsTheFilesThatFailed()
+        {
+            File.WriteAllText(Path.Combine(_remote, "a.txt"), "from server");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_local, "a.txt")).FullName, "b.txt"), "a folder here");
+            using (var run = new ServiceRun(_server.Conf("r", _local, _remote)))
+            {
+                Wait(() => Count(run.Log, "Erreur à la récupération des fichiers") == 2, "failed pulls");
+                Assert.DoesNotContain("Synchronisation terminée avec succès", run.Log);
             }
         }
 
