@@ -271,15 +271,14 @@ public sealed class RepoMaintenance
             result.Message = "A previous commit did not finish. Recover it first.";
             return result;
         }
-        // The lock is checked and then written as two separate steps, so two callers passing the
-        // check at the same time can both go on to write the lock.
-        if (_engine.IsLocked())
+        // The lock is checked and then taken as two separate steps; of two callers passing the
+        // check at the same time, only one takes the lock.
+        if (_engine.IsLocked() || !AcquireLock(machineName, "adopt"))
         {
             result.Message = "The repository is locked by another operation.";
             return result;
         }
 
-        AcquireLock(machineName, "adopt");
         try
         {
             // The adopted manifest always takes the next sequence number after the current state,
@@ -455,11 +454,24 @@ public sealed class RepoMaintenance
         return xx.GetCurrentHashAsUInt64().ToString("x16");
     }
 
-    private void AcquireLock(string machine, string operation)
+    /// <summary>False when another caller holds the lock.</summary>
+    private bool AcquireLock(string machine, string operation)
     {
         var content = new { machine, operation, utc = DateTime.UtcNow };
-        // The lock records machine, operation and time so Inspect can show who holds it.
-        _store.WriteAllTextAtomic(".rhglock", JsonUtil.Serialize(content));
+        // The lock records machine, operation and time so Inspect can show who holds it. It is
+        // written under a name of its own and moved into place without overwrite.
+        var own = ".rhglock." + Guid.NewGuid().ToString("N");
+        _store.WriteAllTextAtomic(own, JsonUtil.Serialize(content));
+        try
+        {
+            _store.Move(own, ".rhglock", false);
+            return true;
+        }
+        catch (IOException)
+        {
+            _store.DeleteFile(own);
+            return false;
+        }
     }
 
     private void ReleaseLock()

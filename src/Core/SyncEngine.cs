@@ -46,6 +46,8 @@ public sealed class SyncEngine
     private readonly IRemoteStore _store;
     private readonly LocalStateStore _localStore;
     private readonly ManifestScanner _scanner = new();
+    /// <summary>Id given to a repository without one whose repo.json could not be written.</summary>
+    private string? _fallbackRepoId;
 
     public SyncEngine(IRemoteStore store, LocalStateStore localStore)
     {
@@ -107,9 +109,10 @@ public sealed class SyncEngine
 
         if (string.IsNullOrWhiteSpace(config.RepoId))
         {
-            config.RepoId = Guid.NewGuid().ToString("N");
-            // When the write fails, the new id exists only in this process. Other machines then
-            // generate their own id, so the profiles can disagree until the write succeeds.
+            config.RepoId = _fallbackRepoId ??= Guid.NewGuid().ToString("N");
+            // When the write fails, the new id exists only in this engine, which keeps it for its
+            // later reads. Other machines then generate their own id, so the profiles can disagree
+            // until the write succeeds.
             try { WriteConfig(config); } catch { /* read-only media: keep the fallback id */ }
         }
         return config;
@@ -363,9 +366,8 @@ public sealed class SyncEngine
         // have finished in the meantime. Writing the manifest now would
         // silently destroy that machine's work.
         var freshState = ReadState();
-        // Comparing seq is the only check against a push that finished during Prepare. The lock is
-        // taken further down, so a push that starts between this check and AcquireLock is not
-        // detected here.
+        // Comparing seq catches a push that finished during Prepare. The lock is taken further
+        // down, so a push that starts between this check and AcquireLock is caught there.
         if (freshState.Seq != prepared.RemoteState.Seq)
         {
             result.Message = $"The repository changed since the comparison (seq {prepared.RemoteState.Seq} " +
@@ -402,9 +404,20 @@ public sealed class SyncEngine
 
         // The lock is taken only after every read-only check has passed, so an early return never
         // leaves a lock behind. The finally block below always removes it.
-        AcquireLock(machine, "push");
+        if (!AcquireLock(machine, "push"))
+        {
+            result.Message = LockedMessage();
+            return result;
+        }
         try
         {
+            // A push that committed between the seq check above and the lock changed seq.
+            if (ReadState().Seq != freshState.Seq)
+            {
+                result.Message = "The repository changed since the comparison. Nothing was changed. Run the push again.";
+                return result;
+            }
+
             // 1) Upload new/changed files to _incoming. live is not touched.
             var errors = UploadToIncoming(plan, profile, limiter, progress, ct,
                 out long bytesTransferred, out int filesTransferred);
@@ -688,7 +701,11 @@ public sealed class SyncEngine
             return result;
         }
 
-        AcquireLock(machineName, "resume");
+        if (!AcquireLock(machineName, "resume"))
+        {
+            result.Message = LockedMessage();
+            return result;
+        }
         try
         {
             var journalPath = FindJournalPath()!;
@@ -1126,12 +1143,24 @@ public sealed class SyncEngine
         }
     }
 
-    private void AcquireLock(string machine, string operation)
+    /// <summary>False when another machine holds the lock.</summary>
+    private bool AcquireLock(string machine, string operation)
     {
         var payload = JsonUtil.Serialize(new { Machine = machine, Operation = operation, StartedUtc = DateTime.UtcNow });
-        // The lock is a plain overwrite with no check for an existing lock; exclusion depends on
-        // the IsLocked checks made before it is taken.
-        _store.WriteAllTextAtomic(".rhglock", payload);
+        // The lock is written under a name of its own and moved into place without overwrite, so
+        // of two machines that passed the IsLocked checks at once, only one gets it.
+        var own = ".rhglock." + Guid.NewGuid().ToString("N");
+        _store.WriteAllTextAtomic(own, payload);
+        try
+        {
+            _store.Move(own, ".rhglock", false);
+            return true;
+        }
+        catch (IOException)
+        {
+            _store.DeleteFile(own);
+            return false;
+        }
     }
 
     private void ReleaseLock()

@@ -29,9 +29,9 @@ public sealed class ExclusionMatcher
             var regex = new Regex(
                 "^" + GlobToRegex(pattern) + "$",
                 RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
-            // A pattern with a slash is anchored at the root; one without is tried against each
-            // segment on its own.
-            if (pattern.Contains('/'))
+            // A pattern with a slash, or written with a leading one, is anchored at the root; one
+            // without is tried against each segment on its own.
+            if (pattern.Contains('/') || raw.Replace('\\', '/').StartsWith('/'))
             {
                 _anchored.Add(regex);
             }
