@@ -32,6 +32,8 @@ namespace AutoSync
         private const int timeoutSqlConnection = 10;
 
         private List<FileBasedSyncControl> fileBasedSyncControlList;
+        /// <summary>Minute (yyyyMMddHHmm) in which the timer last started a scheduled backup.</summary>
+        private string _lastScheduledBackupMinute;
 
         private System.ComponentModel.IContainer components;
 
@@ -541,14 +543,19 @@ namespace AutoSync
                             }
                         }
 
-                        var tableDictionary = fileBasedSyncControl.GetSpecificTableToReSync("product");
+                        // A tab without a sync control, such as the Terminal tab of a branch
+                        // without terminals, has nothing to re-sync.
+                        if (fileBasedSyncControl != null)
+                        {
+                            var tableDictionary = fileBasedSyncControl.GetSpecificTableToReSync("product");
 
-                        // The fixed start date covers every record dated from 2000 onward.
-                        _manualResyncBackgroundWorker.FromDate = new DateTime(2000,1,1);
-                        _manualResyncBackgroundWorker.ToDate = DateTime.Now;
-                        _manualResyncBackgroundWorker.DbTableDictionary = tableDictionary;
-                        new ProgressForm("Manual Re-syncing", _manualResyncBackgroundWorker, false)
-                                .ShowDialog(fileBasedSyncControl.TableNodeFactory);
+                            // The fixed start date covers every record dated from 2000 onward.
+                            _manualResyncBackgroundWorker.FromDate = new DateTime(2000,1,1);
+                            _manualResyncBackgroundWorker.ToDate = DateTime.Now;
+                            _manualResyncBackgroundWorker.DbTableDictionary = tableDictionary;
+                            new ProgressForm("Manual Re-syncing", _manualResyncBackgroundWorker, false)
+                                    .ShowDialog(fileBasedSyncControl.TableNodeFactory);
+                        }
 
                         RestartFlag = true;
                         Close();
@@ -648,8 +655,8 @@ namespace AutoSync
 
         /// <summary>
         /// The timer interval is 30000 ms, so each clock minute normally gets two ticks. The status
-        /// line can be logged twice at :00 and :30, and every minute-based check below can match
-        /// twice.
+        /// line can be logged twice at :00 and :30, and every minute-based check below but the
+        /// backup's can match twice.
         /// </summary>
         private void _runningTimer_Tick(object sender, EventArgs e)
         {
@@ -685,11 +692,14 @@ namespace AutoSync
                     int hour = Convert.ToInt32(arr[0]);
                     int min = Convert.ToInt32(arr[1]);
 
-                    // The IsBusy check keeps the second tick of the matching minute from starting
-                    // another backup while the first is still running.
+                    // The IsBusy check keeps a tick from starting another backup while one runs;
+                    // the minute kept below keeps the second tick of the matching minute from
+                    // starting another after it, or while the first waits for sync to stop.
                     if (now.Hour == hour && now.Minute == min &&
-                        UserSettings.Instance.AutoBackup && !_backupBackgroundWorker.IsBusy)
+                        UserSettings.Instance.AutoBackup && !_backupBackgroundWorker.IsBusy &&
+                        _lastScheduledBackupMinute != now.ToString("yyyyMMddHHmm"))
                     {
+                        _lastScheduledBackupMinute = now.ToString("yyyyMMddHHmm");
                         // The menu item stays disabled only for scheduled backups.
                         // _backupBackgroundWorker_RunWorkerCompleted re-enables it.
                         backupDatabaseToolStripMenuItem.Enabled = false;

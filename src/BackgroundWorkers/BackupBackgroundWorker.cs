@@ -22,14 +22,14 @@ namespace AutoSync.BackgroundWorkers
         /// <summary>
         /// Pattern for finished backup archives of this schema, branch and terminal; the terminal
         /// part is left out when the terminal number is 0. The capture group holds the 14-digit
-        /// timestamp written with DateFormat.
+        /// timestamp written with DateFormat. Built at each use, so it follows changed settings.
         /// </summary>
-        private static string BackupFileRegex = "AutosyncBackup_" + WelrinexDbHelper.LocalDatabase.SchemaName + "_" + UserSettings.Instance.BranchId + (UserSettings.Instance.TerminalNumber == 0 ? "" : "_" + UserSettings.Instance.TerminalNumber) + "_(\\d{14})\\.zip";
+        private static string BackupFileRegex => "AutosyncBackup_" + WelrinexDbHelper.LocalDatabase.SchemaName + "_" + UserSettings.Instance.BranchId + (UserSettings.Instance.TerminalNumber == 0 ? "" : "_" + UserSettings.Instance.TerminalNumber) + "_(\\d{14})\\.zip";
         /// <summary>
         /// Drops the trailing "\.zip" (4 characters) and accepts any suffix, so leftover work
         /// folders with the same name and timestamp also match.
         /// </summary>
-        private static string BackupFolderFileRegex = BackupFileRegex.Substring(0, BackupFileRegex.Length - 4) + ".*";
+        private static string BackupFolderFileRegex => BackupFileRegex.Substring(0, BackupFileRegex.Length - 4) + ".*";
         private class Progress : IProgress
         {
             public Progress(string task)
@@ -132,15 +132,15 @@ namespace AutoSync.BackgroundWorkers
 
                 if (UserSettings.Instance.BackupDirectory != "")
                 {
-                    // The destination is joined with no separator, so BackupDirectory has to end
-                    // with a slash for the copy to land inside it.
-                    if (CopyFile(baseFolder, UserSettings.Instance.BackupDirectory, backupFile))
+                    string backupDirectory = UserSettings.Instance.BackupDirectory;
+                    // The copy lands inside BackupDirectory, with or without its trailing slash.
+                    if (CopyFile(baseFolder, backupDirectory, backupFile))
                     {
-                        SyncLogger.Instance.Write("[BACKUP] Backup created in " + UserSettings.Instance.BackupDirectory + backupFile);
+                        SyncLogger.Instance.Write("[BACKUP] Backup created in " + backupDirectory + (backupDirectory.EndsWith("/") || backupDirectory.EndsWith("\\") ? "" : "/") + backupFile);
                     }
                     else
                     {
-                        SyncLogger.Instance.Write("[BACKUP] Backup not successful: " + UserSettings.Instance.BackupDirectory + backupFile);
+                        SyncLogger.Instance.Write("[BACKUP] Backup not successful: " + backupDirectory + (backupDirectory.EndsWith("/") || backupDirectory.EndsWith("\\") ? "" : "/") + backupFile);
                     }
                 }
 
@@ -155,7 +155,7 @@ namespace AutoSync.BackgroundWorkers
                 {
                     foreach (string name in this.LimitDatedFiles(UserSettings.Instance.BackupDirectory, BackupFileRegex, UserSettings.Instance.MaxBackupCount))
                     {
-                        SyncLogger.Instance.Write("[BACKUP] Deleted Backup in " + UserSettings.Instance.BackupDirectory + (baseFolder.EndsWith("/") || baseFolder.EndsWith("\\") ? "" : "/") + name);
+                        SyncLogger.Instance.Write("[BACKUP] Deleted Backup in " + UserSettings.Instance.BackupDirectory + (UserSettings.Instance.BackupDirectory.EndsWith("/") || UserSettings.Instance.BackupDirectory.EndsWith("\\") ? "" : "/") + name);
                     }
                 }
                 e.Result = true;
@@ -228,7 +228,7 @@ namespace AutoSync.BackgroundWorkers
             try
             {
                 File.Copy(sourceDirectoryPath + (sourceDirectoryPath.EndsWith("/") || sourceDirectoryPath.EndsWith("\\") ? "" : "/") + filename,
-                            destinationDirectoryPath + filename,
+                            destinationDirectoryPath + (destinationDirectoryPath.EndsWith("/") || destinationDirectoryPath.EndsWith("\\") ? "" : "/") + filename,
                             true);
                 return true;
             }
@@ -350,8 +350,8 @@ namespace AutoSync.BackgroundWorkers
         }
 
         /// <summary>
-        /// Always starts "mysqldump", whatever processName holds. The mysqldump exit code is not
-        /// checked, and neither is the content of its redirected output.
+        /// Always starts "mysqldump", whatever processName holds. A nonzero exit code throws, so a
+        /// failed dump fails the backup; the content of its redirected output is not checked.
         /// </summary>
         private void runProcess(string processName, string arguments)
         {
@@ -368,7 +368,12 @@ namespace AutoSync.BackgroundWorkers
             // Each dump has to finish before the next table starts and before the folder is
             // zipped.
             process.WaitForExit();
+            int exitCode = process.ExitCode;
             process.Close();
+            if (exitCode != 0)
+            {
+                throw new Exception(processName + " exited with code " + exitCode);
+            }
         }
 
 

@@ -66,28 +66,35 @@ namespace AutoSync.BackgroundWorkers
                     targetpath = System.IO.Path.Combine(bUpFolder, filename);
 
                     //check file is image
+                    System.Drawing.Image pic;
                     try
                     {
                         // Files GDI+ cannot load throw here and are skipped by the empty catch, so
                         // only images reach the backup folder.
-                        System.Drawing.Image pic = System.Drawing.Image.FromFile(imgTempPath);
-                        ResizeImage(pic).Save(targetpath);
+                        pic = System.Drawing.Image.FromFile(imgTempPath);
                     }
                     catch
                     {
+                        continue;
+                    }
+                    // A picture that fails to save fails the backup. The copy keeps the source's
+                    // format, and both images are released so the source is no longer locked.
+                    using (pic)
+                    using (System.Drawing.Bitmap resized = ResizeImage(pic))
+                    {
+                        resized.Save(targetpath, pic.RawFormat);
                     }
                 }
-                //delete old file before zip
+                //zip
+                ZipFolder(bUpFolder, bUpZip);
+                // Every other .zip in the backup root is removed once the new one is written, so
+                // the root holds at most the latest backup. Subfolders are not touched, since only
+                // *.zip files are listed.
+                DeleteFromPath(bUpFolderPath, bUpZip);
+
+                //delete backup folder after zip
                 try
                 {
-                    // Every .zip in the backup root is removed before the new one is written, so
-                    // the root holds at most the latest backup. Subfolders are not touched, since
-                    // only *.zip files are listed.
-                    DeleteFromPath(bUpFolderPath);
-                    //zip
-                    ZipFolder(bUpFolder, bUpZip);
-
-                    //delete backup folder after zip
                     Directory.Delete(bUpFolder, true);
                 }
                 catch
@@ -100,13 +107,16 @@ namespace AutoSync.BackgroundWorkers
             }
         }
 
-        private void DeleteFromPath(string bUpFolderPath)
+        private void DeleteFromPath(string bUpFolderPath, string keepFile)
         {
             string[] files = System.IO.Directory.GetFiles(bUpFolderPath, "*.zip");
 
             foreach (var file in files)
             {
-                File.Delete(file);
+                if (Path.GetFileName(file) != Path.GetFileName(keepFile))
+                {
+                    File.Delete(file);
+                }
             }
         }
 
@@ -132,10 +142,12 @@ namespace AutoSync.BackgroundWorkers
         {
             try
             {
-                System.Drawing.Image img = System.Drawing.Image.FromFile(file);
-                System.Drawing.Graphics gfx = System.Drawing.Graphics.FromImage(img);
-                System.Drawing.Imaging.ImageFormat imgFormat = img.RawFormat;
-                return true;
+                using (System.Drawing.Image img = System.Drawing.Image.FromFile(file))
+                using (System.Drawing.Graphics gfx = System.Drawing.Graphics.FromImage(img))
+                {
+                    System.Drawing.Imaging.ImageFormat imgFormat = img.RawFormat;
+                    return true;
+                }
 
             }
             catch (Exception)

@@ -165,13 +165,14 @@ namespace AutoSync.BackgroundWorkers
             // all work and report "No data to process."
             if (overallSize != 0)
             {
+                // Once cancelled, every later table of every later database fails at once.
+                bool killed = false;
                 foreach (var databaseTables in tablesToSync)
                 {
                     var database = databaseTables.Key;
                     var tables = databaseTables.Value;
 
                     string databaseTypeName = database.GetType().Name + " " + database.Wid;
-                    bool killed = false;
 
                     // Databases with no pending tables were left out of the dictionary by
                     // GetAllBranchPendingTables.

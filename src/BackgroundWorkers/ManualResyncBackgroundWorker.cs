@@ -200,13 +200,17 @@ namespace AutoSync.BackgroundWorkers
                         }
                         else
                         {
-                            // Without a database id filter the date filter is dropped too and the
-                            // whole table is queued.
+                            // Without a database id filter the date filter stands alone.
                             if (!filterDbId.Equals(""))
                             {
                                 if (!filter.Equals("")) filterDbId = filterDbId + " AND " + filter;
                                 query = query + " WHERE " + filterDbId;
                                 queryPosd = queryPosd + " WHERE " + filterDbId;
+                            }
+                            else if (!filter.Equals(""))
+                            {
+                                query = query + " WHERE " + filter;
+                                queryPosd = queryPosd + " WHERE " + filter;
                             }
                         }
                     }
@@ -217,6 +221,11 @@ namespace AutoSync.BackgroundWorkers
                             if (!filter.Equals("")) filterDbId = filterDbId + " AND " + filter;
                             query = query + " WHERE " + filterDbId;
                             queryPosd = queryPosd + " WHERE " + filterDbId;
+                        }
+                        else if (!filter.Equals(""))
+                        {
+                            query = query + " WHERE " + filter;
+                            queryPosd = queryPosd + " WHERE " + filter;
                         }
                     }
 

@@ -186,8 +186,8 @@ namespace AutoSync.BackgroundWorkers
                                 break;
                         }
 
-                        // Clears existing queue rows for this table and database before
-                        // re-inserting them. The LEFT JOIN lets the filters below limit the delete
+                        // Clears the queue rows for this table, keyed by this install's id as the
+                        // insert below writes them, before re-inserting them. The LEFT JOIN lets the filters below limit the delete
                         // to rows whose source row matches.
                         string deleteTableQuery = @"
                     DELETE SyncTable FROM
@@ -198,7 +198,7 @@ namespace AutoSync.BackgroundWorkers
                         ON MainTable.`" + secondaryIdColumn + @"` = SyncTable.`wid`
                     WHERE
                         SyncTable.`tablename` = '" + table.TableName + @"'
-                            AND SyncTable.`" + otherDbIdColumn + "` = " + otherDbBranchId;
+                            AND SyncTable.`" + otherDbIdColumn + "` = " + ownDbId;
 
                         string insertTableQuery = @"
                     INSERT INTO 
@@ -220,7 +220,7 @@ namespace AutoSync.BackgroundWorkers
                         ON MainTable.`" + secondaryIdColumn + @"` = SyncTable.`wid`
                     WHERE
                         SyncTable.`tablename` = '" + table.TableName + @"_posd'
-                            AND SyncTable.`" + otherDbIdColumn + "` = " + otherDbBranchId;
+                            AND SyncTable.`" + otherDbIdColumn + "` = " + ownDbId;
 
                         string insertTablePOSDQuery = @"
                     INSERT INTO 
@@ -273,14 +273,13 @@ namespace AutoSync.BackgroundWorkers
                             deleteTablePOSDQuery += " AND " + collectionPOSDCondition + " AND " + manualSyncDateCondition;
                             insertTablePOSDQuery += " WHERE " + collectionPOSDCondition + " AND " + manualSyncDateCondition;
                         }
-                        else if (!whereTable.Equals(""))
+                        else if (!whereTable.Equals("") || !manualSyncDateCondition.Equals(""))
                         {
-                            // The date condition is only applied through whereTable. A table with
-                            // DatabaseIdSource.None therefore gets all its rows re-queued,
-                            // whatever the date range.
+                            // The date condition is applied through whereTable. A table with
+                            // DatabaseIdSource.None gets the date condition alone.
                             if (!manualSyncDateCondition.Equals(""))
                             {
-                                whereTable += " AND " + manualSyncDateCondition;
+                                whereTable += (whereTable.Equals("") ? "" : " AND ") + manualSyncDateCondition;
                             }
 
                             deleteTableQuery += " AND " + whereTable;

@@ -271,9 +271,11 @@ namespace AutoSync.BackgroundWorkers
 
         private void SyncBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // When the worker completes without a stop request it is no longer busy, so
-            // RunWorkerAsync can start the next full cycle at once.
-            if (!IsWorkerStopped)
+            // When the worker completes without a stop request or an error it is no longer busy,
+            // so RunWorkerAsync can start the next full cycle at once. An error stops it.
+            if (e.Error != null)
+                SyncLogger.Instance.Write("SyncBackgroundWorker Stopped: " + e.Error.ToString());
+            else if (!IsWorkerStopped)
                 this.RunWorkerAsync();
             else
                 SyncLogger.Instance.Write("SyncBackgroundWorker Stopped");

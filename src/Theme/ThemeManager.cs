@@ -60,9 +60,13 @@ namespace AutoSync.Theme
             // An unchanged mode returns here, so no event fires even when persist is true.
             if (CurrentMode == mode) return;
             CurrentMode = mode;
-            // Only persisted changes raise ThemeChanged, with a null sender. A silent switch still
-            // changes Palette, so open forms keep old colours until ApplyTo runs again.
-            if (persist) ThemeChanged?.Invoke(null, EventArgs.Empty);
+            // Only persisted changes are saved and raise ThemeChanged, with a null sender. A silent
+            // switch still changes Palette, so open forms keep old colours until ApplyTo runs again.
+            if (persist)
+            {
+                ThemeSettingsStore.Save(mode);
+                ThemeChanged?.Invoke(null, EventArgs.Empty);
+            }
         }
 
         /// <summary>Apply current palette to the form and all descendants.</summary>

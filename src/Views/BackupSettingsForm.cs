@@ -79,11 +79,10 @@ namespace AutoSync.Views
                     int hour = 0;
                     int minute = 0;
 
-                    // A part that fails to parse stays 0 and is not rejected, so "a:30" passes as
-                    // 00:30; only hours above 23 or minutes above 59 fail.
-                    Int32.TryParse(hourMinute[0], out hour);
-                    Int32.TryParse(hourMinute[1], out minute);
-                    if (hour>23 || minute>59) {
+                    // A part that is not a number, an hour outside 0-23 or a minute outside 0-59
+                    // fails.
+                    if (!Int32.TryParse(hourMinute[0], out hour) || !Int32.TryParse(hourMinute[1], out minute) ||
+                        hour<0 || hour>23 || minute<0 || minute>59) {
                         timeIsWrongFormat = true;
                     break;
                     }

@@ -135,16 +135,47 @@ namespace AutoSync.Tests
         [InlineData(false)]
         public void ScheduledBackupStartsAtItsBackupTimeWhenAutoBackupIsOn(bool autoBackup)
         {
+            // Both ticks below fall in one minute.
+            if (DateTime.Now.Second > 40)
+                System.Threading.Thread.Sleep((61 - DateTime.Now.Second) * 1000);
             var now = DateTime.Now;
             Set("AutoBackup", autoBackup);
-            Set("BackupTime", "3:15," + now.ToString("H:mm") + "," + now.AddMinutes(1).ToString("H:mm"));
+            Set("BackupTime", "3:15," + now.ToString("H:mm"));
             using (var form = new MainForm())
             {
-                var dialogs = Dialogs.Answer(() => Reflect.Click(form, "_runningTimer_Tick"), RunBackup);
+                // The 30 s timer ticks twice in the minute; the second tick starts no other backup.
+                var dialogs = Dialogs.Answer(() =>
+                {
+                    Reflect.Click(form, "_runningTimer_Tick");
+                    Reflect.Click(form, "_runningTimer_Tick");
+                }, RunBackup);
 
-                Assert.Equal(autoBackup, dialogs.Any(x => x.Contains("Backup database successful!")));
+                Assert.Equal(autoBackup ? 1 : 0, dialogs.Count(x => x.Contains("Backup database successful!")));
                 Assert.Equal(autoBackup ? 1 : 0, Zips(copyFolder).Length);
             }
+        }
+
+        [Fact]
+        public void BackupWithATableThatFailsToDumpFailsAndPrunesNothing()
+        {
+            Set("MaxBackupCount", 1);
+            CreateZip(copyFolder, prefix + "20200101100000.zip");
+            TestEnvironment.Sql(TestEnvironment.Database, "CREATE TABLE `gone` (`id` INT); CREATE VIEW `broken` AS SELECT `id` FROM `gone`; DROP TABLE `gone`;");
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    var dialogs = Dialogs.Answer(() => Reflect.Click(form, "backupDatabaseToolStripMenuItem_Click"), RunBackup);
+
+                    Assert.Contains(dialogs, x => x.Contains("Backup database failed!"));
+                }
+            }
+            finally
+            {
+                TestEnvironment.Sql(TestEnvironment.Database, "DROP VIEW `broken`");
+            }
+            Assert.Empty(Zips(initialFolder));
+            Assert.Equal(new[] { prefix + "20200101100000.zip" }, Zips(copyFolder));
         }
 
         [Fact]
@@ -246,7 +277,7 @@ namespace AutoSync.Tests
             var names = new[] { "20240101", "20240102", "20240103" }.Select(x => prefix + x + "000000.zip").ToArray();
             foreach (var name in names)
                 CreateZip(copyFolder, name);
-            var regex = (string)typeof(BackupBackgroundWorker).GetField("BackupFileRegex", Any).GetValue(null);
+            var regex = (string)typeof(BackupBackgroundWorker).GetProperty("BackupFileRegex", Any).GetValue(null);
 
             Call(new BackupBackgroundWorker(), "LimitDatedFiles", copyFolder, regex, 0);
 

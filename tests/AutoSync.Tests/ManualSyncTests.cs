@@ -87,10 +87,12 @@ namespace AutoSync.Tests
         [Fact]
         public void ManualReSyncQueuesTheTickedTablesRowsDatedInTheRangeForTheirBranch()
         {
+            // Products carry no branch: only their date picks them.
             TestEnvironment.Sql(Db, @"
                 INSERT INTO `purchasereceivehead` (`wid`, `branchid`, `receivedate`) VALUES
                     (1, 10, '2024-03-01 00:00:00'), (2, 10, '2024-03-05 23:59:59'), (3, 10, '2024-02-29 23:59:59'),
-                    (4, 10, '2024-03-06 00:00:00'), (5, 11, '2024-03-03 00:00:00');");
+                    (4, 10, '2024-03-06 00:00:00'), (5, 11, '2024-03-03 00:00:00');
+                INSERT INTO `product` (`wid`, `lastmodifieddate`) VALUES (101, '2024-03-02'), (102, '2024-03-07');");
             using (var form = new MainForm())
             {
                 Assert.True(form.RunCheckers());
@@ -99,11 +101,11 @@ namespace AutoSync.Tests
                 var dialogs = clickMenu(form, "manualReSyncToolStripMenuItem_Click", "resync");
                 Assert.Contains(dialogs, x => x.Contains("Please check at least one item to manually sync."));
 
-                tick(branchControl(form), "purchasereceivehead");
+                tick(branchControl(form), "purchasereceivehead", "product");
                 dialogs = clickMenu(form, "manualReSyncToolStripMenuItem_Click", "resync", new DateTime(2024, 3, 1), new DateTime(2024, 3, 5));
 
                 Assert.Contains(dialogs, x => x.Contains("Manual Re-sync successful!"));
-                Assert.Equal("purchasereceivehead\t1\t11\npurchasereceivehead\t2\t11",
+                Assert.Equal("purchasereceivehead\t1\t11\npurchasereceivehead\t2\t11\nproduct\t101\t11",
                     TestEnvironment.Sql(Db, "SELECT `tablename`, `wid`, `branchid` FROM `sync` ORDER BY `wid`"));
             }
         }
@@ -138,10 +140,19 @@ namespace AutoSync.Tests
             }
         }
 
-        [Fact]
-        public void SyncSettingsSavesItsThreeValuesAndReQueuesProductsWhenBranchPricesChange()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SyncSettingsSavesItsThreeValuesAndReQueuesProductsWhenBranchPricesChange(bool onAnEmptyTerminalTab)
         {
             TestEnvironment.Sql(Db, "INSERT INTO `product` (`wid`, `lastmodifieddate`) VALUES (101, '2001-01-01'), (102, NOW())");
+            // A branch without terminals keeps an empty Terminal tab: nothing there to re-sync.
+            var terminalHostname = typeof(UserSettings).GetProperty("TerminalFileServerHostname");
+            if (onAnEmptyTerminalTab)
+            {
+                TestEnvironment.Sql(Db, "DELETE FROM `terminal`");
+                terminalHostname.SetValue(UserSettings.Instance, "127.0.0.1:" + SyncServer.FreePort());
+            }
             var settingsFile = Path.Combine(TestEnvironment.BaseDirectory, "Settings.xml");
             try
             {
@@ -149,19 +160,25 @@ namespace AutoSync.Tests
                 {
                     Assert.True(form.RunCheckers());
                     form.Start();
+                    if (onAnEmptyTerminalTab)
+                        Reflect.Field<TabControl>(form, "_syncTabControl").SelectedTab = Reflect.Field<TabPage>(form, "_branchToTerminalSyncTablePage");
 
                     var dialogs = clickMenu(form, "syncSettingsToolStripMenuItem_Click", "admin");
 
                     Assert.Contains(dialogs, x => x.Contains("Re-sync products to all branches"));
-                    Assert.Contains(dialogs, x => x.Contains("Manual Re-sync successful!"));
+                    Assert.Equal(!onAnEmptyTerminalTab, dialogs.Any(x => x.Contains("Manual Re-sync successful!")));
                     Assert.True(form.RestartFlag);
                 }
                 var application = XDocument.Load(settingsFile).Root.Element("Application");
                 Assert.Equal(new[] { "0", "11", "11" }, new[] { "SyncMode", "BranchesToSync", "BranchPricesToSync" }.Select(x => application.Element(x).Value));
-                Assert.Equal("product\t101\t11\nproduct\t102\t11", TestEnvironment.Sql(Db, "SELECT `tablename`, `wid`, `branchid` FROM `sync` ORDER BY `wid`"));
+                Assert.Equal(onAnEmptyTerminalTab ? "" : "product\t101\t11\nproduct\t102\t11", TestEnvironment.Sql(Db, "SELECT `tablename`, `wid`, `branchid` FROM `sync` ORDER BY `wid`"));
             }
             finally
             {
+                terminalHostname.SetValue(UserSettings.Instance, "");
+                if (onAnEmptyTerminalTab)
+                    TestEnvironment.Sql(Db, "INSERT INTO `terminal` (`wid`, `terminalno`, `branchid`, `sqlserver`, `sqlport`, `sqldatabase`, `sqlusername`, `sqlpassword`) " +
+                        "VALUES (1, 1, 10, '127.0.0.1', '3306', 'autosyncpos1', 'autosync', 'autosync')");
                 // Back to the test settings, in memory and in the file.
                 UserSettings.Instance.SyncMode = SyncMode.Manual;
                 UserSettings.Instance.BranchesToSync = new int[0];
