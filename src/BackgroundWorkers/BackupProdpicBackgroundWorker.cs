@@ -69,7 +69,7 @@ namespace AutoSync.BackgroundWorkers
                     System.Drawing.Image pic;
                     try
                     {
-                        // Files GDI+ cannot load throw here and are skipped by the empty catch, so
+                        // Files GDI+ cannot load throw here and are skipped by the catch, so
                         // only images reach the backup folder.
                         pic = System.Drawing.Image.FromFile(imgTempPath);
                     }
