@@ -458,20 +458,8 @@ public sealed class RepoMaintenance
     private bool AcquireLock(string machine, string operation)
     {
         var content = new { machine, operation, utc = DateTime.UtcNow };
-        // The lock records machine, operation and time so Inspect can show who holds it. It is
-        // written under a name of its own and moved into place without overwrite.
-        var own = ".rhglock." + Guid.NewGuid().ToString("N");
-        _store.WriteAllTextAtomic(own, JsonUtil.Serialize(content));
-        try
-        {
-            _store.Move(own, ".rhglock", false);
-            return true;
-        }
-        catch (IOException)
-        {
-            _store.DeleteFile(own);
-            return false;
-        }
+        // The lock records machine, operation and time so Inspect can show who holds it.
+        return _engine.TryWriteLock(JsonUtil.Serialize(content));
     }
 
     private void ReleaseLock()

@@ -1144,11 +1144,16 @@ public sealed class SyncEngine
     }
 
     /// <summary>False when another machine holds the lock.</summary>
-    private bool AcquireLock(string machine, string operation)
+    private bool AcquireLock(string machine, string operation) =>
+        TryWriteLock(JsonUtil.Serialize(new { Machine = machine, Operation = operation, StartedUtc = DateTime.UtcNow }));
+
+    /// <summary>
+    /// Writes <paramref name="payload"/> as the lock; false when another machine holds it. The lock
+    /// is written under a name of its own and moved into place without overwrite, so of two
+    /// machines that passed the IsLocked checks at once, only one gets it.
+    /// </summary>
+    internal bool TryWriteLock(string payload)
     {
-        var payload = JsonUtil.Serialize(new { Machine = machine, Operation = operation, StartedUtc = DateTime.UtcNow });
-        // The lock is written under a name of its own and moved into place without overwrite, so
-        // of two machines that passed the IsLocked checks at once, only one gets it.
         var own = ".rhglock." + Guid.NewGuid().ToString("N");
         _store.WriteAllTextAtomic(own, payload);
         try
