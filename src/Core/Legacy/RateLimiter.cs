@@ -1,6 +1,6 @@
 namespace AutoSync.Core.Legacy;
 
-/// <summary>Token bucket shared by all concurrent transfers (spec §9.2).</summary>
+/// <summary>Token bucket shared by all concurrent transfers.</summary>
 public sealed class RateLimiter
 {
     private readonly long _bytesPerSecond;

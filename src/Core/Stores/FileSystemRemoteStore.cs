@@ -4,7 +4,7 @@ using AutoSync.Utils;
 
 namespace AutoSync.Core.Stores;
 
-/// <summary>A local or UNC folder as a remote (spec §1.1, NetworkDriveBasedStrategy).</summary>
+/// <summary>A local or UNC folder as a remote.</summary>
 public sealed class FileSystemRemoteStore : IRemoteStore
 {
     private readonly string _root;

@@ -3,7 +3,7 @@ using AutoSync.Core.Legacy;
 namespace AutoSync.Core.Stores;
 
 /// <summary>
-/// Path-based remote file store (spec §7.1). All paths are forward-slashed and relative to
+/// Path-based remote file store. All paths are forward-slashed and relative to
 /// the remote store root; callers never see the underlying storage.
 /// </summary>
 public interface IRemoteStore

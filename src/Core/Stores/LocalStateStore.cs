@@ -4,7 +4,7 @@ using AutoSync.Utils;
 namespace AutoSync.Core.Stores;
 
 /// <summary>
-/// Per-computer tool files, kept in LocalApplicationData (spec §1.1): the profile list
+/// Per-computer tool files, kept in LocalApplicationData: the profile list
 /// (<c>local.json</c>) and the per-repository baseline manifest. Nothing here is
 /// authoritative — losing the whole folder only re-creates profiles and forces one rescan.
 /// </summary>

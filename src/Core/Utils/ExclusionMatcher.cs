@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace AutoSync.Core.Utils;
 
 /// <summary>
-/// The tool's "glob" exclusion dialect (spec §5):
+/// The tool's "glob" exclusion dialect:
 /// segment-only patterns ("bin", "*.tmp") match any path segment at any depth; anchored
 /// patterns ("Build/*.bak") match from the project root; "*" never crosses a separator.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace AutoSync.Core.Utils;
 
-/// <summary>The tool-owned files at a network-folder root (spec §1).</summary>
+/// <summary>The tool-owned files at a network-folder root.</summary>
 public static class RepoLayout
 {
     /// <summary>
@@ -11,7 +11,7 @@ public static class RepoLayout
     public const string RepoConfigFile = "repo.json";
     public const string StateFile = "state.json";
     public const string ManifestFile = "manifest.json.gz";
-    public const string LockFile = ".rhglock";             // hidden marker per §6
+    public const string LockFile = ".rhglock";             // hidden marker
     public const string HistoryFile = "_history.jsonl";
     public const string LiveDir = "_live";
     public const string IncomingDir = "_incoming";
@@ -30,7 +30,7 @@ public static class RepoLayout
     public static string ChangeSetManifest(string id) => Join(ChangeSetRoot(id), ChangeSetFile);
     public static string ChangeSetFilePath(string id, string relPath) => Join(Join(ChangeSetRoot(id), ChangeSetFilesDir), relPath);
 
-    /// <summary>The project may not carry any of the machinery's own names (spec §1.1).</summary>
+    /// <summary>The project may not carry any of the machinery's own names.</summary>
     public static readonly string[] ReservedNames =
     [
         LiveDir,
