@@ -70,7 +70,7 @@ public sealed class SyncEngine
         // sync state, so it must outlive the repository folder.
         if (string.IsNullOrWhiteSpace(config.RepoId))
             config.RepoId = Guid.NewGuid().ToString("N");
-        config.LayoutVersion = 1;
+        config.LayoutVersion = RepoLayout.CurrentLayoutVersion;
         config.CreatedUtc = DateTime.UtcNow;
         config.CreatedBy = machineName;
 
@@ -100,7 +100,7 @@ public sealed class SyncEngine
     public RepoConfig ReadConfig()
     {
         var config = JsonUtil.Deserialize<RepoConfig>(_store.ReadAllText("repo.json"));
-        if (config.LayoutVersion > 1)
+        if (config.LayoutVersion > RepoLayout.CurrentLayoutVersion)
         {
             throw new InvalidOperationException(
                 $"Repository layout version {config.LayoutVersion} is newer than this client " +
