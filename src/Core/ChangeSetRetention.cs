@@ -160,11 +160,11 @@ public static class ChangeSetRetention
 		// The format is exact, so an id with extra characters or a different layout falls through
 		// to the manifest.
 		if (DateTime.TryParseExact(stamp, IdTimeFormat, CultureInfo.InvariantCulture,
-				DateTimeStyles.None, out var id))
+				DateTimeStyles.None, out var local))
 		{
 			// Ids carry this machine's local time, so interpret them as local rather
 			// than pretending the wall-clock string is already UTC.
-			return DateTime.SpecifyKind(id, DateTimeKind.Local).ToUniversalTime();
+			return DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime();
 		}
 
 		// Unrecognisable name: fall back to the manifest's own stamp, and give up
