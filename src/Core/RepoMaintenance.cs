@@ -207,8 +207,7 @@ public sealed class RepoMaintenance
                 try
                 {
                     using Stream s = _store.OpenRead(f.Path);
-                    string h = HashStream(s);
-                    differs = !string.Equals(h, entry.Hash, StringComparison.OrdinalIgnoreCase);
+                    differs = !string.Equals(HashStream(s), entry.Hash, StringComparison.OrdinalIgnoreCase);
                 }
                 catch (OperationCanceledException) { throw; }
                 catch { differs = true; }
@@ -457,9 +456,8 @@ public sealed class RepoMaintenance
     /// <summary>False when another caller holds the lock.</summary>
     private bool AcquireLock(string machine, string operation)
     {
-        var content = new { machine, operation, utc = DateTime.UtcNow };
         // The lock records machine, operation and time so Inspect can show who holds it.
-        return _engine.TryWriteLock(JsonUtil.Serialize(content));
+        return _engine.TryWriteLock(JsonUtil.Serialize(new { machine, operation, utc = DateTime.UtcNow }));
     }
 
     private void ReleaseLock()
