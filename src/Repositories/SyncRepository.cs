@@ -76,8 +76,7 @@ namespace AutoSync.Repositories
                 initializeTransactions();
                 _checkPointMethodLog = "GetWidCountToSync `" + table.TableName + "`";
 
-                DataTable table2 = new DataTable();
-                string sql, sql2;
+                string branchTable, branchClause;
 
                 // With terminal number 0 this instance runs at a branch. A terminal target, or an
                 // instance running on a terminal, reads `terminalsync` by terminal number. A
@@ -86,13 +85,13 @@ namespace AutoSync.Repositories
                 if ((UserSettings.Instance.TerminalNumber == 0 && Database is Terminal) ||
                     (UserSettings.Instance.TerminalNumber != 0 && Database is Branch))
                 {
-                    sql = "terminalsync";
-                    sql2 = " AND `terminalno` = " + UserSettings.Instance.TerminalNumber;
+                    branchTable = "terminalsync";
+                    branchClause = " AND `terminalno` = " + UserSettings.Instance.TerminalNumber;
                 }
                 else if (UserSettings.Instance.TerminalNumber == 0 && Database is Branch)
                 {
-                    sql = "sync";
-                    sql2 = " AND `branchid` = " + UserSettings.Instance.BranchId;
+                    branchTable = "sync";
+                    branchClause = " AND `branchid` = " + UserSettings.Instance.BranchId;
                 }
                 else
                 {
@@ -103,10 +102,10 @@ namespace AutoSync.Repositories
                     SELECT
                         COUNT(DISTINCT `wid`)
                     FROM
-                        `" + sql + @"`
+                        `" + branchTable + @"`
                     WHERE
                         `tablename` = '" + table.TableName + @"'
-                            " + sql2;
+                            " + branchClause;
                 _checkPointQueryLog = _remoteSqlCommand.CommandText;
 
                 var wids = (long)_remoteSqlCommand.ExecuteScalar();
@@ -116,10 +115,10 @@ namespace AutoSync.Repositories
                         SELECT
                             COUNT(DISTINCT `wid`)
                         FROM
-                            `" + sql + @"`
+                            `" + branchTable + @"`
                         WHERE
                             `tablename` = '" + table.TableName + @"_posd'
-                                " + sql2;
+                                " + branchClause;
                     _checkPointQueryLog = _remoteSqlCommand.CommandText;
                     wids += (long)_remoteSqlCommand.ExecuteScalar();
                 }
@@ -1258,25 +1257,25 @@ namespace AutoSync.Repositories
         {
             long rowsAffected = 0;
             _checkPointMethodLog = "insertDataTable `" + table.TableName + "`";
-            string sql = null,
-                    sql2 = null,
+            string updateQuery = null,
+                    columnsQuery = null,
                     valuesQuery = null,
-                    sql4 = null,
+                    rowQuery = null,
                     value = null;
             // An empty table returns before any SQL is built. Without this, the Substring calls
             // below would run on empty strings.
             if (table.Rows.Count == 0)
                 return 0;
 
-            sql2 = "";
-            sql = "";
+            columnsQuery = "";
+            updateQuery = "";
             foreach (DataColumn column in table.Columns)
             {
                 if (!column.ColumnName.Equals("id"))
                 {
-                    sql2 += ", `" + column.ColumnName + "`";
+                    columnsQuery += ", `" + column.ColumnName + "`";
                     if (updateOnKeyDuplicate)
-                        sql += ", `" + column.ColumnName + "` = VALUES(`" + column.ColumnName + "`)";
+                        updateQuery += ", `" + column.ColumnName + "` = VALUES(`" + column.ColumnName + "`)";
                 }
             }
             // Example: 1200 rows give three INSERTs, of 500, 500 and 200 rows.
@@ -1285,7 +1284,7 @@ namespace AutoSync.Repositories
                 valuesQuery = "";
                 for (var j = i; j < (i + MaxRowLimit) && j < table.Rows.Count; j++)
                 {
-                    sql4 = "";
+                    rowQuery = "";
                     DataRow row = table.Rows[j];
                     foreach (DataColumn column in table.Columns)
                     {
@@ -1315,11 +1314,11 @@ namespace AutoSync.Repositories
                                 // becomes an empty string.
                                 value = MySqlHelper.EscapeString(row[column.ColumnName].ToString());
                             }
-                            sql4 += ", '" + value + "'";
+                            rowQuery += ", '" + value + "'";
                         }
                     }
                     valuesQuery += @",
-                    (" + sql4.Substring(2) + ")";
+                    (" + rowQuery.Substring(2) + ")";
 
                 }
 
@@ -1328,12 +1327,11 @@ namespace AutoSync.Repositories
                 _localSqlCommand.CommandText = @"
                 INSERT INTO
                     `" + table.TableName + @"`
-                (" + sql2.Substring(2) + @")
+                (" + columnsQuery.Substring(2) + @")
                 VALUES" + valuesQuery.Substring(1) + (updateOnKeyDuplicate ? @"
-                ON DUPLICATE KEY UPDATE " + sql.Substring(2) : "");
+                ON DUPLICATE KEY UPDATE " + updateQuery.Substring(2) : "");
                 _checkPointQueryLog = _localSqlCommand.CommandText;
-                var rowsAffect = _localSqlCommand.ExecuteNonQuery();
-                rowsAffected += rowsAffect;
+                rowsAffected += _localSqlCommand.ExecuteNonQuery();
             }
 
             return rowsAffected;
