@@ -304,8 +304,8 @@ namespace AutoSync.Repositories
                 var headData = getDataByWids(headTableName, wids);
                 if (origHeadTableName.Equals("stockdeliveryhead"))
                 {
-                    var branchId = Database as Branch;
-                    var remoteBranchId = branchId.Wid;
+                    var branch = Database as Branch;
+                    var remoteBranchId = branch.Wid;
 
                     // Only deliveries that the remote branch sends or receives are kept.
                     // Loaded into an empty copy, since CopyToDataTable() throws when none match.
@@ -319,7 +319,7 @@ namespace AutoSync.Repositories
                     if (localHeadData.Rows.Count > 0)
                     {
                         var localWids = localHeadData.AsEnumerable().Select(row => row.Field<long>("wid").ToString()).ToList();
-                        var t = newHeadData.Rows.Cast<DataRow>().Where(r => localWids.Contains(r.Field<long>("wid").ToString()))
+                        var matchedHeadData = newHeadData.Rows.Cast<DataRow>().Where(r => localWids.Contains(r.Field<long>("wid").ToString()))
                             .CopyToDataTable();
 
                         // Where this database already holds a delivery with a later
@@ -327,14 +327,14 @@ namespace AutoSync.Repositories
                         // dropped from both the list and the rows to insert, so the local row is
                         // neither overwritten nor deleted. A date that does not parse becomes
                         // DateTime.MinValue, so the side with a readable date is taken as newer.
-                        foreach (var pair in (localHeadData.AsEnumerable().Join(t.AsEnumerable(), dt1Rows => dt1Rows.Field<long>("wid"),
+                        foreach (var pair in (localHeadData.AsEnumerable().Join(matchedHeadData.AsEnumerable(), dt1Rows => dt1Rows.Field<long>("wid"),
                             dt2Rows => dt2Rows.Field<long>("wid"), (dt1Rows, dt2Rows) => new { dt1Rows, dt2Rows })).ToList())
                         {
-                            DateTime l;
-                            DateTime dt2l;
-                            DateTime.TryParse(pair.dt1Rows["lastmodifieddate"].ToString(), out dt2l);
-                            DateTime.TryParse(pair.dt2Rows["lastmodifieddate"].ToString(), out l);
-                            if (dt2l > l)
+                            DateTime incomingDate;
+                            DateTime localDate;
+                            DateTime.TryParse(pair.dt1Rows["lastmodifieddate"].ToString(), out localDate);
+                            DateTime.TryParse(pair.dt2Rows["lastmodifieddate"].ToString(), out incomingDate);
+                            if (localDate > incomingDate)
                             {
                                 wids.Remove(pair.dt1Rows["wid"].ToString());
                                 var dataRow = newHeadData.AsEnumerable().FirstOrDefault(x => x.Field<long>("wid") == pair.dt2Rows.Field<long>("wid"));
@@ -421,21 +421,21 @@ namespace AutoSync.Repositories
                     localSalesmemoTableName = "salesdetailmemo",
                     localSeniorDetailreceiptTableName = "seniorpwd_details",
                     localTransactioncutoffTableName = "transactioncutoffs";
-                var wids2 = new List<string>();
+                var detailWids = new List<string>();
 
                 // Sales discounts, memos, senior/PWD details and cutoffs exist only from schema 3
-                // (and 3.4 for the last three). They are never synced for _posd tables. wids2
+                // (and 3.4 for the last three). They are never synced for _posd tables. detailWids
                 // holds the detail wids they hang off.
                 if (!isPosd && origHeadTableName.Equals("saleshead") && DbVersion >= 3)
                 {
-                    wids2 = convertDataTableColumnToList(detailData, "wid");
+                    detailWids = convertDataTableColumnToList(detailData, "wid");
                     saleheadDiscountsData = getDataByColumns(localSaleheadDiscountsTableName, new KeyValuePair<string, List<string>>("salesheadwid", wids));
-                    salesdetailDiscountsData = getDataByColumns(localSalesdetailDiscountsTableName, new KeyValuePair<string, List<string>>("salesdetailwid", wids2));
+                    salesdetailDiscountsData = getDataByColumns(localSalesdetailDiscountsTableName, new KeyValuePair<string, List<string>>("salesdetailwid", detailWids));
                     if (DbVersion >= 3.4M)
                     {
                         seniorpwdDetailsData = getDataByColumns(localSeniorDetailreceiptTableName, new KeyValuePair<string, List<string>>("salesheadwid", wids));
                         transactioncutoffsData = getDataByColumns(localTransactioncutoffTableName, new KeyValuePair<string, List<string>>("salesheadwid", wids));
-                        salesmemoData = getDataByColumns(localSalesmemoTableName, new KeyValuePair<string, List<string>>("salesdetailwid", wids2));
+                        salesmemoData = getDataByColumns(localSalesmemoTableName, new KeyValuePair<string, List<string>>("salesdetailwid", detailWids));
                     }
                 }
 
@@ -508,7 +508,7 @@ namespace AutoSync.Repositories
                                         new[] { "salesheadwid" }, wids.Select(x => new[] { x }).ToArray());
 
                     deleteOldDataByColumns(localSalesdetailDiscountsTableName, lastSalesdetailDiscountId,
-                                        new[] { "salesdetailwid" }, wids2.Select(x => new[] { x }).ToArray());
+                                        new[] { "salesdetailwid" }, detailWids.Select(x => new[] { x }).ToArray());
 
                     if (DbVersion >= 3.4M)
                     {
@@ -519,7 +519,7 @@ namespace AutoSync.Repositories
                                             new[] { "salesheadwid" }, wids.Select(x => new[] { x }).ToArray());
 
                         deleteOldDataByColumns(localSalesmemoTableName, lastSalesmemoId,
-                                            new[] { "salesdetailwid" }, wids2.Select(x => new[] { x }).ToArray());
+                                            new[] { "salesdetailwid" }, detailWids.Select(x => new[] { x }).ToArray());
                     }
                 }
 
