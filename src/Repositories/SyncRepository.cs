@@ -848,16 +848,16 @@ namespace AutoSync.Repositories
 
             for (var i = 0; i < whereArgs.Count(); i++)
             {
-                var clause2 = "";
+                var rowClause = "";
                 for (var j = 0; j < where.Count(); j++)
                 {
-                    clause2 += " AND " + where[j] + " = '" + MySqlHelper.EscapeString(whereArgs[i][j] ?? "") + "'";
+                    rowClause += " AND " + where[j] + " = '" + MySqlHelper.EscapeString(whereArgs[i][j] ?? "") + "'";
                 }
                 // Example: where {"headid"} with args [["5"],["7"]] builds ") OR (headid = '5') OR
                 // (headid = '7'". Substring(5) drops the leading ") OR ", and the closing ")" is
                 // added below. With lastId 120 the WHERE becomes `id` <= 120 AND ((headid = '5')
                 // OR (headid = '7')).
-                clause += ") OR (" + clause2.Substring(5);
+                clause += ") OR (" + rowClause.Substring(5);
             }
             clause = clause.Substring(5) + ")";
 
@@ -1354,9 +1354,9 @@ namespace AutoSync.Repositories
             var idsToSync = new DataTable();
             var exemptions = new List<KeyValuePair<string, string>>();
             var centralBranchId = 0;
-            string table = "", idWhereClause = "", where = "", where2 = "";
+            string syncTable = "", receiverTable = "", syncIdColumn = "", receiverIdColumn = "";
             var givenId = 0;
-            string query = "", whereClause = "";
+            string query = "";
             AutoSync.Entities.Table searchedTable = null, searchedTable2 = null;
 
             if (widsCopy.Count == 0)
@@ -1373,10 +1373,10 @@ namespace AutoSync.Repositories
                 BranchSyncTableList.Instance.Count(x => x.TableName.Equals(tableName)) != 0)
             {
                 searchedTable = BranchSyncTableList.Instance.Single(x => x.TableName.Equals(tableName));
-                table = "sync";
-                idWhereClause = "branch";
-                where = "branchid";
-                where2 = "wid";
+                syncTable = "sync";
+                receiverTable = "branch";
+                syncIdColumn = "branchid";
+                receiverIdColumn = "wid";
                 centralBranchId = 10;
                 givenId = UserSettings.Instance.BranchId;
             }
@@ -1384,10 +1384,10 @@ namespace AutoSync.Repositories
                 TerminalSyncTableList.Instance.Count(x => x.TableName.Equals(tableName)) != 0)
             {
                 searchedTable = TerminalSyncTableList.Instance.Single(x => x.TableName.Equals(tableName));
-                table = "terminalsync";
-                idWhereClause = "terminal";
-                where = "terminalno";
-                where2 = "terminalno";
+                syncTable = "terminalsync";
+                receiverTable = "terminal";
+                syncIdColumn = "terminalno";
+                receiverIdColumn = "terminalno";
                 centralBranchId = 0;
                 givenId = UserSettings.Instance.TerminalNumber;
                 searchedTable2 = BranchSyncTableList.Instance.Single(x => x.TableName.Equals(tableName));
@@ -1401,16 +1401,16 @@ namespace AutoSync.Repositories
             // default receivers.
             _localSqlCommand.CommandText = @"
                     SELECT
-                        `" + where2 + @"`
+                        `" + receiverIdColumn + @"`
                     FROM
-                        `" + idWhereClause + @"`
+                        `" + receiverTable + @"`
                     WHERE
-                        `" + where2 + @"` <> " + givenId;
+                        `" + receiverIdColumn + @"` <> " + givenId;
             _checkPointQueryLog = _localSqlCommand.CommandText;
             _localSqlDataReader = _localSqlCommand.ExecuteReader();
             idsToSync.Load(_localSqlDataReader);
             _localSqlDataReader.Close();
-            var idsWidsToSync = convertDataTableColumnToList(idsToSync, where2);
+            var idsWidsToSync = convertDataTableColumnToList(idsToSync, receiverIdColumn);
 
             // SyncType.All sends every wid to every other receiver. Example: 3 wids and 4 other
             // branches give 12 queue rows.
@@ -1491,17 +1491,17 @@ namespace AutoSync.Repositories
                             case DatabaseIdSource.BranchIdAndForBranchIdColumn:
                             case DatabaseIdSource.BranchIdAndForBranchColumn:
                             case DatabaseIdSource.BranchIdAndToBranchIdColumn:
-                                var branchField2 = "";
+                                var branchField = "";
                                 switch(searchedTable.DatabaseIdSource)
                                 {
                                     case DatabaseIdSource.BranchIdAndForBranchIdColumn:
-                                        branchField2 = "forbranchid";
+                                        branchField = "forbranchid";
                                         break;
                                     case DatabaseIdSource.BranchIdAndForBranchColumn:
-                                        branchField2 = "forbranch";
+                                        branchField = "forbranch";
                                         break;
                                     case DatabaseIdSource.BranchIdAndToBranchIdColumn:
-                                        branchField2 = "tobranchid";
+                                        branchField = "tobranchid";
                                         break;
                                 }
                                 _localSqlCommand.CommandText = @"
@@ -1511,7 +1511,7 @@ namespace AutoSync.Repositories
                                         `" + tableName + @"`
                                     WHERE
                                         `wid` IN ("+ stringListToCommaSeparatedValues(widsCopy) +@")
-                                            AND `" + branchField2 + @"` <> " + UserSettings.Instance.BranchId;
+                                            AND `" + branchField + @"` <> " + UserSettings.Instance.BranchId;
                                 _checkPointQueryLog = _localSqlCommand.CommandText;
                                 _localSqlDataReader = _localSqlCommand.ExecuteReader();
                                 idsToSync.Reset();
@@ -1545,7 +1545,7 @@ namespace AutoSync.Repositories
                             idsToSync.Load(_localSqlDataReader);
                             _localSqlDataReader.Close();
 
-                            if (table.Equals("terminalsync"))
+                            if (syncTable.Equals("terminalsync"))
                             {
                                 foreach (var wid in widsCopy)
                                 {
@@ -1556,7 +1556,7 @@ namespace AutoSync.Repositories
                                     }
                                 }
                             }
-                            else if (table.Equals("sync"))
+                            else if (syncTable.Equals("sync"))
                             {
                                 // On the branch side, each record is queued only for the branch
                                 // named in its branchid column. Rows that belong to this branch
@@ -1585,7 +1585,7 @@ namespace AutoSync.Repositories
                             _localSqlDataReader.Close();
                             foreach (DataRow dataRow in idsToSync.Rows)
                             {
-                                exemptions.Add(new KeyValuePair<string, string>(dataRow["wid"].ToString(), dataRow[where].ToString()));
+                                exemptions.Add(new KeyValuePair<string, string>(dataRow["wid"].ToString(), dataRow[syncIdColumn].ToString()));
                             }
                             break;
                         case DatabaseIdSource.FromBranchAndToBranchIdColumn:
@@ -1601,7 +1601,7 @@ namespace AutoSync.Repositories
                             idsToSync.Reset();
                             idsToSync.Load(_localSqlDataReader);
                             _localSqlDataReader.Close();
-                            if (table.Equals("terminalsync"))
+                            if (syncTable.Equals("terminalsync"))
                             {
                                 foreach (var wid in widsCopy)
                                 {
@@ -1612,7 +1612,7 @@ namespace AutoSync.Repositories
                                     }
                                 }
                             }
-                            else if (table.Equals("sync"))
+                            else if (syncTable.Equals("sync"))
                             {
                                 // Transfer records go to both their source and their destination
                                 // branch. The central branch and this branch are skipped. A
@@ -1669,7 +1669,7 @@ namespace AutoSync.Repositories
                             idsToSync.Load(_localSqlDataReader);
                             _localSqlDataReader.Close();
 
-                            if (table.Equals("terminalsync"))
+                            if (syncTable.Equals("terminalsync"))
                             {
                                 foreach (var wid in widsCopy)
                                 {
@@ -1680,7 +1680,7 @@ namespace AutoSync.Repositories
                                     }
                                 }
                             }
-                            else if (table.Equals("sync"))
+                            else if (syncTable.Equals("sync"))
                             {
                                 foreach (DataRow dataRow in idsToSync.Rows)
                                 {
@@ -1755,8 +1755,8 @@ namespace AutoSync.Repositories
             // depending on the direction chosen above.
             _localSqlCommand.CommandText = @"
             INSERT INTO
-                `" + table + @"`
-            (`tablename`, `wid`, `" + where + @"`)
+                `" + syncTable + @"`
+            (`tablename`, `wid`, `" + syncIdColumn + @"`)
             VALUES" + query.Substring(1);
             _checkPointQueryLog = _localSqlCommand.CommandText;
             return _localSqlCommand.ExecuteNonQuery();
