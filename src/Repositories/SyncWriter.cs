@@ -343,11 +343,11 @@ namespace AutoSync.Repositories
                     //Compare dates and overwrite those data whose date is earlier than the other
                     if (i.dt1Rows.Table.Columns.Contains(DateField))
                     {
-                        DateTime dt1dt2Date, dt1Date;
+                        DateTime dt2Date, dt1Date;
 
 
                         //If there is no date presence, meaning either the node opted for an exclusion or the node refers to lower nodes
-                        if (!(DateTime.TryParse(i.dt2Rows[DateField].ToString(), out dt1dt2Date) && DateTime.TryParse(i.dt1Rows[DateField].ToString(), out dt1Date)))
+                        if (!(DateTime.TryParse(i.dt2Rows[DateField].ToString(), out dt2Date) && DateTime.TryParse(i.dt1Rows[DateField].ToString(), out dt1Date)))
                         {
                             newReferenceKeys.Remove(Convert.ToInt64(i.dt2Rows[headRefKey]));
                             continue;
