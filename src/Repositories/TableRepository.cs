@@ -176,10 +176,10 @@ namespace AutoSync.Repositories
 
             // DateTime.MinValue is treated as "no date" and written as the zero date. These date
             // strings are quoted by the string branch below.
-            if (value is DateTime dateTimeValue2)
+            if (value is DateTime dateTime)
             {
-                value = dateTimeValue2 != DateTime.MinValue
-                    ? dateTimeValue2.ToString("yyyy-MM-dd HH:mm:ss")
+                value = dateTime != DateTime.MinValue
+                    ? dateTime.ToString("yyyy-MM-dd HH:mm:ss")
                     : "0000-00-00 00:00:00";
             }
 
@@ -189,7 +189,7 @@ namespace AutoSync.Repositories
             {
                 value = "NULL";
             }
-            else if (value is string valueString)
+            else if (value is string)
             {
                 value = "'" + MySqlHelper.EscapeString(value.ToString()) + "'";
             }
@@ -217,7 +217,7 @@ namespace AutoSync.Repositories
                 int remainder = 0;
                 if ((remainder = whereArgs.Length % BulkRowRate) > 0)
                 {
-                    MySqlCommand lastCommand = _prepareDeleteCommand(connection, tableName: tableName, andWhereColumns: andWhereColumns, rows: (int)remainder, constantAndWhereArgs: constantAndWhereArgs);
+                    MySqlCommand lastCommand = _prepareDeleteCommand(connection, tableName: tableName, andWhereColumns: andWhereColumns, rows: remainder, constantAndWhereArgs: constantAndWhereArgs);
 
                     for (var k = 0; k < remainder; k++)
                     {
@@ -239,9 +239,9 @@ namespace AutoSync.Repositories
                     return totalRowsAffected;
                 }
 
-                MySqlCommand currentCommand = _prepareDeleteCommand(connection, tableName: tableName, andWhereColumns: andWhereColumns, rows: (int)BulkRowRate, constantAndWhereArgs: constantAndWhereArgs);
+                MySqlCommand currentCommand = _prepareDeleteCommand(connection, tableName: tableName, andWhereColumns: andWhereColumns, rows: BulkRowRate, constantAndWhereArgs: constantAndWhereArgs);
                 // This division is exact because the remainder is taken out first.
-                int runs = (int) ((whereArgs.Length-remainder) / BulkRowRate); // Round runs
+                int runs = (whereArgs.Length-remainder) / BulkRowRate; // Round runs
                 for (var i = 0; i < runs; i++)
                 {
                     for (var j = 0; j < BulkRowRate; j++)
@@ -294,7 +294,7 @@ namespace AutoSync.Repositories
                 // reused full-size commands with values rebound each run.
                 if ((remainder = dataTable.Rows.Count % BulkRowRate) > 0)
                 {
-                    MySqlCommand lastCommand = _prepareInsertCommand(connection, tableName: dataTable.TableName, columnNames: columnNames, rows: (int)remainder);
+                    MySqlCommand lastCommand = _prepareInsertCommand(connection, tableName: dataTable.TableName, columnNames: columnNames, rows: remainder);
 
                     for (int k = 0; k < remainder; k++)
                     {
@@ -313,8 +313,8 @@ namespace AutoSync.Repositories
                     return totalRowsAffected;
                 }
                 
-                MySqlCommand currentCommand = _prepareInsertCommand(connection, tableName: dataTable.TableName, columnNames: columnNames, rows: (int)BulkRowRate);
-                int runs = (int) ((dataTable.Rows.Count-remainder) / BulkRowRate); // Round runs
+                MySqlCommand currentCommand = _prepareInsertCommand(connection, tableName: dataTable.TableName, columnNames: columnNames, rows: BulkRowRate);
+                int runs = (dataTable.Rows.Count-remainder) / BulkRowRate; // Round runs
                 for (var i = 0; i < runs; i++)
                 {
                     for (var j = 0; j < BulkRowRate; j++)
