@@ -75,7 +75,7 @@ namespace AutoSync.Repositories
                 WHERE
                     `particular` = 'branchid'
                 LIMIT 1").ExecuteReader().Rows[0][0].ToString();
-            bool isTryParseSuccessful = long.TryParse(result, out dbBranchId);
+            long.TryParse(result, out dbBranchId);
 
             return dbBranchId;
         }

@@ -83,7 +83,7 @@ namespace AutoSync.Repositories
             {
                 // A value that does not parse is added as 0, because TryParse sets its out value
                 // to 0 on failure.
-                bool isTryParseSuccessful = long.TryParse(row[0].ToString(), out dbTerminalNumber);
+                long.TryParse(row[0].ToString(), out dbTerminalNumber);
                 dbTerminalNumbers.Add(dbTerminalNumber);
             }
 
