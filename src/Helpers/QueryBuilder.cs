@@ -70,19 +70,17 @@ namespace AutoSync.Helpers
 
         public DataTable Execute()
         {
-            DataTable table = MySqlTransactionScope.ExecuteTransaction(connection =>
+            return MySqlTransactionScope.ExecuteTransaction(connection =>
             {
                 string query = GenerateQuery();
                 MySqlTransactionScope.CurrentDbCommand = new MySqlCommand(query, connection);
                 DataSet ds = MySqlHelper.ExecuteDataset(connection, query);
 
-                DataTable table2 = ds.Tables[0];
-                table2.TableName = _tableName;
-                ds.Tables.Remove(table2);
-                return table2;
+                DataTable table = ds.Tables[0];
+                table.TableName = _tableName;
+                ds.Tables.Remove(table);
+                return table;
             });
-
-            return table;
         }
 
         public string GenerateQuery()
