@@ -29,19 +29,19 @@ namespace AutoSync.Helpers
                     writer.WriteStartObject();
                     foreach(DataColumn c in t.Columns)
                     {
-                        object value2;
+                        object cellValue;
                         if(c.DataType == typeof(MySqlDateTime) && row[c.ColumnName] != DBNull.Value)
                         {
                             MySqlDateTime mysqlDateTime = (MySqlDateTime)row[c.ColumnName];
-                            value2 = !mysqlDateTime.IsValidDateTime ? "0000-00-00 00:00:00" : mysqlDateTime.GetDateTime().ToString("yyy-MM-dd HH:mm:ss");
+                            cellValue = !mysqlDateTime.IsValidDateTime ? "0000-00-00 00:00:00" : mysqlDateTime.GetDateTime().ToString("yyy-MM-dd HH:mm:ss");
                         }
                         else
                         {
-                            value2 = row[c.ColumnName];
+                            cellValue = row[c.ColumnName];
                         }
 
                         writer.WritePropertyName(c.ColumnName);
-                        writer.WriteValue(value2);
+                        writer.WriteValue(cellValue);
                     }
 
                     writer.WriteEndObject();
@@ -70,7 +70,7 @@ namespace AutoSync.Helpers
                 {
                     columnsTypes.Clear();
 
-                    bool firstTable = true;
+                    bool firstRow = true;
                     List<string> columnOrder = new List<string>();
 
                     foreach(JToken jt3 in jt2) // The columns 
@@ -82,11 +82,11 @@ namespace AutoSync.Helpers
                             if(value != null && !columnsTypes.ContainsKey(key))
                             { columnsTypes.Add(key, value.GetType()); }
 
-                            if(firstTable)
+                            if(firstRow)
                             { columnOrder.Add(key); }
                         }
 
-                        firstTable = false;
+                        firstRow = false;
                     }
 
                     foreach(string column in columnOrder)
