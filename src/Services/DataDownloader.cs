@@ -239,8 +239,7 @@ namespace AutoSync.Services
               string name = propertyItem.Name;
               foreach (JToken last_item in propertyItem)
               {
-                object myItem = last_item;
-                JObject obj = (myItem as JObject);
+                JObject obj = last_item as JObject;
                 foreach (KeyValuePair<string, JToken> val in obj)
                 {
                   if (val.Key == "size")
