@@ -10,7 +10,7 @@ public enum LogLevel
     Error,
 }
 
-/// <summary>Destination for log lines, e.g. the Log tab (spec §11.1).</summary>
+/// <summary>Destination for log lines, e.g. the Log tab.</summary>
 public interface ILogSink
 {
     /// <summary>
@@ -22,7 +22,7 @@ public interface ILogSink
 /// <summary>
 /// Single-execution runs log under their own job name so they stream live to the Log tab;
 /// scheduled and startup runs log under "Automatic" so unattended activity never floods
-/// the log during a manual session (spec §11.1).
+/// the log during a manual session.
 /// </summary>
 public enum JobSource
 {
