@@ -1410,7 +1410,7 @@ namespace AutoSync.Repositories
             _localSqlDataReader = _localSqlCommand.ExecuteReader();
             idsToSync.Load(_localSqlDataReader);
             _localSqlDataReader.Close();
-            var idsWidsToSync = convertDataTableColumnToList(idsToSync, receiverIdColumn);
+            var receiverIds = convertDataTableColumnToList(idsToSync, receiverIdColumn);
 
             // SyncType.All sends every wid to every other receiver. Example: 3 wids and 4 other
             // branches give 12 queue rows.
@@ -1418,7 +1418,7 @@ namespace AutoSync.Repositories
             {
                 foreach (var wid in widsCopy)
                 {
-                    foreach (var id in idsWidsToSync)
+                    foreach (var id in receiverIds)
                     {
                         query += @",
                         ('" + tableName + @"', " + toSqlValue(wid) + ", " + toSqlValue(id) + ")";
@@ -1549,7 +1549,7 @@ namespace AutoSync.Repositories
                             {
                                 foreach (var wid in widsCopy)
                                 {
-                                    foreach (var id in idsWidsToSync)
+                                    foreach (var id in receiverIds)
                                     {
                                         query += @",
                                     ('" + tableName + @"', " + toSqlValue(wid) + ", " + toSqlValue(id) + ")";
@@ -1605,7 +1605,7 @@ namespace AutoSync.Repositories
                             {
                                 foreach (var wid in widsCopy)
                                 {
-                                    foreach (var id in idsWidsToSync)
+                                    foreach (var id in receiverIds)
                                     {
                                         query += @",
                                     ('" + tableName + @"', " + toSqlValue(wid) + ", " + toSqlValue(id) + ")";
@@ -1673,7 +1673,7 @@ namespace AutoSync.Repositories
                             {
                                 foreach (var wid in widsCopy)
                                 {
-                                    foreach (var id in idsWidsToSync)
+                                    foreach (var id in receiverIds)
                                     {
                                         query += @",
                                 ('" + tableName + @"', " + toSqlValue(wid) + ", " + toSqlValue(id) + ")";
@@ -1708,7 +1708,7 @@ namespace AutoSync.Repositories
                                     var terminalNumber = WelrinexDbHelper.GetTerminalNumberFromWid(wid);
                                     if (terminalNumber == 0)
                                     {
-                                        foreach (var id in idsWidsToSync)
+                                        foreach (var id in receiverIds)
                                         {
                                             exemptions.Add(new KeyValuePair<string, string>(wid, id));
                                         }
@@ -1725,7 +1725,7 @@ namespace AutoSync.Repositories
                         default:
                             foreach (var wid in widsCopy)
                             {
-                                foreach (var id in idsWidsToSync)
+                                foreach (var id in receiverIds)
                                 {
                                     query += @",
                                 ('" + tableName + @"', " + toSqlValue(wid) + ", " + toSqlValue(id) + ")";
