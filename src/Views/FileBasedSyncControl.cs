@@ -29,7 +29,7 @@ namespace AutoSync.Views
         private DataSenderBackgroundWorker dataSenderThread;
         private DataReceiverBackgroundWorker dataReceiverThread;
         private Timer _fetchTimer;
-        private Timer _recieverTimer;
+        private Timer _receiverTimer;
         private bool reRunBackgroundWorker = true;
         private bool startFlag;
 
@@ -228,7 +228,7 @@ namespace AutoSync.Views
         {
             if (!e.Cancelled)
             {
-                this._recieverTimer.Start();
+                this._receiverTimer.Start();
             }
         }
 
@@ -268,7 +268,7 @@ namespace AutoSync.Views
 
         private void _receiverTimer_Tick(object sender, EventArgs e)
         {
-            this._recieverTimer.Stop();
+            this._receiverTimer.Stop();
             dataReceiverThread.RunWorkerAsync();
         }
 
@@ -470,8 +470,8 @@ namespace AutoSync.Views
             tableView.ReceiverStatus = FormatSize(progress.TableSize, (int)(100 * progress.TableProgressSize / progress.TableSize)) + (progress.InProgress ? " <<" : "");
             tableView.ReceiverRemainingSize = progress.TableSize;
 
-            var tb = tableView.Parent;
-            tb.ReceiverStatus = FormatSize(tb.Sum(x => x.ReceiverRemainingSize), -1) + (progress.InProgress ? " <<" : "");
+            var databaseView = tableView.Parent;
+            databaseView.ReceiverStatus = FormatSize(databaseView.Sum(x => x.ReceiverRemainingSize), -1) + (progress.InProgress ? " <<" : "");
         }
 
         /// <summary>
@@ -517,11 +517,11 @@ namespace AutoSync.Views
         {
             foreach (var branchView in branchViews)
             {
-                foreach (var children in branchView)
+                foreach (var child in branchView)
                 {
-                    if (table == children.Table)
+                    if (table == child.Table)
                     {
-                        return children;
+                        return child;
                     }
                 }
             }
@@ -629,8 +629,8 @@ namespace AutoSync.Views
         /// </summary>
         public Dictionary<Database, IList<Table>> FilterCheckedItemsByReceivable()
         {
-            var tableToReceieve = this.GetCheckedTables();
-            foreach (var kvp in tableToReceieve)
+            var tableToReceive = this.GetCheckedTables();
+            foreach (var kvp in tableToReceive)
             {
                 var branch = kvp.Key;
                 var tableList = kvp.Value;
@@ -647,7 +647,7 @@ namespace AutoSync.Views
                 }
             }
 
-            return tableToReceieve;
+            return tableToReceive;
         }
 
         public override Dictionary<Database, IList<Table>> GetTablesToManualReSync()
@@ -669,7 +669,7 @@ namespace AutoSync.Views
             }
             else if (backgroundWorker is DataReceiverBackgroundWorker)
             {
-                timer = _recieverTimer;
+                timer = _receiverTimer;
             }
 
             if (backgroundWorker.IsBusy)
@@ -695,7 +695,7 @@ namespace AutoSync.Views
         /// Collects every table whose name matches, in every database. The match is case-sensitive
         /// and exact, and databases without a match are left out.
         /// </summary>
-        public override Dictionary<Database, IList<Table>> GetSpecificTableToReSync(string _tableName)
+        public override Dictionary<Database, IList<Table>> GetSpecificTableToReSync(string tableName)
         {
             this.Enabled = false;
 
@@ -703,7 +703,7 @@ namespace AutoSync.Views
             foreach (var d in this.DatabaseViewList)
             {
                 var tableList = new List<Table>();
-                d.Where(x => x.Table.TableName == _tableName).ToList().ForEach(x => tableList.Add(x.Table));
+                d.Where(x => x.Table.TableName == tableName).ToList().ForEach(x => tableList.Add(x.Table));
 
                 if (tableList.Count != 0)
                 {
@@ -777,10 +777,10 @@ namespace AutoSync.Views
             this._fetchTimer.Interval = 300 * 1000;
             this._fetchTimer.Tick += this._fetchTimer_Tick;
 
-            this._recieverTimer = new Timer();
-            this._recieverTimer.Enabled = false;
-            this._recieverTimer.Interval = 300 * 1000;
-            this._recieverTimer.Tick += this._receiverTimer_Tick;
+            this._receiverTimer = new Timer();
+            this._receiverTimer.Enabled = false;
+            this._receiverTimer.Interval = 300 * 1000;
+            this._receiverTimer.Tick += this._receiverTimer_Tick;
 
             // repeatAfter is 0 in Manual mode and 10 otherwise. It is passed to each worker
             // together with the auto flag.
