@@ -101,7 +101,7 @@ namespace AutoSync.Views
             this.branchesToSyncCheckBox.TabIndex = 2;
             this.branchesToSyncCheckBox.Text = "Sync only selected branches:";
             this.branchesToSyncCheckBox.UseVisualStyleBackColor = true;
-            this.branchesToSyncCheckBox.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+            this.branchesToSyncCheckBox.CheckedChanged += new System.EventHandler(this.branchesToSyncCheckBox_CheckedChanged);
             // 
             // saveButton
             // 

@@ -84,7 +84,7 @@ namespace AutoSync.Views
             initialSyncMode = UserSettings.Instance.SyncMode;
         }
 
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void branchesToSyncCheckBox_CheckedChanged(object sender, EventArgs e)
         {
             branchesToSyncPanel.Enabled = branchesToSyncCheckBox.Checked;
         }
