@@ -12,7 +12,7 @@ namespace AutoSync.Views
             InitializeComponent();
             this.backupDirectoryTextBox.Text = UserSettings.Instance.InitialBackupDirectory;
             this.backupDirectory2TextBox.Text = UserSettings.Instance.BackupDirectory;
-            this.maxBackupCountTextBox.Value = (decimal) UserSettings.Instance.MaxBackupCount;
+            this.maxBackupCountTextBox.Value = UserSettings.Instance.MaxBackupCount;
             this.autoBackupTimeTextBox.Text = UserSettings.Instance.BackupTime;
             // Auto-backup times mean nothing in manual mode, so the time box and its labels are
             // hidden; the stored value is still saved back unchanged.

@@ -78,7 +78,7 @@ namespace AutoSync.Views
             branchPricesToSyncTreeListView.SetObjects(BranchPriceToSyncDbView);
 
             syncModeComboBox.DataSource = Enum.GetValues(typeof(SyncMode));
-            syncModeComboBox.SelectedItem = (SyncMode)UserSettings.Instance.SyncMode;
+            syncModeComboBox.SelectedItem = UserSettings.Instance.SyncMode;
 
             // Kept so Save can put the in-memory SyncMode back to its value when the form opened.
             initialSyncMode = UserSettings.Instance.SyncMode;
