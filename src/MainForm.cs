@@ -792,7 +792,7 @@ namespace AutoSync
                 }
         }
 
-        private void _manualSyncBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void _manualResyncBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if ((bool)e.Result)
             {
@@ -1135,7 +1135,7 @@ namespace AutoSync
             this._manualResyncBackgroundWorker.FromDate = new System.DateTime(((long)(0)));
             this._manualResyncBackgroundWorker.ToDate = new System.DateTime(((long)(0)));
             this._manualResyncBackgroundWorker.WorkerReportsProgress = true;
-            this._manualResyncBackgroundWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this._manualSyncBackgroundWorker_RunWorkerCompleted);
+            this._manualResyncBackgroundWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this._manualResyncBackgroundWorker_RunWorkerCompleted);
             // 
             // checkUpdatesToolStripMenuItem
             // 

@@ -23,16 +23,16 @@ namespace AutoSync.BackgroundWorkers
 
         public ManualResyncBackgroundWorker()
         {
-            this.DoWork += ManualSyncBackgroundWorker_DoWork;
+            this.DoWork += ManualResyncBackgroundWorker_DoWork;
             this.WorkerReportsProgress = true;
         }
 
         /// <summary>
         /// e.Argument must be an ITableNodeFactory; any other type throws on the cast.
         /// </summary>
-        void ManualSyncBackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
+        void ManualResyncBackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            var ts = (ITableNodeFactory)e.Argument;
+            var tableNodeFactory = (ITableNodeFactory)e.Argument;
 
             SyncLogger.Instance.Write("[M SYNC] Manual Sync Start");
 
@@ -75,7 +75,7 @@ namespace AutoSync.BackgroundWorkers
 
                 foreach (Table table in pair.Value)
                 {
-                    TableNode tableNode = ts.CreateTableNode(table.TableName, 0);
+                    TableNode tableNode = tableNodeFactory.CreateTableNode(table.TableName, 0);
                     SyncLogger.Instance.Write("[M SYNC] Building Manual Sync Query For: " + table.TableName);
                     
                     string filter = "";
