@@ -238,10 +238,7 @@ namespace AutoSync.BackgroundWorkers
                 {
                     e.Result = (bool)e.Result && e1.IsSuccess;
 
-                    string nameDbId = "";
-                    nameDbId = pair.Key.Wid.ToString();
-
-                    SyncLogger.Instance.Write("[M SYNC] Manual Sync " + pair.Key.GetType().Name + " " + nameDbId + " " + ((e1.IsSuccess) ? "SUCCESS" : "FAIL"));
+                    SyncLogger.Instance.Write("[M SYNC] Manual Sync " + pair.Key.GetType().Name + " " + pair.Key.Wid + " " + ((e1.IsSuccess) ? "SUCCESS" : "FAIL"));
                 };
 
             }
