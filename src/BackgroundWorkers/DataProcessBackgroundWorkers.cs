@@ -158,9 +158,9 @@ namespace AutoSync.BackgroundWorkers
                 var isSenderSuccessful = false;
                 var isReceiverSuccessful = false;
 
-                var dbTable = tablesPair.Key;
+                var database = tablesPair.Key;
                 var values = tablesPair.Value;
-                var uniqueName = dbTable.GetType().Name + " " + dbTable.Wid;
+                var uniqueName = database.GetType().Name + " " + database.Wid;
                 Dictionary<string, long> fetcherStatuses = new Dictionary<string, long>();
                 Dictionary<string, long> uploaderStatuses = new Dictionary<string, long>();
                 Dictionary<string, long> downloaderStatuses = new Dictionary<string, long>();
@@ -174,7 +174,7 @@ namespace AutoSync.BackgroundWorkers
                     {
                         // Each status source is queried separately. A failure is logged and leaves
                         // its success flag false, so the other sources still report.
-                        fetcherStatuses = FetcherThread.GetDbPendingTables(dbTable);
+                        fetcherStatuses = FetcherThread.GetDbPendingTables(database);
                         errorMessages.Add("Fetch Status " + uniqueName + " SUCCESS");
                         isFetcherSuccessful = true;
                     }
@@ -192,7 +192,7 @@ namespace AutoSync.BackgroundWorkers
                     ReportProgress(progressPercentage);
                     try
                     {
-                        uploaderStatuses = UploaderThread.GetDbPendingTables(dbTable);
+                        uploaderStatuses = UploaderThread.GetDbPendingTables(database);
                         errorMessages.Add("Upload Status " + uniqueName + " SUCCESS");
                         isUploaderSuccessful = true;
                     }
@@ -207,7 +207,7 @@ namespace AutoSync.BackgroundWorkers
                     ReportProgress(progressPercentage);
                     try
                     {
-                        downloaderStatuses = DownloaderThread.GetDbPendingTables(dbTable);
+                        downloaderStatuses = DownloaderThread.GetDbPendingTables(database);
                         errorMessages.Add("Download Status " + uniqueName + " SUCCESS");
                         isDownloaderSuccessful = true;
                     }
@@ -222,7 +222,7 @@ namespace AutoSync.BackgroundWorkers
                     ReportProgress(progressPercentage);
                     try
                     {
-                        patcherStatuses = PatcherThread.GetDbPendingTables(dbTable);
+                        patcherStatuses = PatcherThread.GetDbPendingTables(database);
                         errorMessages.Add("Patch Status " + uniqueName + " SUCCESS");
                         isPatcherSuccessful = true;
                     }
@@ -240,7 +240,7 @@ namespace AutoSync.BackgroundWorkers
                 {
                     try
                     {
-                        senderStatuses = SenderThread.GetDbPendingTables(dbTable);
+                        senderStatuses = SenderThread.GetDbPendingTables(database);
                         errorMessages.Add("Send Status " + uniqueName + " SUCCESS");
                         isSenderSuccessful = true;
                     }
@@ -255,7 +255,7 @@ namespace AutoSync.BackgroundWorkers
                     ReportProgress(progressPercentage);
                     try
                     {
-                        receiverStatuses = ReceiverThread.GetDbPendingTables(dbTable);
+                        receiverStatuses = ReceiverThread.GetDbPendingTables(database);
                         errorMessages.Add("Receive Status " + uniqueName + " SUCCESS");
                         isReceiverSuccessful = true;
                     }
@@ -282,7 +282,7 @@ namespace AutoSync.BackgroundWorkers
                     // counts only if it has an entry and also passes that worker's table filter.
                     if (isFetcherSuccessful)
                     {
-                        if (fetcherStatuses.ContainsKey(table.TableName) && FetcherThread.DatabaseTableFilter(dbTable, table))
+                        if (fetcherStatuses.ContainsKey(table.TableName) && FetcherThread.DatabaseTableFilter(database, table))
                         {
                             state.FetcherRemainingRows = fetcherStatuses[table.TableName];
                         }
@@ -293,7 +293,7 @@ namespace AutoSync.BackgroundWorkers
                     }
                     if (isUploaderSuccessful)
                     {
-                        if (uploaderStatuses.ContainsKey(table.TableName) && UploaderThread.DatabaseTableFilter(dbTable, table))
+                        if (uploaderStatuses.ContainsKey(table.TableName) && UploaderThread.DatabaseTableFilter(database, table))
                         {
                             state.UploaderRemainingSizeInKb = uploaderStatuses[table.TableName];
                         }
@@ -304,7 +304,7 @@ namespace AutoSync.BackgroundWorkers
                     }
                     if (isDownloaderSuccessful)
                     {
-                        if (downloaderStatuses.ContainsKey(table.TableName) && DownloaderThread.DatabaseTableFilter(dbTable, table))
+                        if (downloaderStatuses.ContainsKey(table.TableName) && DownloaderThread.DatabaseTableFilter(database, table))
                         {
                             state.DownloaderRemainingSizeInKb = downloaderStatuses[table.TableName];
                         }
@@ -315,7 +315,7 @@ namespace AutoSync.BackgroundWorkers
                     }
                     if (isPatcherSuccessful)
                     {
-                        if (patcherStatuses.ContainsKey(table.TableName) && PatcherThread.DatabaseTableFilter(dbTable, table))
+                        if (patcherStatuses.ContainsKey(table.TableName) && PatcherThread.DatabaseTableFilter(database, table))
                         {
                             state.PatcherRemainingSizeInKb = patcherStatuses[table.TableName];
                         }
@@ -326,7 +326,7 @@ namespace AutoSync.BackgroundWorkers
                     }
                     if (isSenderSuccessful)
                     {
-                        if (senderStatuses.ContainsKey(table.TableName) && SenderThread.DatabaseTableFilter(dbTable, table))
+                        if (senderStatuses.ContainsKey(table.TableName) && SenderThread.DatabaseTableFilter(database, table))
                         {
                             state.SenderRemainingRows = senderStatuses[table.TableName];
                         }
@@ -337,7 +337,7 @@ namespace AutoSync.BackgroundWorkers
                     }
                     if (isReceiverSuccessful)
                     {
-                        if (receiverStatuses.ContainsKey(table.TableName) && ReceiverThread.DatabaseTableFilter(dbTable, table))
+                        if (receiverStatuses.ContainsKey(table.TableName) && ReceiverThread.DatabaseTableFilter(database, table))
                         {
                             state.ReceiverRemainingSizeInKb = receiverStatuses[table.TableName];
                         }
