@@ -427,13 +427,13 @@ namespace AutoSync.BackgroundWorkers
             // to the batch outcome.
             e.Result = false;
 
-            var queryBuilder = new SqlQuery(@"
+            var showTriggersQuery = new SqlQuery(@"
                 SHOW
                     triggers
                 WHERE
                     `table` = 'productinventoryadjust'");
 
-            var result = queryBuilder.ExecuteReader();
+            var result = showTriggersQuery.ExecuteReader();
 
             // With no triggers on productinventoryadjust the job stops before any change, and
             // Result stays false.
