@@ -92,7 +92,7 @@ namespace AutoSync.Views
                         .GetMember(branch.Status.ToString())
                         .Where(type => type.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false).Count() > 0).First()
                         .GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), true)
-                        .Cast<System.ComponentModel.DescriptionAttribute>().Single() as System.ComponentModel.DescriptionAttribute).Description;
+                        .Cast<System.ComponentModel.DescriptionAttribute>().Single()).Description;
                 }
                 else if (x is Table)
                 {
@@ -104,7 +104,7 @@ namespace AutoSync.Views
                             .GetMember(table.SyncStatus.ToString())
                             .Where(type => type.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false).Count() > 0).First()
                             .GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), true)
-                            .Cast<System.ComponentModel.DescriptionAttribute>().Single() as System.ComponentModel.DescriptionAttribute).Description;
+                            .Cast<System.ComponentModel.DescriptionAttribute>().Single()).Description;
                 }
                 return "";
             };

@@ -100,7 +100,7 @@ namespace AutoSync.Views
                     // Looks up the DescriptionAttribute on the enum member that matches Status.
                     // First() and Single() throw if the member has no DescriptionAttribute, so
                     // every status value needs exactly one.
-                    return (((DescriptionAttribute)(terminal.Status.GetType()).GetMember(terminal.Status.ToString()).Where
+                    return (((terminal.Status.GetType()).GetMember(terminal.Status.ToString()).Where
                         (type => type.GetCustomAttributes(typeof(DescriptionAttribute), false).Count() != 0)
                         .First().GetCustomAttributes(typeof(DescriptionAttribute), true).Cast<DescriptionAttribute>().Single())).Description;
                 }
@@ -111,7 +111,7 @@ namespace AutoSync.Views
                     // Tables with status None show a blank status cell rather than its description.
                     if (table.SyncStatus != TableSyncStatus.None)
                     {
-                        return (((DescriptionAttribute)(table.SyncStatus.GetType()).GetMember(table.SyncStatus.ToString()).Where
+                        return (((table.SyncStatus.GetType()).GetMember(table.SyncStatus.ToString()).Where
                             (type => type.GetCustomAttributes(typeof(DescriptionAttribute), false).Count() != 0)
                             .First().GetCustomAttributes(typeof(DescriptionAttribute), true).Cast<DescriptionAttribute>().Single())).Description;
                     }
@@ -140,7 +140,7 @@ namespace AutoSync.Views
                         if (terminalTotalCount != 0)
                         {
                             decimal percent = (decimal)terminal.Tables.Sum(y => y.SyncedCount)
-                                            / (decimal)terminalTotalCount * 100;
+                                            / terminalTotalCount * 100;
 
                             return percent.ToString("N2");
                         }
@@ -158,7 +158,7 @@ namespace AutoSync.Views
                         if (tableCount != 0)
                         {
                             decimal percent = (decimal)table.SyncedCount
-                                    / (decimal)tableCount * 100;
+                                    / tableCount * 100;
 
                             return percent.ToString("N2");
                         }
