@@ -172,12 +172,12 @@ namespace AutoSync.BackgroundWorkers
             if (fHeight > fWidth) //protrait
             {
                 newHeight = _HEIGHT; //base
-                newWidth = (int)(((float)fWidth / (float)fHeight) * _HEIGHT);
+                newWidth = (int)((fWidth / fHeight) * _HEIGHT);
             }
             else if (fWidth > fHeight) //landscape
             {
                 newWidth = _WIDTH; //base
-                newHeight = (int)(((float)fHeight / (float)fWidth) * _WIDTH);
+                newHeight = (int)((fHeight / fWidth) * _WIDTH);
             }
 
             System.Drawing.Rectangle newMeasurement = new System.Drawing.Rectangle(0, 0, newWidth, newHeight);

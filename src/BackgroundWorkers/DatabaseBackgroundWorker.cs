@@ -42,7 +42,7 @@ namespace AutoSync.BackgroundWorkers
         private void DatabaseBackgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // Report Progress (Update UI)
-            (_treeListView as ObjectListView).SetObjects(_databaseList);
+            _treeListView.SetObjects(_databaseList);
         }
 
         private void DatabaseBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)

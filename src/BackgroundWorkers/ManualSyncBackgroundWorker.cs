@@ -55,17 +55,17 @@ namespace AutoSync.BackgroundWorkers
                     // `terminalno`.
                     if (item.Key is Branch && UserSettings.Instance.TerminalNumber == 0)
                     {
-                        SyncLogger.Instance.Write("[M SYNC] Manual Sync Branch: " + ((Branch)item.Key).Wid);
+                        SyncLogger.Instance.Write("[M SYNC] Manual Sync Branch: " + item.Key.Wid);
                         otherDbType = "sync";
                         otherDbIdColumn = "branchid";
-                        otherDbBranchId = ((Branch)item.Key).Wid;
+                        otherDbBranchId = item.Key.Wid;
                         ownDbId = UserSettings.Instance.BranchId;
                     }
                     else if (item.Key is Terminal || UserSettings.Instance.TerminalNumber != 0)
                     {
                         if (item.Key is Terminal)
                         {
-                            otherDbBranchId = ((Terminal)item.Key).Wid;
+                            otherDbBranchId = item.Key.Wid;
                         }
                         else
                         {
@@ -88,7 +88,7 @@ namespace AutoSync.BackgroundWorkers
                     }
                     else if (item.Key is Branch)
                     {
-                        bigDbBranchId = ((Branch)item.Key).Wid;
+                        bigDbBranchId = item.Key.Wid;
                         bigDbTerminalNo = 0;
                     }
                     else if (item.Key is Terminal)

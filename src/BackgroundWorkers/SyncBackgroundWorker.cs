@@ -64,9 +64,9 @@ namespace AutoSync.BackgroundWorkers
                 #region get database setting
                 // A Database that is neither Branch nor Terminal leaves databaseSetting null.
                 if (database is Branch)
-                    databaseSetting = BranchRepository.GetByWid((database as Branch).Wid);
+                    databaseSetting = BranchRepository.GetByWid(database.Wid);
                 else if (database is Terminal)
-                    databaseSetting = TerminalRepository.GetByWid((database as Terminal).Wid);
+                    databaseSetting = TerminalRepository.GetByWid(database.Wid);
                 #endregion
 
                 // The connection fields are copied from the stored settings on every pass, before
