@@ -33,9 +33,7 @@ namespace AutoSync.Views
             // rows.
             if (WelrinexDbHelper.LocalDatabaseVersion >= 3.0m && UserSettings.Instance.TerminalNumber == 0)
             {
-                var _terminalList = TerminalRepository.GetAll();
-
-                _terminalList.ForEach(x => _dbList.Add(x));
+                TerminalRepository.GetAll().ForEach(x => _dbList.Add(x));
             }
 
             _terminalSyncListView.BooleanCheckStateGetter = _checkStateGetter;
