@@ -34,12 +34,12 @@ namespace AutoSync.BackgroundWorkers
             SyncLogger.Instance.Write("[M SYNC] Manual Sync Start");
             SyncLogger.Instance.Write("[M SYNC] Manual Sync From " + FromDate.ToShortDateString() + " To " + ToDate.ToShortDateString());
 
-            string otherDbType = "";
+            string syncTableName = "";
             string otherDbIdColumn = "";
             int otherDbBranchId = 0;
             int ownDbId = 0;
-            int bigDbBranchId = 0;
-            int bigDbTerminalNo = 0;
+            int filterBranchId = 0;
+            int filterTerminalNo = 0;
             foreach (var item in DbTableDictionary)
             {
                 SqlQueryBatch queryBatch = new SqlQueryBatch();
@@ -56,7 +56,7 @@ namespace AutoSync.BackgroundWorkers
                     if (item.Key is Branch && UserSettings.Instance.TerminalNumber == 0)
                     {
                         SyncLogger.Instance.Write("[M SYNC] Manual Sync Branch: " + item.Key.Wid);
-                        otherDbType = "sync";
+                        syncTableName = "sync";
                         otherDbIdColumn = "branchid";
                         otherDbBranchId = item.Key.Wid;
                         ownDbId = UserSettings.Instance.BranchId;
@@ -74,7 +74,7 @@ namespace AutoSync.BackgroundWorkers
                             otherDbBranchId = UserSettings.Instance.TerminalNumber;
                         }
                         SyncLogger.Instance.Write("[M SYNC] Manual Sync Terminal: " + otherDbBranchId);
-                        otherDbType = "terminalsync";
+                        syncTableName = "terminalsync";
                         otherDbIdColumn = "terminalno";
                         ownDbId = UserSettings.Instance.TerminalNumber;
                     }
@@ -83,19 +83,19 @@ namespace AutoSync.BackgroundWorkers
                     // terminal. Otherwise they use the remote database's.
                     if (UserSettings.Instance.SuperadminMode)
                     {
-                        bigDbBranchId = UserSettings.Instance.BranchId;
-                        bigDbTerminalNo = UserSettings.Instance.TerminalNumber;
+                        filterBranchId = UserSettings.Instance.BranchId;
+                        filterTerminalNo = UserSettings.Instance.TerminalNumber;
                     }
                     else if (item.Key is Branch)
                     {
-                        bigDbBranchId = item.Key.Wid;
-                        bigDbTerminalNo = 0;
+                        filterBranchId = item.Key.Wid;
+                        filterTerminalNo = 0;
                     }
                     else if (item.Key is Terminal)
                     {
                         Terminal tm = (Terminal)item.Key;
-                        bigDbBranchId = tm.BranchId;
-                        bigDbTerminalNo = tm.Wid;
+                        filterBranchId = tm.BranchId;
+                        filterTerminalNo = tm.Wid;
                     }
                     foreach (var table in item.Value)
                     {
@@ -137,42 +137,42 @@ namespace AutoSync.BackgroundWorkers
                         switch (table.DatabaseIdSource)
                         {
                             case DatabaseIdSource.BranchIdColumn:
-                                whereTable += "MainTable.`branchid` = " + bigDbBranchId;
+                                whereTable += "MainTable.`branchid` = " + filterBranchId;
                                 break;
                             case DatabaseIdSource.TerminalNoColumn:
-                                whereTable += "MainTable.`terminalno` = " + bigDbTerminalNo + " AND MainTable.`branchid` = " + bigDbBranchId;
+                                whereTable += "MainTable.`terminalno` = " + filterTerminalNo + " AND MainTable.`branchid` = " + filterBranchId;
                                 break;
                             case DatabaseIdSource.FromBranchAndToBranchIdColumn:
-                                whereTable += "(MainTable.`frombranchid` = " + bigDbBranchId + " OR MainTable.`tobranchid` = " + bigDbBranchId + ")";
+                                whereTable += "(MainTable.`frombranchid` = " + filterBranchId + " OR MainTable.`tobranchid` = " + filterBranchId + ")";
                                 break;
                             case DatabaseIdSource.BranchIdAndForBranchColumn:
                                 if (UserSettings.Instance.TerminalNumber == 0)
                                 {
-                                    whereTable += "(MainTable.`branchid` = " + bigDbBranchId + " OR MainTable.`forbranch` = " + bigDbBranchId + ")";
+                                    whereTable += "(MainTable.`branchid` = " + filterBranchId + " OR MainTable.`forbranch` = " + filterBranchId + ")";
                                 }
                                 else
                                 {
-                                    whereTable += "MainTable.`forbranch` = " + bigDbBranchId;
+                                    whereTable += "MainTable.`forbranch` = " + filterBranchId;
                                 }
                                 break;
                             case DatabaseIdSource.BranchIdAndForBranchIdColumn:
                                 if (UserSettings.Instance.TerminalNumber == 0)
                                 {
-                                    whereTable += "(MainTable.`branchid` = " + bigDbBranchId + " OR MainTable.`forbranchid` = " + bigDbBranchId + ")";
+                                    whereTable += "(MainTable.`branchid` = " + filterBranchId + " OR MainTable.`forbranchid` = " + filterBranchId + ")";
                                 }
                                 else
                                 {
-                                    whereTable += "MainTable.`forbranchid` = " + bigDbBranchId;
+                                    whereTable += "MainTable.`forbranchid` = " + filterBranchId;
                                 }
                                 break;
                             case DatabaseIdSource.BranchIdAndToBranchIdColumn:
                                 if (UserSettings.Instance.TerminalNumber == 0)
                                 {
-                                    whereTable += "(MainTable.`branchid` = " + bigDbBranchId + " OR MainTable.`tobranchid` = " + bigDbBranchId + ")";
+                                    whereTable += "(MainTable.`branchid` = " + filterBranchId + " OR MainTable.`tobranchid` = " + filterBranchId + ")";
                                 }
                                 else
                                 {
-                                    whereTable += "MainTable.`tobranchid` = " + bigDbBranchId;
+                                    whereTable += "MainTable.`tobranchid` = " + filterBranchId;
                                 }
                                 break;
                             case DatabaseIdSource.Wid:
@@ -180,7 +180,7 @@ namespace AutoSync.BackgroundWorkers
                                 // and up to 129999999. It also matches wid above 12, then the
                                 // formatted terminal number, then eleven zeros, and up to the same
                                 // prefix followed by eleven nines.
-                                whereTable += @"((MainTable.`wid` > " + bigDbBranchId + @"0000000 AND MainTable.`wid` <= " + bigDbBranchId + @"9999999) OR (MainTable.`wid` > " + bigDbBranchId + bigDbTerminalNo.ToString(DataFormat.TerminalNumberStringFormat) + @"00000000000 AND MainTable.`wid` <= " + bigDbBranchId + bigDbTerminalNo.ToString(DataFormat.TerminalNumberStringFormat) + @"99999999999))";
+                                whereTable += @"((MainTable.`wid` > " + filterBranchId + @"0000000 AND MainTable.`wid` <= " + filterBranchId + @"9999999) OR (MainTable.`wid` > " + filterBranchId + filterTerminalNo.ToString(DataFormat.TerminalNumberStringFormat) + @"00000000000 AND MainTable.`wid` <= " + filterBranchId + filterTerminalNo.ToString(DataFormat.TerminalNumberStringFormat) + @"99999999999))";
                                 break;
                             case DatabaseIdSource.None:
                                 break;
@@ -191,7 +191,7 @@ namespace AutoSync.BackgroundWorkers
                         // to rows whose source row matches.
                         string deleteTableQuery = @"
                     DELETE SyncTable FROM
-                        `" + otherDbType + "` AS SyncTable" +
+                        `" + syncTableName + "` AS SyncTable" +
                         @"
                     LEFT JOIN
                         `" + table.TableName + @"` AS MainTable
@@ -202,7 +202,7 @@ namespace AutoSync.BackgroundWorkers
 
                         string insertTableQuery = @"
                     INSERT INTO 
-                        `" + otherDbType + @"`
+                        `" + syncTableName + @"`
                     (`tablename`, `wid`, `" + otherDbIdColumn + @"`)
                     SELECT '" + table.TableName + @"', `" + secondaryIdColumn + @"`, " + ownDbId +
                                                         @"
@@ -213,7 +213,7 @@ namespace AutoSync.BackgroundWorkers
                         // added to the batch when table.HasPosd is true.
                         string deleteTablePOSDQuery = @"
                     DELETE SyncTable FROM
-                        `" + otherDbType + "` AS SyncTable" +
+                        `" + syncTableName + "` AS SyncTable" +
                         @"
                     LEFT JOIN
                         `" + table.TableName + @"_posd` AS MainTable
@@ -224,7 +224,7 @@ namespace AutoSync.BackgroundWorkers
 
                         string insertTablePOSDQuery = @"
                     INSERT INTO 
-                        `" + otherDbType + @"`
+                        `" + syncTableName + @"`
                     (`tablename`, `wid`, `" + otherDbIdColumn + @"`)
                     SELECT '" + table.TableName + @"_posd', `" + secondaryIdColumn + @"`, " + ownDbId +
                                                              @"
@@ -235,7 +235,7 @@ namespace AutoSync.BackgroundWorkers
                         // and terminal.
                         if (table.TableName.Equals("collectionhead") && (item.Key is Terminal || UserSettings.Instance.TerminalNumber != 0))
                         {
-                            int terminalNo = bigDbTerminalNo;
+                            int terminalNo = filterTerminalNo;
                             if (UserSettings.Instance.TerminalNumber != 0)
                             {
                                 // When this install is a terminal, its own number replaces the
@@ -253,7 +253,7 @@ namespace AutoSync.BackgroundWorkers
                                     `collectionsales` AS CS
                                         ON SH.`wid` = CS.`saleswid`
                                 WHERE
-                                    `branchid` = " + bigDbBranchId + " AND `terminalno` = " + terminalNo + @"
+                                    `branchid` = " + filterBranchId + " AND `terminalno` = " + terminalNo + @"
                             )";
                             string collectionPOSDCondition = @"MainTable.`wid` IN 
                             (
@@ -265,7 +265,7 @@ namespace AutoSync.BackgroundWorkers
                                     `collectionsales_posd` AS CS
                                         ON SH.`wid` = CS.`saleswid`
                                 WHERE
-                                    `branchid` = " + bigDbBranchId + " AND `terminalno` = " + terminalNo + @"
+                                    `branchid` = " + filterBranchId + " AND `terminalno` = " + terminalNo + @"
                             )";
 
                             deleteTableQuery += " AND " + collectionCondition + " AND " + manualSyncDateCondition;
