@@ -84,7 +84,7 @@ namespace AutoSync.BackgroundWorkers
 
                 Directory.CreateDirectory(backupFolderPath);
 
-                var results = new SqlQuery("SHOW TABLES").ExecuteReader().AsEnumerable()
+                var tableNames = new SqlQuery("SHOW TABLES").ExecuteReader().AsEnumerable()
                    .Select(row => row[0].ToString());
 
                 // This check runs after CreateDirectory has already built the work folder and the
@@ -97,17 +97,17 @@ namespace AutoSync.BackgroundWorkers
                 int i = 0;
                 // Count() enumerates the table list once more. With no tables the loop body never
                 // runs, so the division below cannot meet zero.
-                int tableCount = results.Count();
-                foreach (var result in results)
+                int tableCount = tableNames.Count();
+                foreach (var tableName in tableNames)
                 {
                     // Percentages stay below 100 during the table loop, for example table 3 of 8
                     // reports 3*100/8 = 37. The value 99 is kept for the routines dump.
-                    ReportProgress(i * 100 / tableCount, new Progress("Table: " + result));
+                    ReportProgress(i * 100 / tableCount, new Progress("Table: " + tableName));
                     // Each table goes to its own file. --single-transaction gives each file a
                     // consistent snapshot, but the snapshots of separate files are not consistent
                     // with each other.
                     runProcess("mysqldump", String.Format(@"-r ""{0}"" -u{1} -p{2} -h{3} -P {4} {5} {6} --max_allowed_packet=1G --default-character-set=utf8 --single-transaction --quick",
-                                 backupFolderPath + result + ".sql", QuoteArgument(username), QuoteArgument(password), QuoteArgument(ipAddress), QuoteArgument(port), QuoteArgument(schema), QuoteArgument(result)
+                                 backupFolderPath + tableName + ".sql", QuoteArgument(username), QuoteArgument(password), QuoteArgument(ipAddress), QuoteArgument(port), QuoteArgument(schema), QuoteArgument(tableName)
                                 ));
                     i++;
                 }
