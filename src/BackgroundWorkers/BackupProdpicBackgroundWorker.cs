@@ -35,7 +35,7 @@ namespace AutoSync.BackgroundWorkers
             {
                 var bUpFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\AutoSync_BackupPics\\";
                 var bUpBranchID = UserSettings.Instance.BranchId.ToString();
-                var proDPicFolder = UserSettings.Instance.ProdPicFolder;
+                var prodPicFolder = UserSettings.Instance.ProdPicFolder;
                 // The timestamp is to the second. The trailing "/" is cut off to form the zip
                 // name, e.g. "AutosyncBackup_ProdPic_12_<yyyyMMddHHmmss>/" becomes
                 // "AutosyncBackup_ProdPic_12_<yyyyMMddHHmmss>.zip".
@@ -46,7 +46,7 @@ namespace AutoSync.BackgroundWorkers
                 var filename = "";
                 var targetpath = "";
                 //check prod pic folder exist or not
-                if (!System.IO.Directory.Exists(proDPicFolder))
+                if (!System.IO.Directory.Exists(prodPicFolder))
                 {
                     SyncLogger.Instance.Write("[BACKUP] Prod Pic Folder Doesn't Exist");
                     // Caught by the outer catch below, which logs it. No folder or zip is created
@@ -60,7 +60,7 @@ namespace AutoSync.BackgroundWorkers
                     Directory.CreateDirectory(bUpFolder);
                 }
 
-                foreach (string imgTempPath in System.IO.Directory.GetFiles(proDPicFolder))
+                foreach (string imgTempPath in System.IO.Directory.GetFiles(prodPicFolder))
                 {
                     filename = System.IO.Path.GetFileName(imgTempPath);
                     targetpath = System.IO.Path.Combine(bUpFolder, filename);
