@@ -815,15 +815,15 @@ namespace AutoSync.Views
                             this.DatabaseSyncListView.Size = this.Size;
                             // In Auto mode every table of every database is synced. All four
                             // workers share this one dictionary instance.
-                            var dt = new Dictionary<Database, IList<Table>>();
+                            var databaseTablesToSync = new Dictionary<Database, IList<Table>>();
                             foreach (var database in this.Databases)
                             {
-                                dt.Add(database, database.Tables);
+                                databaseTablesToSync.Add(database, database.Tables);
                             }
-                            this.dataFetcherThread.DatabaseTablesToSync = dt;
-                            this.dataUploaderThread.DatabaseTablesToSync = dt;
-                            this.dataDownloaderThread.DatabaseTablesToSync = dt;
-                            this.dataPatcherThread.DatabaseTablesToSync = dt;
+                            this.dataFetcherThread.DatabaseTablesToSync = databaseTablesToSync;
+                            this.dataUploaderThread.DatabaseTablesToSync = databaseTablesToSync;
+                            this.dataDownloaderThread.DatabaseTablesToSync = databaseTablesToSync;
+                            this.dataPatcherThread.DatabaseTablesToSync = databaseTablesToSync;
 
                             this.dataFetcherThread.ProgressChanged += this.autoDataFetcherThread_ProgressChanged;
                             this.dataUploaderThread.ProgressChanged += this.autoUploaderThread_ProgressChanged;
@@ -880,13 +880,13 @@ namespace AutoSync.Views
                     case SyncMode.Auto:
                         this.DatabaseSyncListView.Size = this.Size;
 
-                        Dictionary<Database, IList<Table>> dt = new Dictionary<Database, IList<Table>>();
-                        foreach (var defaultDB in Databases)
+                        Dictionary<Database, IList<Table>> databaseTablesToSync = new Dictionary<Database, IList<Table>>();
+                        foreach (var database in Databases)
                         {
-                            dt.Add(defaultDB, defaultDB.Tables);
+                            databaseTablesToSync.Add(database, database.Tables);
                         }
-                        dataSenderThread.DatabaseTablesToSync = dt;
-                        dataReceiverThread.DatabaseTablesToSync = dt;
+                        dataSenderThread.DatabaseTablesToSync = databaseTablesToSync;
+                        dataReceiverThread.DatabaseTablesToSync = databaseTablesToSync;
 
                         dataSenderThread.ProgressChanged += this.autoSenderThread_ProgressChanged;
                         dataReceiverThread.ProgressChanged += this.autoReceiverThread_ProgressChanged;
