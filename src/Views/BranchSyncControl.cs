@@ -114,15 +114,15 @@ namespace AutoSync.Views
                 if (x == null) return "";
                 if (x is Branch)
                 {
-                    var dr = x as Branch;
+                    var branch = x as Branch;
                     try
                     {
-                        long totalCount = dr.Tables.Sum(y => y.TotalCount);
+                        long totalCount = branch.Tables.Sum(y => y.TotalCount);
                         if (totalCount != 0)
                         {
                             // The decimal cast avoids integer division, e.g. 250 synced of 1000
                             // gives "25.00". A zero total or any exception shows blank.
-                            var result = (decimal)dr.Tables.Sum(y => y.SyncedCount) / totalCount * 100;
+                            var result = (decimal)branch.Tables.Sum(y => y.SyncedCount) / totalCount * 100;
                             return result.ToString("N2");
                         }
                     }
@@ -209,14 +209,14 @@ namespace AutoSync.Views
         {
             if (x is Branch)
             {
-                var dr = x as Branch;
+                var branch = x as Branch;
 
-                dr.IsChecked = value;
+                branch.IsChecked = value;
                 // Ticking a branch ticks all its tables; ticking a table leaves the branch as it
                 // is.
-                foreach (Table table in dr.Tables)
+                foreach (Table table in branch.Tables)
                 {
-                    table.IsChecked = dr.IsChecked;
+                    table.IsChecked = branch.IsChecked;
                 }
             }
             else if (x is Table)
