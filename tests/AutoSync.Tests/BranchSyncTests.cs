@@ -26,6 +26,8 @@ namespace AutoSync.Tests
         public BranchSyncTests()
         {
             TestEnvironment.Init();
+            // Rows that other test classes left queued would go into these tests' packs too.
+            TestEnvironment.Sql(TestEnvironment.Database, "DELETE FROM `sync`");
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace AutoSyncService.Tests
             using (var run = new ServiceRun(_server.Conf("w", _local, _remote)))
             {
                 Wait(() => Read(_remote, "before.txt") == "made while stopped", "startup upload");
-                Assert.Equal("open in a viewer", Read(_remote, "viewed.txt"));
+                Wait(() => Read(_remote, "viewed.txt") == "open in a viewer", "upload of a file open in a viewer");
                 Shell("echo new > new.txt");
                 Wait(() => Read(_remote, "new.txt") == "new\n", "new file");
                 Shell("echo changed, longer > new.txt");
